@@ -1,0 +1,119 @@
+using Microsoft.AspNetCore.Identity;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using Dalrazo.Identity.Modelos.Dominio;
+using Dalrazo.Identity.Servicios.Dominio;
+using Dalrazo.Modelos.Dominio;
+using Dalrazo.Identity.Modelos.Dtos;
+using Dalrazo.Inyecciones.Servicios;
+
+namespace Dalrazo.Identity.Servicios.Seeders;
+
+/// <summary>
+/// Opciones para el Seeder de alcances.
+/// </summary>
+public class OpcionesSeederAlcances<TUser> : List<Alcance<TUser>> { }
+
+/// <summary>
+/// Seeder de alcances.
+/// </summary>
+/// <typeparam name="TUser">El tipo que representa un usuario.</typeparam>
+public class SeederAlcances<TUser, TUsuario> : IProcesoDeArranqueEncolado
+    where TUser : User<TUser> where TUsuario : Usuario<TUsuario>
+{
+    
+
+    private readonly RoleManager<Role<TUser>> _roleManager;
+    private readonly IServicioScopes<TUser> _scopeManager;
+    private readonly IHostEnvironment _hostEnvironment;
+    private readonly ILogger<SeederAlcances<TUser, TUsuario>> _logger;
+    private readonly OpcionesSeederAlcances<TUsuario> _options;
+
+    public SeederAlcances(
+        RoleManager<Role<TUser>> roleManager,
+        IServicioScopes<TUser> scopeManager,
+        IHostEnvironment hostEnvironment,
+        ILogger<SeederAlcances<TUser, TUsuario>> logger,
+        IOptions<OpcionesSeederAlcances<TUsuario>> optionsAccessor)
+    {
+        _roleManager = roleManager;
+        _scopeManager = scopeManager;
+        _hostEnvironment = hostEnvironment;
+        _logger = logger;
+        _options = optionsAccessor.Value;
+    }
+
+    /// <summary>
+    /// Creation happens only in Development; permission updates run in every environment for scopes
+    /// that already exist.
+    /// </summary>
+    public async Task Procesar()
+    {
+        // Comprobación de si existe el entorno development
+        if (_hostEnvironment.IsDevelopment())
+        {
+            // The first option with each id is used for creation.
+            foreach (string alcanceId in _options.Select(alcance => alcance.Id).ToList())
+            {
+                //Comprobación de si no existe el alcance en la base de datos
+                Alcance<TUser>? scope = await _scopeManager.FindByIdAsync(alcanceId);
+                if (scope == null)
+                {
+                    //Si no existe, se crea con los datos del alcance
+                    Alcance<TUser> s = _options.Where(alcance => alcance.Id == alcanceId).First();
+                    // Descripcion is not copied into the stored scope.
+                    var result = await _scopeManager.CreateAsync(new Alcance<TUser>
+                    {
+                        Id = s.Id,
+                        TipoEntidad = s.TipoEntidad!,
+                        Heredable = s.Heredable,
+                        Nombre = s.Nombre
+                    }, s.Permisos);
+                    if (!result.Succeeded)
+                    {
+                        //Si la creación sale mal se escribe en el logger
+                        _logger.LogWarning("Scope allocation creation failed: {0} : {1}", s.Id, s.Nombre);
+                        foreach (var error in result.Errors)
+                        {
+                            _logger.LogWarning(error.Description);
+                        }
+                    }
+                }
+            }
+        }
+
+        // Reverse order; a scope absent in production is only logged.
+        foreach (string alcanceId in _options.Select(alcance => alcance.Id).Reverse().ToList())
+        {
+            //Se actualizan todos los permisos de los alcances existentes.
+
+            Alcance<TUser>? scope = await _scopeManager.FindByIdAsync(alcanceId);
+            if (scope != null)
+            {
+                int m = 0;
+                // The counter makes the callback true only on its first call. FirstOrDefault with
+                // null Permisos throws.
+                var result = await _scopeManager.UpdatePermisosAsync(scope, _options.Where(alcance => alcance.Id == scope.Id).FirstOrDefault()!.Permisos!.Select(
+                         p =>
+                         {
+                             return Mapeo.Mapear<string?, PermisosAlcance<TUser>>(p, scope.Id);
+                         }
+                         ), () => m++ == 0);
+                if (!result.Succeeded)
+                {
+                    // The failure is logged and the remaining scopes are still processed.
+                    _logger.LogWarning("Scope edition failed: {0} : {1}", scope.Id, scope.NormalizedName);
+                    foreach (var error in result.Errors)
+                    {
+                        _logger.LogWarning(error.Description);
+                    }
+                }
+            }
+            else
+            {
+                _logger.LogWarning("Scope not found: {0}", alcanceId);
+            }
+        }
+    }
+}
