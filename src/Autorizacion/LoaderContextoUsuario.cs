@@ -157,6 +157,11 @@ public class LoaderContextoUsuario<TUser> : ILoaderContextoUsuario
 
     protected virtual async Task<Permisos> GetPermisosAsync(string userId, CancellationToken cancellationToken)
     {
+        // As in ServicioPermisosUsuario, the super-admin holds every permission.
+        if ((await GetRolesAsync([userId], cancellationToken)).EsSuperAdmin())
+        {
+            return Permisos.Todos();
+        }
         var roleScopes = await _baseDeDatos.UserRoles
             .Where(r => r.UserId == userId)
             .Join(

@@ -36,6 +36,10 @@ namespace Dalrazo.Identity.Autorizacion
         /// </summary>
         public bool HayRol(string rol) => _rolesGlobales.Contains(rol) || _rolesDeEntidad.ContainsKey(rol);
         public bool HayRolGlobal(string rol) => _rolesGlobales.Contains(rol);
+        /// <summary>
+        /// True if the super-admin role is held globally.
+        /// </summary>
+        public bool EsSuperAdmin() => HayRolGlobal(ConstantesIdentity.Roles.SuperAdmin);
         public bool HayRolDeEntidad(string rol, string entidadTipo, string entidadId)
         {
             if (_rolesDeEntidad.TryGetValue(rol, out var idsEntidad))

@@ -16,7 +16,6 @@ using Dalrazo.Mvc.Excepciones.Modelos;
 using Dalrazo.Mvc.Extensiones;
 using Dalrazo.Mvc.Servicios;
 using Dalrazo.Mvc.Servicios.Logs;
-using Dalrazo.Utilidades.Extensiones;
 
 namespace Dalrazo.Identity.CasosDeUso;
 

@@ -33,7 +33,7 @@ public class CulturasController<TUsuario> : ControllerBase where TUsuario : Usua
         // Cultures are built in memory from the specific cultures known to the runtime, not from
         // the database. The query runs through AutoMapper projection to Cultura, so the result
         // depends on the host's culture data.
-        var culturas = await new AsyncQueryable<CultureInfo>(CultureInfo.GetCultures(CultureTypes.SpecificCultures)).ApplyQueryAsync(mapper, query, cancellationToken);
+        var culturas = await new AsyncQueryable<CultureInfo>(CultureInfo.GetCultures(CultureTypes.SpecificCultures)).ApplyQueryAsync<Cultura, CultureInfo>(mapper, query, cancellationToken);
 
         return Ok(culturas);
     }

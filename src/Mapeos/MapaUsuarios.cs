@@ -31,6 +31,7 @@ public class MapaUsuarios<TUser, TUsuario> : Profile where TUser : User<TUser>
 		// The Include makes these base member maps apply when mapping TUser to TUsuario, so
 		// derived maps only add their own members.
 		mapa.Include<TUser, TUsuario>();
+		CreateMap<TUser, TUsuario>(MemberList.None);
 
 		mapa.ForMember(d => d.Id,
 					   o => o.MapFrom(s => s.Id));

@@ -303,6 +303,10 @@ public static class ConfiguracionesIdentity
             options.Urls = p_opciones.Emails.Urls;
         });
         
+        // Several services take the request's HttpContext directly; outside a request it is null.
+        p_builder.Services.AddHttpContextAccessor();
+        p_builder.Services.AddScoped(s => s.GetRequiredService<Microsoft.AspNetCore.Http.IHttpContextAccessor>().HttpContext!);
+
         // Se configuran policies de autorizacion
         p_builder.Services.TryAddScoped<ILoaderContextoUsuario, LoaderContextoUsuario<TUser>>();
         // Permission policies are resolved through the custom provider registered below, which
@@ -730,10 +734,10 @@ public static class ConfiguracionesIdentity
             options.Password = p_opciones.Seeders.Admin.Password;
             options.Nombre = p_opciones.Seeders.Admin.Nombre;
         });
-        // The user seeder assigns the "SuperAdmin" role, which only succeeds once the role seeder
-        // has created it. Whether that holds depends on how queued processes are ordered.
-        p_builder.Services.AddScoped<Inyecciones.Servicios.IProcesoDeArranqueEncolado, Identity.Servicios.Seeders.SeederUsuarioSuperAdmin<TUser>>();
+        // The user seeder assigns the super-admin role, which only succeeds once the role seeder
+        // has created it, so the role seeder is queued first.
         p_builder.Services.AddScoped<Inyecciones.Servicios.IProcesoDeArranqueEncolado, Identity.Servicios.Seeders.SeederRolSuperAdmin<TUser>>();
+        p_builder.Services.AddScoped<Inyecciones.Servicios.IProcesoDeArranqueEncolado, Identity.Servicios.Seeders.SeederUsuarioSuperAdmin<TUser>>();
         
         // Se registra el feature provider para los controllers de identity
         p_builder.Services.AddControllers().PartManager.FeatureProviders.Add(new Identity.Configuraciones.IdentityControllerFeatureProvider<TUser, TUsuario>());
@@ -964,7 +968,7 @@ public static class ConfiguracionesIdentity
                             "usuarios",
                             enTipoUsuario
                         );
-                        (modelo.EntityContainer.Elements as IList<IEdmEntityContainerElement>).Add(enEsUsuarios);
+                        ((EdmEntityContainer)modelo.EntityContainer).AddElement(enEsUsuarios);
                     }
 
                     if (!opcionesIdentity.Value.DisableRoleManagement)
@@ -974,7 +978,7 @@ public static class ConfiguracionesIdentity
                             "roles",
                             enTipoRol
                         );
-                        (modelo.EntityContainer.Elements as IList<IEdmEntityContainerElement>).Add(enEsRoles);
+                        ((EdmEntityContainer)modelo.EntityContainer).AddElement(enEsRoles);
                     }
 
                     if (!opcionesIdentity.Value.DisableUserRoleManagement)
@@ -983,8 +987,8 @@ public static class ConfiguracionesIdentity
                             modelo.EntityContainer,
                             "roles-usuario",
                             enTipoRolUsuario);
-                        (modelo.EntityContainer.Elements as IList<IEdmEntityContainerElement>)
-                            .Add(enEsRolesUsuario);
+                        ((EdmEntityContainer)modelo.EntityContainer)
+                            .AddElement(enEsRolesUsuario);
                     }
 
                     if (!opcionesIdentity.Value.DisableScopeManagement)
@@ -993,7 +997,7 @@ public static class ConfiguracionesIdentity
                             modelo.EntityContainer,
                             "alcances",
                             enTipoAlcance);
-                        (modelo.EntityContainer.Elements as IList<IEdmEntityContainerElement>).Add(enEsAlcances);
+                        ((EdmEntityContainer)modelo.EntityContainer).AddElement(enEsAlcances);
                     }
 
                     if (!opcionesIdentity.Value.DisableUserScopeManagement)
@@ -1002,8 +1006,8 @@ public static class ConfiguracionesIdentity
                             modelo.EntityContainer,
                             "alcances-usuario",
                             enTipoAlcanceUsuario);
-                        (modelo.EntityContainer.Elements as IList<IEdmEntityContainerElement>)
-                            .Add(enEsAlcancesUsuario);
+                        ((EdmEntityContainer)modelo.EntityContainer)
+                            .AddElement(enEsAlcancesUsuario);
                     }
 
                     if (!opcionesIdentity.Value.DisableRoleScopeManagement)
@@ -1013,32 +1017,32 @@ public static class ConfiguracionesIdentity
                             "alcances-rol",
                             enTipoAlcanceRol
                         );
-                        (modelo.EntityContainer.Elements as IList<IEdmEntityContainerElement>)
-                            .Add(enEsAlcancesRol);
+                        ((EdmEntityContainer)modelo.EntityContainer)
+                            .AddElement(enEsAlcancesRol);
                     }
 
                     if (!opcionesIdentity.Value.DisableUserProfileManagement)
                     {
                         EdmEntitySet enEsPerfil =
                             new EdmEntitySet(modelo.EntityContainer, "perfiles", enTipoPerfil);
-                        (modelo.EntityContainer.Elements as IList<IEdmEntityContainerElement>).Add(enEsPerfil);
+                        ((EdmEntityContainer)modelo.EntityContainer).AddElement(enEsPerfil);
                         
                         // Cultures and time zones depend on the profile flag, because profile
                         // editing uses them.
                         EdmEntitySet enEsCulturas =
                             new EdmEntitySet(modelo.EntityContainer, "culturas", enTipoCultura);
-                        (modelo.EntityContainer.Elements as IList<IEdmEntityContainerElement>).Add(enEsCulturas);
+                        ((EdmEntityContainer)modelo.EntityContainer).AddElement(enEsCulturas);
                         
                         EdmEntitySet enEsZonasHorarias =
                             new EdmEntitySet(modelo.EntityContainer, "zonas-horarias", enTipoZonaHoraria);
-                        (modelo.EntityContainer.Elements as IList<IEdmEntityContainerElement>).Add(enEsZonasHorarias);
+                        ((EdmEntityContainer)modelo.EntityContainer).AddElement(enEsZonasHorarias);
                     }
                     
                     if (!opcionesIdentity.Value.DisableAuditManagement)
                     {
                         EdmEntitySet enEsAuditorias =
                             new EdmEntitySet(modelo.EntityContainer, "auditorias", enTipoAuditoria);
-                        (modelo.EntityContainer.Elements as IList<IEdmEntityContainerElement>).Add(enEsAuditorias);
+                        ((EdmEntityContainer)modelo.EntityContainer).AddElement(enEsAuditorias);
                     }
                     
                     // The "yo" singleton exists when at least one of its two navigations is
@@ -1071,10 +1075,10 @@ public static class ConfiguracionesIdentity
                             });
                         }
                         
-                        (modelo.SchemaElements as IList<IEdmSchemaElement>).Add(enTipoYo);
+                        ((EdmModel)modelo).AddElement(enTipoYo);
                         EdmSingleton enSingletonYo = new EdmSingleton(modelo.EntityContainer, "yo", enTipoYo);
-                        (modelo.EntityContainer.Elements as IList<IEdmEntityContainerElement>)
-                            .Add(enSingletonYo);
+                        ((EdmEntityContainer)modelo.EntityContainer)
+                            .AddElement(enSingletonYo);
                     }
                 }
                 else
@@ -1096,9 +1100,9 @@ public static class ConfiguracionesIdentity
                         // and the singleton lower-cased, e.g. "api" gives type "Api" and singleton
                         // "api".
                         EdmEntityType enTipoSingleton = new EdmEntityType(NAMESPACE, CultureInfo.InvariantCulture.TextInfo.ToTitleCase(nombre));
-                        (modelo.SchemaElements as IList<IEdmSchemaElement>).Add(enTipoSingleton);
+                        ((EdmModel)modelo).AddElement(enTipoSingleton);
                         EdmSingleton enSingleton = new EdmSingleton(modelo.EntityContainer, nombre.ToLower(), enTipoSingleton);
-                        (modelo.EntityContainer.Elements as IList<IEdmEntityContainerElement>).Add(enSingleton);
+                        ((EdmEntityContainer)modelo.EntityContainer).AddElement(enSingleton);
 
                         // Enlaces con tipos complejos y entidades finales
                         EdmStructuredType enTipoPadre = enTipoSingleton;
@@ -1110,7 +1114,7 @@ public static class ConfiguracionesIdentity
                             // Segment names must be unique within NAMESPACE, because each one is
                             // added as a schema type.
                             EdmComplexType ttTipoNavegacion = new EdmComplexType(NAMESPACE, CultureInfo.InvariantCulture.TextInfo.ToTitleCase(nombre));
-                            (modelo.SchemaElements as IList<IEdmSchemaElement>).Add(ttTipoNavegacion);
+                            ((EdmModel)modelo).AddElement(ttTipoNavegacion);
                             enTipoPadre.AddProperty(new EdmStructuralProperty(enTipoPadre, nombre.ToLower(), new EdmComplexTypeReference(ttTipoNavegacion, false)));
                             
                             // After the loop, the final segment's type holds the entity
@@ -1219,7 +1223,7 @@ public static class ConfiguracionesIdentity
                             // In the prefixed layout "yo" is a complex property under the last
                             // segment, not a singleton as in the unprefixed layout.
                             EdmComplexType enTipoYo = new EdmComplexType(NAMESPACE, "Yo");
-                            (modelo.SchemaElements as IList<IEdmSchemaElement>).Add(enTipoYo);
+                            ((EdmModel)modelo).AddElement(enTipoYo);
                             
                             if (!opcionesIdentity.Value.DisableUserManagement)
                             {

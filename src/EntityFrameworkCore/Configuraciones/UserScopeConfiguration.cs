@@ -27,7 +27,7 @@ public class UserScopeConfiguration<TUser> : IEntityTypeConfiguration<UserScope<
     /// <param name="tipoBd">Type of database.</param>
     /// <param name="tablePrefix">Table prefix.</param>
     /// <param name="squema">Table schema.</param>
-    public UserScopeConfiguration(ConfiguracionesContextoBd.OpcionesContextoBd.TipoBd tipoBd, string tablePrefix = null, string squema = default)
+    public UserScopeConfiguration(Dalrazo.Configuraciones.ConfiguracionesContextoBd.OpcionesContextoBd.TipoBd tipoBd, string tablePrefix = null, string squema = default)
     {
         // tipoBd is accepted but not stored; only the prefix and schema affect the mapping.
         _tablePrefix = tablePrefix;

@@ -27,7 +27,7 @@ public class UserTokenConfiguration<TUser> : IEntityTypeConfiguration<UserToken<
     /// <param name="tipoBd">Type of database.</param>
     /// <param name="tablePrefix">Table prefix.</param>
     /// <param name="squema">Table schema.</param>
-    public UserTokenConfiguration(ConfiguracionesContextoBd.OpcionesContextoBd.TipoBd tipoBd, string tablePrefix = null, string squema = default)
+    public UserTokenConfiguration(Dalrazo.Configuraciones.ConfiguracionesContextoBd.OpcionesContextoBd.TipoBd tipoBd, string tablePrefix = null, string squema = default)
     {
         _tablePrefix = tablePrefix;
         _squema = squema;

@@ -159,8 +159,8 @@ public class AscendantEntitiesHandler<TUser>: ISaveChangesHandler where TUser: U
 		var firstSelectExpression = Expression.Call(enumerableFirst, selectExpression);
 		var resultLambda = Expression.Lambda(firstSelectExpression);
 		var resultObject = resultLambda.Compile().DynamicInvoke();
-		var ascendants = resultObject as List<string>;
-		var result = ascendants?.ToList();
+		var ascendantIds = resultObject as List<string>;
+		var result = ascendantIds?.ToList();
 		result!.Add(parentId);
 		return result;
 	}

@@ -37,7 +37,7 @@ public class ServicioUserProfiles<TUser>(
         // The query is only built here and runs when the caller enumerates it, so errors raised
         // during enumeration are not mapped by TratarExcepcion. AsNoTracking means edits to
         // returned profiles are never saved implicitly.
-        return TryCatch(this, () => _baseDeDatos.UserProfiles.AsNoTracking(), TratarExcepcion);
+        return this.TryCatch(() => _baseDeDatos.UserProfiles.AsNoTracking(), TratarExcepcion);
     }
     /// <summary>
     /// Checks if a user profile exists by ID.
@@ -47,7 +47,7 @@ public class ServicioUserProfiles<TUser>(
     /// <returns>Task indicating if user profile exists.</returns>
     public Task<bool> ExistUserProfileAsync(string id, CancellationToken cancellationToken = default)
     {
-        return TryCatchAsync(this, async () =>
+        return this.TryCatchAsync(async () =>
         {
             ValidaId(id);
             return await _baseDeDatos.UserProfiles.AsNoTracking().Where(r => r.Id == id).AnyAsync(cancellationToken).ConfigureAwait(false);
@@ -61,7 +61,7 @@ public class ServicioUserProfiles<TUser>(
     /// <returns>Task containing the user profile.</returns>
     public Task<UserProfile<TUser>> GetUserProfileAsync(string id, CancellationToken cancellationToken = default)
     {
-        return TryCatchAsync(this, async () =>
+        return this.TryCatchAsync(async () =>
         {
             ValidaId(id);
             // AsNoTracking keeps the returned profile detached from the context, so later changes
@@ -79,7 +79,7 @@ public class ServicioUserProfiles<TUser>(
     /// <returns>Task containing the updated user profile.</returns>
     public Task<UserProfile<TUser>> UpdateUserProfileAsync(UserProfile<TUser> userProfile, CancellationToken cancellationToken = default)
     {
-        return TryCatchAsync(this, async () =>
+        return this.TryCatchAsync(async () =>
         {
             ValidaModelo(userProfile);
             await _baseDeDatos.UserProfiles.AsNoTracking().AnyAsync(u => u.UserId == userProfile.UserId, cancellationToken).ConfigureAwait(false);
@@ -115,7 +115,7 @@ public class ServicioUserProfiles<TUser>(
     /// <returns>Task containing the removed user profile.</returns>
     public Task<UserProfile<TUser>> RemoveUserProfileAsync(string id, CancellationToken cancellationToken = default)
     {
-        return TryCatchAsync(this, async () =>
+        return this.TryCatchAsync(async () =>
         {
             ValidaId(id);
             // The profile is looked up first so that an unknown id reports "does not exist" before

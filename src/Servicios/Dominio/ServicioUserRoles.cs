@@ -32,7 +32,7 @@ public class ServicioUserRoles<TUser>(
     {
         // The query runs only when the caller enumerates it, so exceptions raised then bypass
         // TratarExcepcion.
-        return TryCatch(this, () => _baseDeDatos.UserRoles.AsNoTracking(), TratarExcepcion);
+        return this.TryCatch(() => _baseDeDatos.UserRoles.AsNoTracking(), TratarExcepcion);
     }
     /// <summary>
     /// Checks if a user role exists by ID.
@@ -42,7 +42,7 @@ public class ServicioUserRoles<TUser>(
     /// <returns>Task indicating if user role exists.</returns>
     public Task<bool> ExistUserRoleAsync(string id, CancellationToken cancellationToken = default)
     {
-        return TryCatchAsync(this, async () =>
+        return this.TryCatchAsync(async () =>
         {
             ValidaId(id);
             return await _baseDeDatos.UserRoles.AsNoTracking().Where(u => u.Id == id).AnyAsync(cancellationToken).ConfigureAwait(false);
@@ -56,7 +56,7 @@ public class ServicioUserRoles<TUser>(
     /// <returns>Task containing the user role.</returns>
     public Task<UserRole<TUser>> GetUserRoleAsync(string id, CancellationToken cancellationToken = default)
     {
-        return TryCatchAsync(this, async () =>
+        return this.TryCatchAsync(async () =>
         {
             ValidaId(id);
             UserRole<TUser>? result = await _baseDeDatos.UserRoles.AsNoTracking().FirstOrDefaultAsync(u => u.Id == id, cancellationToken).ConfigureAwait(false);
@@ -72,7 +72,7 @@ public class ServicioUserRoles<TUser>(
     /// <returns>Task containing the created user role.</returns>
     public Task<UserRole<TUser>> CreateUserRoleAsync(UserRole<TUser> userRole, CancellationToken cancellationToken = default)
     {
-        return TryCatchAsync(this, async () =>
+        return this.TryCatchAsync(async () =>
         {
             ValidaModelo(userRole);
             // No duplicate check is made before the insert. Any rejection of an existing user and
@@ -88,7 +88,7 @@ public class ServicioUserRoles<TUser>(
     /// <returns>Task containing the updated user role.</returns>
     public Task<UserRole<TUser>> UpdateUserRoleAsync(UserRole<TUser> userRole, CancellationToken cancellationToken = default)
     {
-        return TryCatchAsync(this, async () =>
+        return this.TryCatchAsync(async () =>
         {
             ValidaModelo(userRole);
             UserRole<TUser>? result = await _baseDeDatos.UpdateUserRoleAsync(userRole, cancellationToken).ConfigureAwait(false);
@@ -104,7 +104,7 @@ public class ServicioUserRoles<TUser>(
     /// <returns>Task containing the removed user role.</returns>
     public Task<UserRole<TUser>> RemoveUserRoleAsync(string id, CancellationToken cancellationToken = default)
     {
-        return TryCatchAsync(this, async () =>
+        return this.TryCatchAsync(async () =>
         {
             ValidaId(id);
             // The role is read first so that an unknown id reports "does not exist" instead of

@@ -69,7 +69,7 @@ public class ServicioUserScopes<TUser>: IServicioUserScopes<TUser>, ILoggable
   {
     // The query is returned untracked and not yet executed, so any exception from the database
     // surfaces when the caller enumerates it, outside this TryCatch.
-    return TryCatch(this, () =>
+    return this.TryCatch(() =>
       _baseDeDatos.UserScopes.AsNoTracking(),
       TratarExcepcion
     );
@@ -83,7 +83,7 @@ public class ServicioUserScopes<TUser>: IServicioUserScopes<TUser>, ILoggable
       CancellationToken cancellationToken = default
   )
   {
-    return TryCatchAsync(this, async () =>
+    return this.TryCatchAsync(async () =>
     {
       // Only null is rejected here; an empty or whitespace id passes and simply finds no row.
       ValidaId(id);
@@ -109,7 +109,7 @@ public class ServicioUserScopes<TUser>: IServicioUserScopes<TUser>, ILoggable
       CancellationToken cancellationToken = default
   )
   {
-    return TryCatchAsync(this, async () =>
+    return this.TryCatchAsync(async () =>
     {
       // A null id throws ExcepcionModeloNoValido before any query runs, so TratarExcepcion maps it
       // as a model error.
@@ -138,7 +138,7 @@ public class ServicioUserScopes<TUser>: IServicioUserScopes<TUser>, ILoggable
       CancellationToken cancellationToken = default
   )
   {
-    return TryCatchAsync(this, async () =>
+    return this.TryCatchAsync(async () =>
     {
       // Validation runs before the insert so that no row is written for a scope that does not
       // exist or an inconsistent EntityId.
@@ -158,7 +158,7 @@ public class ServicioUserScopes<TUser>: IServicioUserScopes<TUser>, ILoggable
   {
     // The same validation as for creation applies, including the scope lookup, so an update can
     // never point a user at an unknown scope.
-    return TryCatchAsync(this, async () =>
+    return this.TryCatchAsync(async () =>
     {
       await ValidaModeloAsync(userScope, cancellationToken);
 
@@ -179,7 +179,7 @@ public class ServicioUserScopes<TUser>: IServicioUserScopes<TUser>, ILoggable
       CancellationToken cancellationToken = default
   )
   {
-    return TryCatchAsync(this, async () =>
+    return this.TryCatchAsync(async () =>
     {
       ValidaId(id);
 
@@ -214,30 +214,30 @@ public class ServicioUserScopes<TUser>: IServicioUserScopes<TUser>, ILoggable
     return exception switch
     {
       ExcepcionDeModelo
-        => CreaYRegistraExcepcionDeValidacion(this, exception),
+        => this.CreaYRegistraExcepcionDeValidacion(exception),
 
       ExcepcionDeValidacion excepcionDeValidacion
         when excepcionDeValidacion.InnerException is ExcepcionModeloNoValido
-        => CreaYRegistraExcepcionDeServicio(this, exception),
+        => this.CreaYRegistraExcepcionDeServicio(exception),
 
       ExcepcionDeValidacion excepcionDeValidacion
         when excepcionDeValidacion.InnerException is ExcepcionModeloNoExiste
-        => CreaYRegistraExcepcionDeValidacion(this, new ExcepcionModeloNoExiste(exception)),
+        => this.CreaYRegistraExcepcionDeValidacion(new ExcepcionModeloNoExiste(exception)),
 
       ExcepcionDeValidacion excepcionDeValidacion
         when excepcionDeValidacion.InnerException is ExcepcionModeloYaExiste
-        => CreaYRegistraExcepcionDeValidacion(this, new ExcepcionModeloYaExiste(exception)),
+        => this.CreaYRegistraExcepcionDeValidacion(new ExcepcionModeloYaExiste(exception)),
 
       ExcepcionDeValidacion
-        => CreaYRegistraExcepcionDeValidacion(this, exception),
+        => this.CreaYRegistraExcepcionDeValidacion(exception),
 
       ExcepcionDeServicio
-        => CreaYRegistraExcepcionDeDependencia(this, exception),
+        => this.CreaYRegistraExcepcionDeDependencia(exception),
 
       ExcepcionDeDependencia
-        => CreaYRegistraExcepcionDeDependencia(this, exception),
+        => this.CreaYRegistraExcepcionDeDependencia(exception),
 
-      _ => CreaYRegistraExcepcionDeServicio(this, exception),
+      _ => this.CreaYRegistraExcepcionDeServicio(exception),
     };
   }
 

@@ -30,8 +30,9 @@ public class PublicadorPerfilUsuarioIdentity<TUser>(
     /// Runs once per local profile-change event, with a service provider supplied by the base
     /// listener, from which the external broker and user service are resolved.
     /// </summary>
-    protected override async Task ExecuteAsync(EventoUserProfileUpdated @event, IServiceProvider serviceProvider, CancellationToken cancellationToken)
+    protected override async Task ExecuteAsync(EventoRecibido<EventoUserProfileUpdated> eventoRecibido, IServiceProvider serviceProvider, CancellationToken cancellationToken)
     {
+        var @event = eventoRecibido.Contenido;
         var brokerExterno = serviceProvider.GetRequiredService<IBrokerEventosExternos>();
         var usuarios = serviceProvider.GetRequiredService<IServicioUsers<TUser>>();
 

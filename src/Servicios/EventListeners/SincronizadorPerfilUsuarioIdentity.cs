@@ -25,8 +25,9 @@ public class SincronizadorPerfilUsuarioIdentity<TUser>(
 {
     private readonly IOptions<OpcionesDeEventosDalrazoIdentity> _opcionesEventos = opcionesEventos;
 
-    protected override async Task ExecuteAsync(EventoDalrazoUserProfileUpdated @event, IServiceProvider serviceProvider, CancellationToken cancellationToken)
+    protected override async Task ExecuteAsync(EventoRecibido<EventoDalrazoUserProfileUpdated> eventoRecibido, IServiceProvider serviceProvider, CancellationToken cancellationToken)
     {
+        var @event = eventoRecibido.Contenido;
         var perfiles = serviceProvider.GetRequiredService<IServicioUserProfiles<TUser>>();
         var usuarios = serviceProvider.GetRequiredService<IServicioUsers<TUser>>();
 

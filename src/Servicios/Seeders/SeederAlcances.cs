@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Dalrazo.Identity.Modelos.Dominio;
 using Dalrazo.Identity.Servicios.Dominio;
-using Dalrazo.Modelos.Dominio;
 using Dalrazo.Identity.Modelos.Dtos;
 using Dalrazo.Inyecciones.Servicios;
 
@@ -13,7 +12,7 @@ namespace Dalrazo.Identity.Servicios.Seeders;
 /// <summary>
 /// Opciones para el Seeder de alcances.
 /// </summary>
-public class OpcionesSeederAlcances<TUser> : List<Alcance<TUser>> { }
+public class OpcionesSeederAlcances<TUsuario> : List<Alcance<TUsuario>> where TUsuario : Usuario<TUsuario> { }
 
 /// <summary>
 /// Seeder de alcances.
@@ -57,27 +56,27 @@ public class SeederAlcances<TUser, TUsuario> : IProcesoDeArranqueEncolado
             foreach (string alcanceId in _options.Select(alcance => alcance.Id).ToList())
             {
                 //Comprobación de si no existe el alcance en la base de datos
-                Alcance<TUser>? scope = await _scopeManager.FindByIdAsync(alcanceId);
-                if (scope == null)
+                if (!await _scopeManager.ExistScopeAsync(alcanceId))
                 {
                     //Si no existe, se crea con los datos del alcance
-                    Alcance<TUser> s = _options.Where(alcance => alcance.Id == alcanceId).First();
-                    // Descripcion is not copied into the stored scope.
-                    var result = await _scopeManager.CreateAsync(new Alcance<TUser>
+                    Alcance<TUsuario> s = _options.Where(alcance => alcance.Id == alcanceId).First();
+                    // The scope service requires a description, so Descripcion is stored too.
+                    try
                     {
-                        Id = s.Id,
-                        TipoEntidad = s.TipoEntidad!,
-                        Heredable = s.Heredable,
-                        Nombre = s.Nombre
-                    }, s.Permisos);
-                    if (!result.Succeeded)
+                        await _scopeManager.CreateScopeAsync(new Scope<TUser>
+                        {
+                            Id = s.Id,
+                            EntitySet = s.TipoEntidad,
+                            Heritable = s.Heredable,
+                            DisplayName = s.Nombre,
+                            Description = s.Descripcion,
+                            Permissions = s.Permisos
+                        });
+                    }
+                    catch (Exception e)
                     {
                         //Si la creación sale mal se escribe en el logger
-                        _logger.LogWarning("Scope allocation creation failed: {0} : {1}", s.Id, s.Nombre);
-                        foreach (var error in result.Errors)
-                        {
-                            _logger.LogWarning(error.Description);
-                        }
+                        _logger.LogWarning(e, "Scope allocation creation failed: {0} : {1}", s.Id, s.Nombre);
                     }
                 }
             }
@@ -88,26 +87,19 @@ public class SeederAlcances<TUser, TUsuario> : IProcesoDeArranqueEncolado
         {
             //Se actualizan todos los permisos de los alcances existentes.
 
-            Alcance<TUser>? scope = await _scopeManager.FindByIdAsync(alcanceId);
-            if (scope != null)
+            if (await _scopeManager.ExistScopeAsync(alcanceId))
             {
-                int m = 0;
-                // The counter makes the callback true only on its first call. FirstOrDefault with
-                // null Permisos throws.
-                var result = await _scopeManager.UpdatePermisosAsync(scope, _options.Where(alcance => alcance.Id == scope.Id).FirstOrDefault()!.Permisos!.Select(
-                         p =>
-                         {
-                             return Mapeo.Mapear<string?, PermisosAlcance<TUser>>(p, scope.Id);
-                         }
-                         ), () => m++ == 0);
-                if (!result.Succeeded)
+                Scope<TUser> scope = (await _scopeManager.GetScopeAsync(alcanceId))!;
+                // FirstOrDefault with null Permisos throws.
+                scope.Permissions = _options.Where(alcance => alcance.Id == scope.Id).FirstOrDefault()!.Permisos!;
+                try
+                {
+                    await _scopeManager.UpdateScopeAsync(scope);
+                }
+                catch (Exception e)
                 {
                     // The failure is logged and the remaining scopes are still processed.
-                    _logger.LogWarning("Scope edition failed: {0} : {1}", scope.Id, scope.NormalizedName);
-                    foreach (var error in result.Errors)
-                    {
-                        _logger.LogWarning(error.Description);
-                    }
+                    _logger.LogWarning(e, "Scope edition failed: {0} : {1}", scope.Id, scope.DisplayName);
                 }
             }
             else

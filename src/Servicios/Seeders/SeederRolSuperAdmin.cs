@@ -45,18 +45,18 @@ public class SeederRolSuperAdmin<TUser> : IProcesoDeArranqueEncolado
     }
 
     /// <summary>
-    /// Idempotent: it checks by name and then by id before creating "SuperAdmin".
+    /// Idempotent: it checks by name and then by id before creating the super-admin role.
     /// </summary>
     public async Task Procesar()
     {
         //Se comprueba si el rol superAdmin no existe
-        if (await _roleManager!.FindByNameAsync("SuperAdmin") == null)
+        if (await _roleManager!.FindByNameAsync(ConstantesIdentity.Roles.SuperAdmin) == null)
         {
-            var role = await _roleManager.FindByIdAsync("SuperAdmin");
+            var role = await _roleManager.FindByIdAsync(ConstantesIdentity.Roles.SuperAdmin);
             if (role == null)
             {
-                // The id and name are both "SuperAdmin", which the entity filters compare against.
-                role = new Role<TUser>() { Id = "SuperAdmin", Name = "SuperAdmin" };
+                // The id and name are both ConstantesIdentity.Roles.SuperAdmin, which the entity filters compare against.
+                role = new Role<TUser>() { Id = ConstantesIdentity.Roles.SuperAdmin, Name = ConstantesIdentity.Roles.SuperAdmin };
 
                 //Se crea el rol
                 var result = await _roleManager.CreateAsync(role);

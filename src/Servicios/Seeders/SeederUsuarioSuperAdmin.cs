@@ -53,11 +53,8 @@ public class SeederUsuarioSuperAdmin<TUser> : IProcesoDeArranqueEncolado
                 Email = _options.Email,
                 NormalizedEmail = _options.Email!.ToUpper(),
                 PhoneNumber = null,
-                Profile = new PerfilUsuario<TUser>
-                {
-                    EsPrivado = true
-                }
             };
+            user.Profile = new UserProfile<TUser> { UserId = user.Id, PublicProfile = false };
 
             // Password rules are enforced by UserManager; a rejected password leaves no user.
             var identityResult = await _userManager.CreateAsync(user, _options.Password!);
@@ -73,10 +70,10 @@ public class SeederUsuarioSuperAdmin<TUser> : IProcesoDeArranqueEncolado
             else
             {
                 //Se asocía el rol usuario al usuario superadministrador
-                identityResult = await _userManager.AddToRoleAsync(user, "SuperAdmin");
+                identityResult = await _userManager.AddToRoleAsync(user, ConstantesIdentity.Roles.SuperAdmin);
                 if (!identityResult.Succeeded)
                 {
-                    _logger.LogWarning("SuperAdmin user add to role failed: {0} role to user {1} : {2}", "SuperAdmin", user.Id, user.UserName);
+                    _logger.LogWarning("SuperAdmin user add to role failed: {0} role to user {1} : {2}", ConstantesIdentity.Roles.SuperAdmin, user.Id, user.UserName);
                     foreach (var error in identityResult.Errors)
                     {
                         _logger.LogWarning(error.Description);

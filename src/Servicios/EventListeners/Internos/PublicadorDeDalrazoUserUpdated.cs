@@ -1,10 +1,14 @@
-using Microsoft.Extensions.Hosting;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using Dalrazo.Eventos;
+using Dalrazo.Eventos.Servicios.EventListeners.Internos;
 using Dalrazo.Identity.Configuraciones;
+using Dalrazo.Identity.Eventos;
+using Dalrazo.Identity.Eventos.DalrazoIdp;
 using Dalrazo.Identity.Modelos.Dominio;
-using Dalrazo.Identity.Modelos.Dtos.EventArgs;
-using Dalrazo.OData.Eventos;
-using ErrorOr;
+using Dalrazo.Identity.Servicios.Dominio;
+using Dalrazo.Mvc.Servicios.Logs;
 
 
 namespace Dalrazo.Identity.Servicios.EventListeners.Internos;
@@ -13,61 +17,44 @@ namespace Dalrazo.Identity.Servicios.EventListeners.Internos;
 /// Listener que publica el evento DalrazoUserUpdated para que sea consumido (escuchado) por aplicaciones externas a Dalrazo.
 /// </summary>
 /// <typeparam name="TUser"></typeparam>
-public class PublicadorDeDalrazoUserUpdated<TUser> : BackgroundService
+public class PublicadorDeDalrazoUserUpdated<TUser> : BaseEventListener<EventoUserUpdated>
     where TUser : User<TUser>, new()
 {
     /// <summary>
     /// Same pattern as the created publisher, for DalrazoUserUpdated.
     /// </summary>
-    private readonly IPublicadorEventos _publicadorNotificaciones;
     private readonly IOptions<OpcionesDeEventosDalrazoIdentity> _opciones;
 
-    public PublicadorDeDalrazoUserUpdated(
-        IPublicadorEventos p_publicadorNotificaciones,
-        IOptions<OpcionesDeEventosDalrazoIdentity> p_opcionesIdentity
-    )
+    public PublicadorDeDalrazoUserUpdated(IBrokerEventosInternos brokerEventos
+        , IServiceProvider servicios
+        , IServicioLogs logs
+        , IOptions<OpcionesDeEventosDalrazoIdentity> p_opcionesIdentity)
+        : base(brokerEventos, servicios, logs)
     {
-        _publicadorNotificaciones = p_publicadorNotificaciones;
         _opciones = p_opcionesIdentity;
     }
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    protected override async Task ExecuteAsync(EventoRecibido<EventoUserUpdated> eventoRecibido,
+        IServiceProvider serviceProvider, CancellationToken stoppingToken)
     {
-        try
+        // Skipped when acting as the directory.
+        if (!_opciones.Value.EsDalrazoIdentity)
         {
-            // Skipped when acting as the directory.
-            if (!_opciones.Value.EsDalrazoIdentity)
-            {
-                await _publicadorNotificaciones.Suscribe<User<TUser>>(
-                    async (sender, user) => 
-                    {
-                        // The stoppingToken cancels publishing when the host shuts down.
-                        ErrorOr<Task> r = await _publicadorNotificaciones.PublicarAsync(
-                            EventoDeDalrazoIdentity.UserUpdated,
-                            payload: user,
-                            token: stoppingToken
-                        );
-                        if (!r.IsError)
-                        {
-                            ErrorOr<(Task, Task?)> result = await r.Value;
-                            (sender as ContextoDeEvento)?.CompletarTarea(result.IsError
-                                ? $"[{String.Join(", ", result.Errors.Select(e => e.Description))}]"
-                                : null
-                            );
-                        }
-                        else
-                        {
-                            (sender as ContextoDeEvento)?.CompletarTarea($"[{String.Join(", ", r.Errors.Select(e => e.Description))}]");
-                        }
-
-                    },
-                    typeof(EventArgs)
-                );
-            }
-        }
-        catch (Exception e)
-        {
-            Console.WriteLine(e + "Error al iniciar el PublicadorDeDalrazoUserUpdated");
+            var user = await serviceProvider.GetRequiredService<IServicioUsers<TUser>>().GetUsers()
+                .Include(u => u.Logins)
+                .FirstAsync(u => u.Id == eventoRecibido.Contenido.Id, stoppingToken)
+                .ConfigureAwait(false);
+            await serviceProvider.GetRequiredService<IBrokerEventosExternos>().PublishAsync(new EventoDalrazoUserUpdated
+                {
+                    DalrazoIdentityUserId = user.Logins?.FirstOrDefault(l => l.LoginProvider == "dalrazo")?.ProviderKey,
+                    Email = user.Email!,
+                    EmailConfirmed = user.EmailConfirmed,
+                    UserName = user.UserName,
+                    PhoneNumber = user.PhoneNumber,
+                    PhoneNumberConfirmed = user.PhoneNumberConfirmed,
+                    LockoutEnabled = user.LockoutEnabled
+                })
+                .ConfigureAwait(false);
         }
     }
 }

@@ -1,0 +1,22 @@
+using Microsoft.Extensions.DependencyInjection;
+using Dalrazo.Eventos;
+using Dalrazo.Eventos.Servicios.EventListeners.Internos;
+using Dalrazo.Identity.Eventos;
+using Dalrazo.Identity.Servicios.Cache;
+using Dalrazo.Mvc.Servicios.Logs;
+
+namespace Dalrazo.Identity.Servicios.EventListeners.Internos;
+
+/// <summary>
+/// Drops the cached payloads of a user when its profile changes, since they may expand it.
+/// </summary>
+public class ListenerInvalidarCachePerfilUsuario(IBrokerEventosInternos brokerEventos, IServiceProvider servicios, IServicioLogs logs)
+    : BaseEventListener<EventoUserProfileUpdated>(brokerEventos, servicios, logs)
+{
+    protected override Task ExecuteAsync(EventoRecibido<EventoUserProfileUpdated> eventoRecibido,
+        IServiceProvider serviceProvider, CancellationToken cancellationToken)
+    {
+        return serviceProvider.GetRequiredService<IServicioCacheUsuarios>()
+            .InvalidarUsuarioAsync(eventoRecibido.Contenido.UserId, cancellationToken);
+    }
+}
