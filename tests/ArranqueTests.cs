@@ -18,11 +18,11 @@ public class ArranqueTests
     [Fact]
     public void ArrancaSobreBaseVaciaYUnSegundoArranqueNoCambiaNada()
     {
-        using var primero = new HostIdentity("identity_tests_arranque");
+        using var primero = new HostIdentity("arranque");
         var tras1 = Estado(primero);
         Assert.Equal((21, 1, 1, true), tras1);
 
-        using var segundo = new HostIdentity("identity_tests_arranque");
+        using var segundo = new HostIdentity("arranque");
         Assert.Equal(tras1, Estado(segundo));
         Assert.Empty(primero.Avisos);
         Assert.Empty(segundo.Avisos);

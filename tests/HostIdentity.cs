@@ -12,7 +12,8 @@ using Npgsql;
 namespace Dalrazo.Identity.Tests;
 
 /// <summary>
-/// The example host on a database of its own, emptied when the first host on it starts.
+/// The example host on a database of its own, named after the one of the connection string and
+/// emptied when the first host on it starts.
 /// </summary>
 public class HostIdentity : WebApplicationFactory<Program>
 {
@@ -25,12 +26,13 @@ public class HostIdentity : WebApplicationFactory<Program>
     public string CarpetaEmails { get; } = Path.Combine(Path.GetTempPath(), "identity-tests", Guid.NewGuid().ToString("N"));
     public ConcurrentQueue<string> Avisos { get; } = new();
 
-    public HostIdentity() : this("identity_tests") { }
+    public HostIdentity() : this("tests") { }
 
-    public HostIdentity(string baseDeDatos, Dictionary<string, string?>? ajustes = null)
+    public HostIdentity(string sufijo, Dictionary<string, string?>? ajustes = null)
     {
         var config = new ConfigurationBuilder().AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json")).AddEnvironmentVariables().Build();
-        var cadena = new NpgsqlConnectionStringBuilder(config.GetConnectionString("Identity")) { Database = baseDeDatos };
+        var cadena = new NpgsqlConnectionStringBuilder(config.GetConnectionString("Identity"));
+        var baseDeDatos = cadena.Database = $"{cadena.Database}_{sufijo}";
         lock (BasesCreadas)
         {
             if (BasesCreadas.Add(baseDeDatos))
