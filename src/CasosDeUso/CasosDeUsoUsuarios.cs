@@ -158,7 +158,7 @@ public class CasosDeUsoUsuarios<TUsuario, TUser> :
 
 				TUser user = await _servicioUsers
 					.GetUserAsync(id, cancellationToken)
-					.ConfigureAwait(false);
+					.ConfigureAwait(false) ?? throw new ExcepcionModeloNoExiste();
 
 				// Every editable field is overwritten, so fields the client leaves null are stored
 				// as null.
