@@ -1,6 +1,9 @@
 // Stand-in for the maker's Dalrazo.EF library (not served by any registry): save-through CRUD on a
-// DbContext, provider-specific column types, and an in-memory IQueryable with an async provider.
+// DbContext (a taken unique key throws ExcepcionModeloYaExiste, a row that no longer exists gives
+// null), provider-specific column types, and an in-memory IQueryable with an async provider.
 using System.Collections;
+using System.Data.Common;
+using Dalrazo.Mvc.Excepciones.Modelos;
 using System.Linq.Expressions;
 using Dalrazo.Configuraciones.ConfiguracionesContextoBd;
 using Microsoft.EntityFrameworkCore;
@@ -29,7 +32,16 @@ namespace Dalrazo.EF.Extensiones
             where T : class
         {
             contexto.Add(entidad);
-            await contexto.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+            try
+            {
+                await contexto.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+            }
+            catch (DbUpdateException e) when (e.InnerException is DbException { SqlState: "23505" })
+            {
+                // A unique key already taken: the entity already exists.
+                contexto.Entry(entidad).State = EntityState.Detached;
+                throw new ExcepcionModeloYaExiste(e);
+            }
             return entidad;
         }
 
@@ -37,16 +49,30 @@ namespace Dalrazo.EF.Extensiones
             where T : class
         {
             contexto.Update(entidad);
-            await contexto.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-            return entidad;
+            return await GuardaAsync(contexto, entidad, cancellationToken).ConfigureAwait(false);
         }
 
         public static async Task<T> DeleteAsync<T>(this DbContext contexto, T entidad, CancellationToken cancellationToken = default)
             where T : class
         {
             contexto.Remove(entidad);
-            await contexto.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-            return entidad;
+            return await GuardaAsync(contexto, entidad, cancellationToken).ConfigureAwait(false);
+        }
+
+        /// <summary>Guarda; null cuando la fila ya no existía.</summary>
+        private static async Task<T> GuardaAsync<T>(DbContext contexto, T entidad, CancellationToken cancellationToken)
+            where T : class
+        {
+            try
+            {
+                await contexto.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+                return entidad;
+            }
+            catch (DbUpdateConcurrencyException)
+            {
+                contexto.Entry(entidad).State = EntityState.Detached;
+                return null!;
+            }
         }
     }
 
