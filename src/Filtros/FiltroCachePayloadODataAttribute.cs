@@ -38,6 +38,8 @@ public class FiltroCachePayloadODataAttribute(Type tipoProveedor) : Attribute, I
             if (payload != null)
             {
                 await proveedor.SetCacheHeadersAsync(http, http.RequestAborted);
+                // Age marks the answer as served from the cache and how long ago it was stored.
+                http.Response.Headers.Age = ((long)(DateTimeOffset.UtcNow - payload.Guardado.GetValueOrDefault(DateTimeOffset.UtcNow)).TotalSeconds).ToString();
                 context.Result = new ContentResult { StatusCode = payload.StatusCode, ContentType = payload.ContentType, Content = payload.Body };
                 return;
             }
@@ -57,7 +59,7 @@ public class FiltroCachePayloadODataAttribute(Type tipoProveedor) : Attribute, I
             string body = System.Text.Encoding.UTF8.GetString(buffer.ToArray());
             if (http.Response.StatusCode is >= 200 and < 300)
             {
-                await proveedor.GuardarAsync(http, new PayloadCacheado(http.Response.StatusCode, http.Response.ContentType ?? "application/json", body), http.RequestAborted);
+                await proveedor.GuardarAsync(http, new PayloadCacheado(http.Response.StatusCode, http.Response.ContentType ?? "application/json", body, DateTimeOffset.UtcNow), http.RequestAborted);
                 await proveedor.SetCacheHeadersAsync(http, http.RequestAborted);
             }
             buffer.Position = 0;

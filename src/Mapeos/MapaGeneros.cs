@@ -10,16 +10,12 @@ public class MapaGeneros:Profile
 	public MapaGeneros()
 	{
 		this.CreateMap<Gender?, Genero?>(MemberList.None)
-			.ConstructUsing((val,dest)=>{
-				// A null gender maps to null; any value outside the three listed throws, so new
-				// Gender members must be added here.
-				switch(val){
-					case null: return null;
-					case Gender.Male: return Genero.Hombre;
-					case Gender.Female: return Genero.Mujer;
-					case Gender.Other: return Genero.Otro;
-					default: throw new NotImplementedException("Género no valido");
-				}
-			});
+			// An expression, not a delegate, so that ProjectTo translates it as well. A null gender maps
+			// to null, and so does any value outside the three listed, so new Gender members must be
+			// added here.
+			.ConvertUsing(val => val == Gender.Male ? Genero.Hombre
+				: val == Gender.Female ? Genero.Mujer
+				: val == Gender.Other ? Genero.Otro
+				: (Genero?)null);
 	}
 }

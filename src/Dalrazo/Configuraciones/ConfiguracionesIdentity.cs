@@ -814,8 +814,8 @@ public static class ConfiguracionesIdentity
             EntityTypeConfiguration perfilTipo = builder.AddEntityType(typeof(Identity.Modelos.Dtos.PerfilUsuario<TUsuario>));
             perfilTipo.Name = "PerfilUsuario";
             perfilTipo.Namespace = NAMESPACE;
-            // The profile is keyed by its user id, giving one profile per user.
-            builder.EntityType<Identity.Modelos.Dtos.PerfilUsuario<TUsuario>>().HasKey(p => p.IdUsuario);
+            // The profile is keyed by its own id, the {id} of the profile routes.
+            builder.EntityType<Identity.Modelos.Dtos.PerfilUsuario<TUsuario>>().HasKey(p => p.Id);
 
             // CuentaExterna
             EntityTypeConfiguration cuentaExternaTipo = builder.AddEntityType(typeof(Identity.Modelos.Dtos.CuentaExterna<TUsuario>));
