@@ -28,7 +28,7 @@ public class HostIdentity : WebApplicationFactory<Program>
 
     public HostIdentity() : this("tests") { }
 
-    public HostIdentity(string sufijo, Dictionary<string, string?>? ajustes = null)
+    internal HostIdentity(string sufijo, Dictionary<string, string?>? ajustes = null)
     {
         var config = new ConfigurationBuilder().AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json")).AddEnvironmentVariables().Build();
         var cadena = new NpgsqlConnectionStringBuilder(config.GetConnectionString("Identity"));

@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using Microsoft.AspNetCore.Http;
 using Dalrazo.Identity.Autorizacion;
 
@@ -13,9 +14,10 @@ public static class HttpContextExtensions
     private const string PermisosKey = "identity.permisos";
 
     /// <summary>
-    /// Null fuera de una petición o cuando la petición es anónima.
+    /// Null fuera de una petición o cuando la petición es anónima. Antes de que el middleware lo
+    /// cargue (servicios construidos por el propio middleware) se lee del usuario autenticado.
     /// </summary>
-    public static string? GetUserId(this HttpContext? contexto) => contexto?.Items[UserIdKey] as string;
+    public static string? GetUserId(this HttpContext? contexto) => contexto?.Items[UserIdKey] as string ?? contexto?.User.FindFirstValue(ClaimTypes.NameIdentifier);
 
     public static void SetUserId(this HttpContext contexto, string userId) => contexto.Items[UserIdKey] = userId;
 

@@ -1,6 +1,8 @@
 // Stand-in for the maker's Dalrazo.Eventos libraries (not served by any registry). The external bus
 // between services is a server that cannot be had here, so both brokers are in-process: each
 // published event is handed to every listener subscribed to its type, one DI scope per event.
+// What a listener publishes on the external broker goes to the other services (here: plain
+// subscribers), not back to this application's own external listeners.
 using System.Collections.Concurrent;
 using Dalrazo.Mvc.Servicios.Logs;
 using Microsoft.Extensions.DependencyInjection;
@@ -35,6 +37,9 @@ namespace Dalrazo.Eventos
     public class BrokerEventosEnProceso(IServicioLogs logs) : IBrokerEventosInternos, IBrokerEventosExternos
     {
         private readonly ConcurrentDictionary<Type, ImmutableHandlers> _manejadores = new();
+
+        /// <summary>Marca el flujo en el que un listener procesa un evento.</summary>
+        internal static AsyncLocal<bool> EnListener { get; } = new();
 
         public async Task PublishAsync<TEvento>(TEvento evento)
         {
@@ -77,10 +82,18 @@ namespace Dalrazo.Eventos
     {
         private IDisposable? _suscripcion;
 
+        /// <summary>Si ignora los eventos que publica la propia aplicación desde sus listeners.</summary>
+        protected virtual bool IgnoraEventosPropios => false;
+
         public Task StartAsync(CancellationToken cancellationToken)
         {
             _suscripcion = broker.Suscribe<TEvento>(async evento =>
             {
+                if (IgnoraEventosPropios && BrokerEventosEnProceso.EnListener.Value)
+                {
+                    return;
+                }
+                BrokerEventosEnProceso.EnListener.Value = true;
                 using var scope = servicios.CreateScope();
                 try
                 {
@@ -108,7 +121,10 @@ namespace Dalrazo.Eventos.Servicios.EventListeners.Externos
 {
     /// <summary>Listener de eventos del broker externo.</summary>
     public abstract class BaseEventListener<TEvento>(IBrokerEventosExternos broker, IServiceProvider servicios, IServicioLogs logs)
-        : BaseEventListenerDeBroker<TEvento>(broker, servicios, logs);
+        : BaseEventListenerDeBroker<TEvento>(broker, servicios, logs)
+    {
+        protected override bool IgnoraEventosPropios => true;
+    }
 }
 
 namespace Dalrazo.Eventos.Servicios.EventListeners.Internos

@@ -67,7 +67,9 @@ public class AuditableEntitiesHandler<TUser>: ISaveChangesHandler where TUser: U
 		var entityId = entity.Id;
 		// Create audits have no old values and delete audits have no new values. Updates get both,
 		// as property name to value maps serialized to JSON.
-		var originalValues = (auditType == AuditType.Create) ? null : entry.Properties.ToDictionary(p => p.Metadata.Name, p => p.OriginalValue);
+		// Old values come from the database: the stores save untracked entities, whose original
+		// values are their current ones.
+		var originalValues = (auditType == AuditType.Create) ? null : entry.GetDatabaseValues() is { } valores ? valores.Properties.ToDictionary(p => p.Name, p => valores[p]) : null;
 		var currentValues = auditType == AuditType.Delete ? null : entry.Properties.ToDictionary(p => p.Metadata.Name, p => p.CurrentValue);
 		return new Audit<TUser>() {
 			Id =  ShortGuid.New().ToString(),
