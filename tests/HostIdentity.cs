@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -37,10 +38,8 @@ public class HostIdentity : WebApplicationFactory<Program>
         {
             if (BasesCreadas.Add(baseDeDatos))
             {
-                using var conexion = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(cadena.ConnectionString) { Database = "postgres" }.ConnectionString);
-                conexion.Open();
-                using var comando = new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{baseDeDatos}\" WITH (FORCE)", conexion);
-                comando.ExecuteNonQuery();
+                using var contexto = new DbContext(new DbContextOptionsBuilder().UseNpgsql(cadena.ConnectionString).Options);
+                contexto.Database.EnsureDeleted();
             }
         }
         _ajustes = new(ajustes ?? []) { ["ConnectionStrings:Identity"] = cadena.ConnectionString, ["EnvioDeEmails:Carpeta"] = CarpetaEmails };
