@@ -117,6 +117,11 @@ public class ServicioUsers<TUser>(IServicioLogs logs, UserManager<TUser> userMan
             ValidaExistencia(await _userManager.Users.AsNoTracking().FirstOrDefaultAsync(u => u.Id == user.Id, cancellationToken).ConfigureAwait(false));
             if (password != null)
             {
+                // The password rules apply as on creation.
+                foreach (var validador in _userManager.PasswordValidators)
+                {
+                    ValidaResultadoIdentity(await validador.ValidateAsync(_userManager, user, password).ConfigureAwait(false));
+                }
                 user.PasswordHash = _userManager.PasswordHasher.HashPassword(user, password);
             }
             ValidaResultadoIdentity(await _userManager.UpdateAsync(user).ConfigureAwait(false));
