@@ -80,16 +80,10 @@ namespace Dalrazo.EF.Extensiones
     public static class ExtensionesPropertyBuilder
     {
         public static PropertyBuilder<T> IsDateTimeOffset<T>(this PropertyBuilder<T> propiedad, OpcionesContextoBd.TipoBd tipoBd)
-            => tipoBd switch
-            {
-                _ => propiedad.HasColumnType("timestamp with time zone"),
-            };
+            => propiedad.HasColumnType("timestamp with time zone"); // PostgreSQL, the only TipoBd
 
         public static PropertyBuilder<T> IsUnlimitedString<T>(this PropertyBuilder<T> propiedad, OpcionesContextoBd.TipoBd tipoBd)
-            => tipoBd switch
-            {
-                _ => propiedad.HasColumnType("text"),
-            };
+            => propiedad.HasColumnType("text"); // PostgreSQL, the only TipoBd
     }
 }
 
