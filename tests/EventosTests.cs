@@ -81,6 +81,9 @@ public class EventosTests(HostIdentity host)
         var editados = await Publicados<EventoDalrazoUserUpdated>(host, async () => await Id(await cliente.PutAsJsonAsync($"identity/usuarios/{id}", new { Nombre = "p2" + s, Email = email, Telefono = "611" })));
         var editado = Assert.Single(editados);
         Assert.Equal((null, "p2" + s, "611"), (editado.DalrazoIdentityUserId, editado.UserName, editado.PhoneNumber));
+        var (_, cuenta) = await Cuentas.NuevaAsync(host, cliente, "yo.identity.cuentas");
+        editados = await Publicados<EventoDalrazoUserUpdated>(host, async () => (await cuenta.PostAsJsonAsync("identity/info", new { newUserName = "i" + s })).EnsureSuccessStatusCode());
+        Assert.Equal("i" + s, Assert.Single(editados).UserName);
         // A user with no provider account has no addressee for its profile changes.
         var perfiles = await Publicados<EventoDalrazoUserProfileUpdated>(host, async () =>
             await Id(await cliente.PutAsJsonAsync($"identity/perfiles/{Usuario(host, email)!.Profile!.Id}", new { ZonaHoraria = "UTC", Cultura = "es-ES", Nombre = "Pepa" })));

@@ -38,6 +38,9 @@ public class MiCuentaTests(HostIdentity host)
     private bool Confirmado(string email)
         => host.Servicio(s => s.GetRequiredService<AppDbContext>().Set<AppUser>().AsNoTracking().Single(u => u.Email == email).EmailConfirmed);
 
+    private int Fallos(string email)
+        => host.Servicio(s => s.GetRequiredService<AppDbContext>().Set<AppUser>().AsNoTracking().Single(u => u.Email == email).AccessFailedCount);
+
     private async Task<string> RegistraAsync(bool confirma = true)
     {
         var email = Nuevo() + "@example.com";
@@ -175,9 +178,28 @@ public class MiCuentaTests(HostIdentity host)
         Assert.Equal(HttpStatusCode.Unauthorized, sinCodigo.StatusCode);
         Assert.Contains("Se requiere el código de segundo factor.", await sinCodigo.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.Unauthorized, (await Post("login", new { email, password = Password, twoFactorCode = "x" })).StatusCode);
+        Assert.Equal(1, Fallos(email));
         Assert.Equal(HttpStatusCode.OK, (await Post("login", new { email, password = Password, twoFactorCode = totp.ComputeTotp() })).StatusCode);
+        Assert.Equal(0, Fallos(email));
         Assert.Equal(HttpStatusCode.OK, (await Post("login", new { email, password = Password,
             twoFactorRecoveryCode = estado.GetProperty("recoveryCodes")[0].GetString() })).StatusCode);
+    }
+
+    [Fact]
+    public async Task TwoFactorRenuevaLosCodigosDeRecuperacionYLaClave()
+    {
+        var email = await CuentaConAlcanceAsync();
+        var cliente = await host.ClienteAsync(email, Password);
+        var totp = new Totp(Base32Encoding.ToBytes((await Json(await Post("two-factor", new { }, cliente))).GetProperty("sharedKey").GetString()));
+        var codigos = (await Json(await Post("two-factor", new { enable = true, twoFactorCode = totp.ComputeTotp() }, cliente))).GetProperty("recoveryCodes");
+
+        var nuevos = (await Json(await Post("two-factor", new { enable = true, twoFactorCode = totp.ComputeTotp(), resetRecoveryCodes = true }, cliente))).GetProperty("recoveryCodes");
+        Assert.Equal(10, nuevos.GetArrayLength());
+        Assert.NotEqual(codigos.ToString(), nuevos.ToString());
+        var totpNuevo = new Totp(Base32Encoding.ToBytes((await Json(await Post("two-factor", new { resetSharedKey = true }, cliente))).GetProperty("sharedKey").GetString()));
+        (await Post("two-factor", new { enable = true, twoFactorCode = totpNuevo.ComputeTotp() }, cliente)).EnsureSuccessStatusCode();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Post("login", new { email, password = Password, twoFactorCode = totp.ComputeTotp() })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await Post("login", new { email, password = Password, twoFactorCode = totpNuevo.ComputeTotp() })).StatusCode);
     }
 
     [Fact]

@@ -84,5 +84,9 @@ public class PerfilesYCacheTests(HostIdentity host)
         (await admin.PutAsJsonAsync($"identity/usuarios/{id}", new { Nombre = "Renombrado", Email = (await usuario.JsonAsync("identity/yo/usuario")).GetProperty("Email").GetString() })).EnsureSuccessStatusCode();
         fresco = await YoAsync();
         Assert.Equal((false, "Renombrado"), (fresco.DeCache, fresco.Nombre));
+
+        (await usuario.PostAsJsonAsync("identity/info", new { newUserName = "Propio" })).EnsureSuccessStatusCode();
+        fresco = await YoAsync();
+        Assert.Equal((false, "Propio"), (fresco.DeCache, fresco.Nombre));
     }
 }

@@ -9,7 +9,9 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.Extensions.Options;
 using Swashbuckle.AspNetCore.Annotations;
+using Dalrazo.Eventos;
 using Dalrazo.Identity.Autorizacion;
+using Dalrazo.Identity.Eventos;
 using Dalrazo.Identity.Modelos.Dominio;
 using Dalrazo.Identity.Recursos;
 using Dalrazo.Identity.Servicios;
@@ -30,19 +32,21 @@ public class MiCuentaController<TUser> : ControllerBase where TUser : User<TUser
     private readonly IServicioUsers<TUser> _servicioUsers;
     private readonly IServicioEmails<TUser> _servicioEmails;
     private readonly IOptionsMonitor<BearerTokenOptions> _opcionesToken;
+    private readonly IBrokerEventosInternos _eventos;
 
     /// <summary>
     /// Constructor del controlador.
     /// </summary>
     public MiCuentaController(UserManager<TUser> userManager, SignInManager<TUser> signInManager,
         IServicioUsers<TUser> servicioUsers, IServicioEmails<TUser> servicioEmails,
-        IOptionsMonitor<BearerTokenOptions> opcionesToken)
+        IOptionsMonitor<BearerTokenOptions> opcionesToken, IBrokerEventosInternos eventos)
     {
         _userManager = userManager ?? throw new ArgumentNullException(nameof(userManager));
         _signInManager = signInManager ?? throw new ArgumentNullException(nameof(signInManager));
         _servicioUsers = servicioUsers ?? throw new ArgumentNullException(nameof(servicioUsers));
         _servicioEmails = servicioEmails ?? throw new ArgumentNullException(nameof(servicioEmails));
         _opcionesToken = opcionesToken ?? throw new ArgumentNullException(nameof(opcionesToken));
+        _eventos = eventos ?? throw new ArgumentNullException(nameof(eventos));
     }
 
     /// <summary>
@@ -101,6 +105,8 @@ public class MiCuentaController<TUser> : ControllerBase where TUser : User<TUser
                 await _userManager.AccessFailedAsync(user);
                 return Problem(IdentityResource.InvalidTwoFactorCode, statusCode: StatusCodes.Status401Unauthorized);
             }
+            // The password check leaves the failed attempts of a two-factor user until the second factor passes.
+            await _userManager.ResetAccessFailedCountAsync(user);
         }
 
         if (!resultado.Succeeded)
@@ -159,7 +165,13 @@ public class MiCuentaController<TUser> : ControllerBase where TUser : User<TUser
             ? await _userManager.ConfirmEmailAsync(user, code)
             : await _userManager.ChangeEmailAsync(user, request.ChangedEmail, code);
 
-        return resultado.Succeeded ? Ok() : Unauthorized();
+        if (!resultado.Succeeded)
+        {
+            return Unauthorized();
+        }
+
+        await _eventos.PublishAsync(new EventoUserUpdated { Id = user.Id });
+        return Ok();
     }
 
     /// <summary>
@@ -342,6 +354,7 @@ public class MiCuentaController<TUser> : ControllerBase where TUser : User<TUser
             {
                 return ProblemaDeValidacion([.. cambio.Errors]);
             }
+            await _eventos.PublishAsync(new EventoUserUpdated { Id = user.Id });
         }
 
         // The new address is applied only once confirmed through the link sent to it.

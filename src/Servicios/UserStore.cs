@@ -30,6 +30,8 @@ public class UserStore<TUser, TContext>(TContext context, IdentityErrorDescriber
     {
         var resultado = await base.UpdateAsync(user, cancellationToken);
         Context.Entry(user).State = EntityState.Detached;
+        // The tokens stay tracked on their own; left in the collection they would be attached again with the user.
+        user.Tokens = null;
         return resultado;
     }
 
