@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text.Json;
 
 namespace Dalrazo.Identity.Tests;
 
@@ -65,6 +66,27 @@ public class RolesYAlcancesTests(HostIdentity host)
         await admin.DeleteAsync($"identity/roles-usuario/{id}").Estado(HttpStatusCode.NoContent);
         await admin.DeleteAsync($"identity/roles-usuario/{id}").Estado(HttpStatusCode.NotFound);
         Assert.Empty((await admin.GetAsync($"identity/roles-usuario?$filter=IdRol eq '{rol}'").Json()).Valores());
+    }
+
+    [Fact]
+    public async Task LosRolesExpandidosPasanPorElFiltroDeRolesDeUsuario()
+    {
+        var admin = await host.ClienteAsync();
+        var (_, usuario) = await Cuentas.NuevaAsync(host, admin, "identity.usuarios.view", "identity.roles.view");
+        var consulta = $"identity/usuarios?$filter=Email eq '{HostIdentity.Admin}'&$expand=Roles";
+        Assert.NotEmpty(Assert.Single((await admin.GetAsync(consulta).Json()).Valores()).GetProperty("Roles").EnumerateArray());
+        Assert.Empty(Assert.Single((await usuario.GetAsync(consulta).Json()).Valores()).GetProperty("Roles").EnumerateArray());
+    }
+
+    [Fact]
+    public async Task UnRolExpandidoQueElFiltroDeRolesRechazaEsNull()
+    {
+        var admin = await host.ClienteAsync();
+        var (_, usuario) = await Cuentas.NuevaAsync(host, admin, "identity.usuarios.view", "identity.roles.view", "identity.roles-usuario.view");
+        var consulta = $"identity/usuarios?$filter=Email eq '{HostIdentity.Admin}'&$expand=Roles($expand=Rol)";
+        static JsonElement Rol(JsonElement lista) => Assert.Single(Assert.Single(lista.Valores()).GetProperty("Roles").EnumerateArray()).GetProperty("Rol");
+        Assert.Equal(ConstantesIdentity.Roles.SuperAdmin, Rol(await admin.GetAsync(consulta).Json()).Texto("Nombre"));
+        Assert.Equal(JsonValueKind.Null, Rol(await usuario.GetAsync(consulta).Json()).ValueKind);
     }
 
     [Fact]
