@@ -61,6 +61,7 @@ public class RolesYAlcancesTests(HostIdentity host)
             Assert.True(errores.TryGetProperty("IdEntidad", out _));
         }
         await admin.PostAsJsonAsync("identity/roles-usuario", new { IdUsuario = usuario, IdRol = "desconocido" }).Estado(HttpStatusCode.NotFound);
+        await admin.PostAsJsonAsync("identity/roles-usuario", new { IdUsuario = "desconocido", IdRol = rol }).Estado(HttpStatusCode.NotFound);
         await admin.PostAsJsonAsync("identity/roles-usuario", new { IdUsuario = usuario, IdRol = rolDeProyecto, IdEntidad = "7" }).Estado(HttpStatusCode.Conflict);
 
         await admin.DeleteAsync($"identity/roles-usuario/{id}").Estado(HttpStatusCode.NoContent);

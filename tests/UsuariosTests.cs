@@ -67,6 +67,7 @@ public class UsuariosTests(HostIdentity host)
         var primero = Assert.Single((await admin.GetAsync(consulta + "&$top=1").Json()).Valores());
         Assert.Equal(prefijo + "b", primero.Texto("Nombre"));
         Assert.Equal(new[] { "Nombre" }, primero.EnumerateObject().Select(p => p.Name));
+        Assert.Equal(2, (await admin.GetAsync(consulta + "&$top=1&$count=true").Json()).GetProperty("@odata.count").GetInt32());
         Assert.Equal(prefijo + "a", Assert.Single((await admin.GetAsync(consulta + "&$skip=1").Json()).Valores()).Texto("Nombre"));
 
         var conPerfil = Assert.Single((await admin.GetAsync($"identity/usuarios?$filter=Id eq '{a}'&$expand=Perfil").Json()).Valores());
@@ -87,6 +88,7 @@ public class UsuariosTests(HostIdentity host)
         await admin.PostAsJsonAsync("identity/usuarios", new { Nombre = "x" }).Estado(HttpStatusCode.BadRequest);
         await admin.PutAsJsonAsync($"identity/usuarios/{id}?$expand=Perfil", new { Nombre = "r", Email = email }).Estado(HttpStatusCode.BadRequest);
         await admin.GetAsync($"identity/usuarios/{id}?$filter=Nombre eq 'r'").Estado(HttpStatusCode.BadRequest);
+        Assert.Contains("Expression expected", (await admin.GetAsync("identity/usuarios?$filter=Nombre eq").Json(HttpStatusCode.BadRequest)).Texto("detail"));
 
         await admin.GetAsync("identity/usuarios/desconocido").Estado(HttpStatusCode.NotFound);
         await admin.PutAsJsonAsync("identity/usuarios/desconocido", new { Nombre = "r", Email = email }).Estado(HttpStatusCode.NotFound);

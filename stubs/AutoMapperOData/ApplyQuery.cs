@@ -2,7 +2,7 @@
 // registry serves: applies the request's entity filters for the data type, projects with ProjectTo
 // expanding every scalar member and the $expand paths (all maps use ExplicitExpansion), applies the
 // entity filters to the rows of the expanded navigations inside the projection, applies $filter,
-// $orderby, $skip and $top, and hands the $select/$expand clause to the OData serializer.
+// $count, $orderby, $skip and $top, and hands the $select/$expand clause to the OData serializer.
 using System.Collections;
 using System.Linq.Expressions;
 using AutoMapper.AspNet.OData.Filters;
@@ -48,6 +48,9 @@ namespace AutoMapper.AspNet.OData
                 var ajustes = new ODataQuerySettings();
                 if (opciones.Filter != null)
                     proyeccion = (IQueryable<TModel>)opciones.Filter.ApplyTo(proyeccion, ajustes);
+                // As ODataQueryOptions.ApplyTo: the count of the filtered rows (null without $count=true), before $orderby, $skip and $top.
+                if (opciones.Count != null)
+                    opciones.Request.ODataFeature().TotalCount = opciones.Count.GetEntityCount(proyeccion);
                 if (opciones.OrderBy != null)
                     proyeccion = opciones.OrderBy.ApplyTo(proyeccion, ajustes);
                 if (opciones.Skip != null)

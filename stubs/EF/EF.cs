@@ -1,6 +1,7 @@
 // Stand-in for the maker's Dalrazo.EF library (not served by any registry): save-through CRUD on a
-// DbContext (a taken unique key throws ExcepcionModeloYaExiste, a row that no longer exists gives
-// null), provider-specific column types, and an in-memory IQueryable with an async provider.
+// DbContext (a taken unique key throws ExcepcionModeloYaExiste, a foreign key to a row that does
+// not exist ExcepcionModeloNoExiste, a row that no longer exists gives null), provider-specific
+// column types, and an in-memory IQueryable with an async provider.
 using System.Collections;
 using System.Data.Common;
 using Dalrazo.Mvc.Excepciones.Modelos;
@@ -41,6 +42,12 @@ namespace Dalrazo.EF.Extensiones
                 // A unique key already taken: the entity already exists.
                 contexto.Entry(entidad).State = EntityState.Detached;
                 throw new ExcepcionModeloYaExiste(e);
+            }
+            catch (DbUpdateException e) when (e.InnerException is DbException { SqlState: "23503" })
+            {
+                // A foreign key naming a row that does not exist: the referenced model does not exist.
+                contexto.Entry(entidad).State = EntityState.Detached;
+                throw new ExcepcionModeloNoExiste(e);
             }
             return entidad;
         }

@@ -1,8 +1,10 @@
 // Stand-in for the maker's Dalrazo.OData attributes (not served by any registry): rejects with 400
-// the request's $ query options that the action does not admit.
+// the request's $ query options that the action does not admit, and those the OData parser cannot
+// read (with the parser's message).
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.OData.Query;
+using Microsoft.OData;
 
 namespace Dalrazo.OData.Atributos
 {
@@ -43,6 +45,28 @@ namespace Dalrazo.OData.Atributos
                     Status = 400,
                     Detail = $"Opciones de consulta no admitidas: {string.Join(", ", rechazadas)}"
                 });
+            }
+            else if (ErrorDeConsulta(context.ActionArguments.Values.OfType<ODataQueryOptions>()) is { } error)
+            {
+                context.Result = new BadRequestObjectResult(new ProblemDetails { Status = 400, Detail = error });
+            }
+        }
+
+        /// <summary>El mensaje del analizador de la primera opción mal formada; null si todas se leen.</summary>
+        private static string? ErrorDeConsulta(IEnumerable<ODataQueryOptions> consultas)
+        {
+            try
+            {
+                foreach (var consulta in consultas)
+                {
+                    _ = (consulta.Filter?.FilterClause, consulta.OrderBy?.OrderByClause, consulta.SelectExpand?.SelectExpandClause,
+                        consulta.Top?.Value, consulta.Skip?.Value, consulta.Count?.Value);
+                }
+                return null;
+            }
+            catch (ODataException e)
+            {
+                return e.Message;
             }
         }
     }
