@@ -6,8 +6,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Web;
 using Example;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
 using OtpNet;
 
 namespace Dalrazo.Identity.Tests;
@@ -35,11 +33,7 @@ public class MiCuentaTests(HostIdentity host)
     private NameValueCollection Enlace(string para)
         => HttpUtility.ParseQueryString(new Uri(WebUtility.HtmlDecode(Regex.Match(Emails(para)[^1], "href=\"([^\"]+)\"").Groups[1].Value)).Query);
 
-    private bool Confirmado(string email)
-        => host.Servicio(s => s.GetRequiredService<AppDbContext>().Set<AppUser>().AsNoTracking().Single(u => u.Email == email).EmailConfirmed);
-
-    private int Fallos(string email)
-        => host.Servicio(s => s.GetRequiredService<AppDbContext>().Set<AppUser>().AsNoTracking().Single(u => u.Email == email).AccessFailedCount);
+    private AppUser Usuario(string email) => EventosTests.Usuario(host, email)!;
 
     private async Task<string> RegistraAsync(bool confirma = true)
     {
@@ -69,9 +63,9 @@ public class MiCuentaTests(HostIdentity host)
         var q = Enlace(email);
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await Post("confirm-email", new { userId = q["userId"], code = "x" + q["code"] })).StatusCode);
-        Assert.False(Confirmado(email));
+        Assert.False(Usuario(email).EmailConfirmed);
         Assert.Equal(HttpStatusCode.OK, (await Post("confirm-email", new { userId = q["userId"], code = q["code"] })).StatusCode);
-        Assert.True(Confirmado(email));
+        Assert.True(Usuario(email).EmailConfirmed);
     }
 
     [Fact]
@@ -95,7 +89,7 @@ public class MiCuentaTests(HostIdentity host)
         Assert.Equal(2, Emails(email).Length);
         var q = Enlace(email);
         (await Post("confirm-email", new { userId = q["userId"], code = q["code"] })).EnsureSuccessStatusCode();
-        Assert.True(Confirmado(email));
+        Assert.True(Usuario(email).EmailConfirmed);
         // An unknown address gets the same answer.
         Assert.Equal(HttpStatusCode.OK, (await Post("resend-confirmation-email", new { email = Nuevo() + "@example.com" })).StatusCode);
     }
@@ -178,9 +172,9 @@ public class MiCuentaTests(HostIdentity host)
         Assert.Equal(HttpStatusCode.Unauthorized, sinCodigo.StatusCode);
         Assert.Contains("Se requiere el código de segundo factor.", await sinCodigo.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.Unauthorized, (await Post("login", new { email, password = Password, twoFactorCode = "x" })).StatusCode);
-        Assert.Equal(1, Fallos(email));
+        Assert.Equal(1, Usuario(email).AccessFailedCount);
         Assert.Equal(HttpStatusCode.OK, (await Post("login", new { email, password = Password, twoFactorCode = totp.ComputeTotp() })).StatusCode);
-        Assert.Equal(0, Fallos(email));
+        Assert.Equal(0, Usuario(email).AccessFailedCount);
         Assert.Equal(HttpStatusCode.OK, (await Post("login", new { email, password = Password,
             twoFactorRecoveryCode = estado.GetProperty("recoveryCodes")[0].GetString() })).StatusCode);
     }
