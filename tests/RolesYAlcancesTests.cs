@@ -116,6 +116,7 @@ public class RolesYAlcancesTests(HostIdentity host)
         var id = await CreaAsync(admin, $"identity/{ruta}", Cuerpo("identity.roles"));
         Assert.Equal("identity.roles", (await admin.GetAsync($"identity/{ruta}/{id}").Json()).Texto("IdAlcance"));
         Assert.Equal("identity.usuarios", (await admin.PutAsJsonAsync($"identity/{ruta}/{id}", Cuerpo("identity.usuarios")).Json()).Texto("IdAlcance"));
+        await admin.PutAsJsonAsync($"identity/{ruta}/{id}", new Dictionary<string, string>(Cuerpo("identity.roles")) { [campo] = "desconocido" }).Estado(HttpStatusCode.NotFound);
         var lista = await admin.GetAsync($"identity/{ruta}?$filter={campo} eq '{titular}'&$orderby=IdAlcance&$top=5&$select=IdAlcance").Json();
         Assert.Equal("identity.usuarios", Assert.Single(lista.Valores()).Texto("IdAlcance"));
 

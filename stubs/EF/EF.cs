@@ -1,6 +1,6 @@
 // Stand-in for the maker's Dalrazo.EF library (not served by any registry): save-through CRUD on a
-// DbContext (a taken unique key throws ExcepcionModeloYaExiste, a foreign key to a row that does
-// not exist ExcepcionModeloNoExiste, a row that no longer exists gives null), provider-specific
+// DbContext (on insert or update a taken unique key throws ExcepcionModeloYaExiste, a foreign key
+// to a row that does not exist ExcepcionModeloNoExiste; a row that no longer exists gives null), provider-specific
 // column types, and an in-memory IQueryable with an async provider.
 using System.Collections;
 using System.Data.Common;
@@ -33,41 +33,26 @@ namespace Dalrazo.EF.Extensiones
             where T : class
         {
             contexto.Add(entidad);
-            try
-            {
-                await contexto.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-            }
-            catch (DbUpdateException e) when (e.InnerException is DbException { SqlState: "23505" })
-            {
-                // A unique key already taken: the entity already exists.
-                contexto.Entry(entidad).State = EntityState.Detached;
-                throw new ExcepcionModeloYaExiste(e);
-            }
-            catch (DbUpdateException e) when (e.InnerException is DbException { SqlState: "23503" })
-            {
-                // A foreign key naming a row that does not exist: the referenced model does not exist.
-                contexto.Entry(entidad).State = EntityState.Detached;
-                throw new ExcepcionModeloNoExiste(e);
-            }
-            return entidad;
+            return await GuardaAsync(contexto, entidad, true, cancellationToken).ConfigureAwait(false);
         }
 
         public static async Task<T> UpdateAsync<T>(this DbContext contexto, T entidad, CancellationToken cancellationToken = default)
             where T : class
         {
             contexto.Update(entidad);
-            return await GuardaAsync(contexto, entidad, cancellationToken).ConfigureAwait(false);
+            return await GuardaAsync(contexto, entidad, true, cancellationToken).ConfigureAwait(false);
         }
 
         public static async Task<T> DeleteAsync<T>(this DbContext contexto, T entidad, CancellationToken cancellationToken = default)
             where T : class
         {
             contexto.Remove(entidad);
-            return await GuardaAsync(contexto, entidad, cancellationToken).ConfigureAwait(false);
+            return await GuardaAsync(contexto, entidad, false, cancellationToken).ConfigureAwait(false);
         }
 
-        /// <summary>Guarda; null cuando la fila ya no existía.</summary>
-        private static async Task<T> GuardaAsync<T>(DbContext contexto, T entidad, CancellationToken cancellationToken)
+        /// <summary>Guarda; null cuando la fila ya no existía; al insertar o editar, una clave única ocupada
+        /// lanza ExcepcionModeloYaExiste y una clave foránea a una fila que no existe ExcepcionModeloNoExiste.</summary>
+        private static async Task<T> GuardaAsync<T>(DbContext contexto, T entidad, bool mapeaClaves, CancellationToken cancellationToken)
             where T : class
         {
             try
@@ -79,6 +64,12 @@ namespace Dalrazo.EF.Extensiones
             {
                 contexto.Entry(entidad).State = EntityState.Detached;
                 return null!;
+            }
+            catch (DbUpdateException e) when (mapeaClaves && e.InnerException is DbException { SqlState: "23505" or "23503" } error)
+            {
+                // The save is rolled back and the entity is no longer tracked.
+                contexto.Entry(entidad).State = EntityState.Detached;
+                throw error.SqlState == "23505" ? new ExcepcionModeloYaExiste(e) : new ExcepcionModeloNoExiste(e);
             }
         }
     }
