@@ -54,9 +54,9 @@ public class HandlerDeAutorizacionDePermisos<TUser> : AuthorizationHandler<Reque
             }
             else
             {
-                // Any mode: no SuperAdmin bypass here, so a super admin without a matching claim
-                // fails.
-                success = requirement.PermissionGroups?.Any(g => g.Any(p => usuario.HasClaim(p))) ?? false;
+                // Any mode: one group with a matching claim is enough, and SuperAdmin passes as in
+                // all mode. Null groups deny.
+                success = requirement.PermissionGroups?.Any(g => g.Any(p => usuario.HasClaim(p)) || usuario.SuperAdmin) ?? false;
             }
             
             // The handler never calls Fail; it only leaves the requirement unsatisfied.

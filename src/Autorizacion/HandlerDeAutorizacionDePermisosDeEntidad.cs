@@ -80,10 +80,10 @@ public class HandlerDeAutorizacionDePermisosDeEntidad<TUser> : AuthorizationHand
                     {
                         // Se buscan en los filtros de la base de datos si contiene la entidad
                         if (filtros.SelectMany(filtro => filtro.GetType().GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEntityFilter<,>))).Any(filtro => filtro.GetGenericArguments()[1].FullName == tipoEntidad
-                        || filtro.GetGenericArguments()[1].FullName == $"Dalrazo.Identity.Modelos.Dominio.{typeof(Role<TUser>).Name}"
-                        || filtro.GetGenericArguments()[1].FullName == $"Dalrazo.Identity.Modelos.Dtos.{typeof(RolDto<>).Name}"
-                        || filtro.GetGenericArguments()[1].FullName == $"Dalrazo.Identity.Modelos.Dominio.{typeof(RolUsuario<TUser>).Name}"
-                        || filtro.GetGenericArguments()[1].FullName == $"Dalrazo.Identity.Modelos.Dtos.{typeof(RolUsuarioDto<>).Name}"))
+                        || nombreTipo(filtro.GetGenericArguments()[1]) == $"Dalrazo.Identity.Modelos.Dominio.{typeof(Role<TUser>).Name}"
+                        || nombreTipo(filtro.GetGenericArguments()[1]) == $"Dalrazo.Identity.Modelos.Dtos.{typeof(RolDto<>).Name}"
+                        || nombreTipo(filtro.GetGenericArguments()[1]) == $"Dalrazo.Identity.Modelos.Dominio.{typeof(RolUsuario<TUser>).Name}"
+                        || nombreTipo(filtro.GetGenericArguments()[1]) == $"Dalrazo.Identity.Modelos.Dtos.{typeof(RolUsuarioDto<>).Name}"))
                         {
                             // Se obtiene el identificador de la entidad
                             var id = clave?.Keys.FirstOrDefault(k => k.Key == nombreClave).Value?.ToString()?.Trim('\'');
@@ -107,12 +107,12 @@ public class HandlerDeAutorizacionDePermisosDeEntidad<TUser> : AuthorizationHand
                                 }
                             }
                         }
-                        else if (filtros.SelectMany(filtro => filtro.GetType().GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEntityFilter<,>))).Any(filtro => filtro.GetGenericArguments()[1].FullName == $"Dalrazo.Identity.Modelos.Dominio.{typeof(Alcance<TUser>).Name}"
-                        || filtro.GetGenericArguments()[1].FullName == $"Dalrazo.Identity.Modelos.Dtos.{typeof(AlcanceDto<>).Name}"
-                        || filtro.GetGenericArguments()[1].FullName == $"Dalrazo.Identity.Modelos.Dominio.{typeof(AlcanceRol<TUser>).Name}"
-                        || filtro.GetGenericArguments()[1].FullName == $"Dalrazo.Identity.Modelos.Dtos.{typeof(AlcanceRolDto<>).Name}"
-                        || filtro.GetGenericArguments()[1].FullName == $"Dalrazo.Identity.Modelos.Dominio.{typeof(Auditoria<TUser>).Name}"
-                        || filtro.GetGenericArguments()[1].FullName == $"Dalrazo.Identity.Modelos.Dtos.{typeof(Auditoria<>).Name}"))
+                        else if (filtros.SelectMany(filtro => filtro.GetType().GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEntityFilter<,>))).Any(filtro => nombreTipo(filtro.GetGenericArguments()[1]) == $"Dalrazo.Identity.Modelos.Dominio.{typeof(Alcance<TUser>).Name}"
+                        || nombreTipo(filtro.GetGenericArguments()[1]) == $"Dalrazo.Identity.Modelos.Dtos.{typeof(AlcanceDto<>).Name}"
+                        || nombreTipo(filtro.GetGenericArguments()[1]) == $"Dalrazo.Identity.Modelos.Dominio.{typeof(AlcanceRol<TUser>).Name}"
+                        || nombreTipo(filtro.GetGenericArguments()[1]) == $"Dalrazo.Identity.Modelos.Dtos.{typeof(AlcanceRolDto<>).Name}"
+                        || nombreTipo(filtro.GetGenericArguments()[1]) == $"Dalrazo.Identity.Modelos.Dominio.{typeof(Auditoria<TUser>).Name}"
+                        || nombreTipo(filtro.GetGenericArguments()[1]) == $"Dalrazo.Identity.Modelos.Dtos.{typeof(Auditoria<>).Name}"))
                         {
                             // First throws if the key segment has no keys; the result is never
                             // null here.
@@ -132,9 +132,8 @@ public class HandlerDeAutorizacionDePermisosDeEntidad<TUser> : AuthorizationHand
                                 }
                                 else
                                 {
-                                    // Fallback through the intermediate id taken from the query,
-                                    // checked via the AlcanceRol service.
-                                    string id2 = getIntermidiateIdEntityFromQuery(nombreClave, new Uri($"{_accesor.HttpContext.Request.Scheme}://{_accesor.HttpContext.Request.Host}{QueryHelpers.AddQueryString(_accesor.HttpContext.Request.Path, _accesor.HttpContext.Request.Query)}")).Trim('\'');
+                                    // Fallback through the AlcanceRol service, still for the
+                                    // addressed entity.
                                     IServicioAsociacionesCascadaEntidades<Alcance<TUser>, string, string>? servicioAsociacionesEntidad2 =
                                         (new[] { "ASC", "DESC" })
                                         .SelectMany(ordenamiento => _accesor.HttpContext
@@ -142,20 +141,17 @@ public class HandlerDeAutorizacionDePermisosDeEntidad<TUser> : AuthorizationHand
                                             .GetServices<IServicioAsociacionesCascadaEntidades<Alcance<TUser>, string, string>>()
                                             .Where(s => s.TipoServicio == $"AlcanceRol/{requirement.Claim}/{ordenamiento}"))
                                                 .FirstOrDefault();
-                                    if (servicioAsociacionesEntidad2 != null && servicioAsociacionesEntidad2.ExistenciaEnRelacionesEnCascadaEntidad(id2, usuario.ObtenerIdsAlcances(requirement.Claim)))
+                                    if (servicioAsociacionesEntidad2 != null && servicioAsociacionesEntidad2.ExistenciaEnRelacionesEnCascadaEntidad(id, usuario.ObtenerIdsAlcances(requirement.Claim)))
                                     {
                                         context.Succeed(requirement);
                                     }
                                 }
                             }
                         }
-                        else if (filtros.SelectMany(filtro => filtro.GetType().GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEntityFilter<,>))).Any(filtro => filtro.GetGenericArguments()[1].FullName == $"Dalrazo.Identity.Modelos.Dominio.{typeof(AlcanceUsuario<TUser>).Name}"
-                        || filtro.GetGenericArguments()[1].FullName == $"Dalrazo.Identity.Modelos.Dtos.{typeof(AlcanceUsuarioDto<>).Name}"))
+                        else if (filtros.SelectMany(filtro => filtro.GetType().GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEntityFilter<,>))).Any(filtro => nombreTipo(filtro.GetGenericArguments()[1]) == $"Dalrazo.Identity.Modelos.Dominio.{typeof(AlcanceUsuario<TUser>).Name}"
+                        || nombreTipo(filtro.GetGenericArguments()[1]) == $"Dalrazo.Identity.Modelos.Dtos.{typeof(AlcanceUsuarioDto<>).Name}"))
                         {
-                            // id2 comes from the query string and is "" when the parameter is
-                            // missing.
                             string id = clave?.Keys.First().Value.ToString()!.Trim('\'')!;
-                            string id2 = getIntermidiateIdEntityFromQuery(nombreClave, new Uri($"{_accesor.HttpContext.Request.Scheme}://{_accesor.HttpContext.Request.Host}{QueryHelpers.AddQueryString(_accesor.HttpContext.Request.Path, _accesor.HttpContext.Request.Query)}")).Trim('\'');
                             if (id != null)
                             {
                                 IServicioAsociacionesCascadaEntidades<Alcance<TUser>, string, string>? servicioAsociacionesEntidad =
@@ -178,7 +174,7 @@ public class HandlerDeAutorizacionDePermisosDeEntidad<TUser> : AuthorizationHand
                                             .GetServices<IServicioAsociacionesCascadaEntidades<Alcance<TUser>, string, string>>()
                                             .Where(s => s.TipoServicio == $"AlcanceUsuario/{requirement.Claim}/{ordenamiento}"))
                                                 .FirstOrDefault();
-                                    if (servicioAsociacionesEntidad2 != null && servicioAsociacionesEntidad2.ExistenciaEnRelacionesEnCascadaEntidad(id2, usuario.ObtenerIdsAlcances(requirement.Claim)))
+                                    if (servicioAsociacionesEntidad2 != null && servicioAsociacionesEntidad2.ExistenciaEnRelacionesEnCascadaEntidad(id, usuario.ObtenerIdsAlcances(requirement.Claim)))
                                     {
                                         context.Succeed(requirement);
                                     }
@@ -219,7 +215,7 @@ public class HandlerDeAutorizacionDePermisosDeEntidad<TUser> : AuthorizationHand
     }
 
     /// <summary>
-    /// Returns the value of the last query parameter starting with the given name, or "" when there
+    /// Returns the decoded value of the last query parameter with the given name, or "" when there
     /// is none.
     /// </summary>
     private string getIntermidiateIdEntityFromQuery(string p_nombreClave, Uri p_uri)
@@ -227,10 +223,15 @@ public class HandlerDeAutorizacionDePermisosDeEntidad<TUser> : AuthorizationHand
         string id = String.Empty;
         if (!p_uri.Query.IsNullOrEmpty())
         {
-            string[] parametros = p_uri.Query.Split('&');
-            // Prefix match: "id" also matches "idRol=..."; Reverse makes the last occurrence win.
-            id = parametros.Reverse().Where(p => p.StartsWith(p_nombreClave)).Select(p => p.Split('=').Last()).FirstOrDefault("");
+            // ParseQuery drops the leading '?', matches whole names and decodes the values; the
+            // last occurrence wins.
+            id = QueryHelpers.ParseQuery(p_uri.Query).TryGetValue(p_nombreClave, out var valores) ? valores.LastOrDefault() ?? "" : "";
         }
         return id;
     }
+
+    /// <summary>
+    /// Full name of the type, without the arguments when it is generic (e.g. "A.B.Role`1").
+    /// </summary>
+    private static string? nombreTipo(Type p_tipo) => (p_tipo.IsGenericType ? p_tipo.GetGenericTypeDefinition() : p_tipo).FullName;
 }

@@ -49,7 +49,8 @@ namespace Dalrazo.Identity.Autorizacion
 
             if (_permisosDeEntidad.TryGetValue(permisoId, out var idsEntidad))
             {
-                var entidadDePermiso = idsEntidad.FirstOrDefault(e => e.EntidadTipo == entidadTipo && e.EntidadId == entidadId);
+                // An inheritable grant wins over another grant of the same entity that is not inheritable.
+                var entidadDePermiso = idsEntidad.Where(e => e.EntidadTipo == entidadTipo && e.EntidadId == entidadId).MaxBy(e => e.Heredable);
                 if (entidadDePermiso is not null)
                 {
                     heredable = entidadDePermiso.Heredable;

@@ -143,7 +143,7 @@ public class ServicioPermisosUsuario<TUser>(IBrokerBaseDeDatos<TUser> baseDeDato
                         p.EntityId,
                         p.Inherited
                     }))
-                .ToListAsync())
+                .ToListAsync(cancellationToken))
                 .SelectMany(r => r.Permissions.Select(p => new Permisos.Permiso()
                 {
                     Id = p,

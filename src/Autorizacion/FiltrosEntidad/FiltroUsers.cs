@@ -41,7 +41,7 @@ public class FiltroUsers<TUser> : EntityFilter<Usuario<TUser>,
             where a1.Id == "SuperAdmin"
             select usuario;
 
-        // A user with several qualifying roles appears once per match.
-        return contextoQuery1.Concat(contextoQuery2).Concat(contextoQuery3);
+        // A user with several qualifying roles or scopes appears once.
+        return contextoQuery1.Union(contextoQuery2).Union(contextoQuery3);
     }
 }
