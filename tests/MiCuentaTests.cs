@@ -84,9 +84,11 @@ public class MiCuentaTests(HostIdentity host)
     public async Task ResendConfirmEmailEscribeOtraConfirmacionQueConfirmaElEmail()
     {
         var email = await RegistraAsync(confirma: false);
+        (await (await host.ClienteAsync()).PutAsJsonAsync($"identity/perfiles/{Usuario(email).Profile!.Id}", new { ZonaHoraria = "UTC", Cultura = "es-ES", Nombre = "Ana & Luis" })).EnsureSuccessStatusCode();
 
         Assert.Equal(HttpStatusCode.OK, (await Post("resend-confirmation-email", new { email })).StatusCode);
         Assert.Equal(2, Emails(email).Length);
+        Assert.Contains("Hola Ana &amp; Luis,", Emails(email)[^1]);
         var q = Enlace(email);
         (await Post("confirm-email", new { userId = q["userId"], code = q["code"] })).EnsureSuccessStatusCode();
         Assert.True(Usuario(email).EmailConfirmed);

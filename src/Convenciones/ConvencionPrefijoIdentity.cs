@@ -48,8 +48,8 @@ public class ConvencionPrefijoIdentity<TUser, TUsuario> : ConvencionPrefijo wher
                 // e.g. "identity/usuarios/v1".
                 UrlPrefix urlPrefixBase = p_controller.Selectors.SelectMany(s => s.EndpointMetadata.Where(m => m is UrlPrefix).Select(m => m as UrlPrefix)).FirstOrDefault();
                 String segmentoBase = $"{(String.IsNullOrWhiteSpace(Opciones.Value.Prefix) ? "" : $"{Opciones.Value.Prefix}/")}usuarios";
-                // First throws when no selector carries a UrlPrefix.
-                p_controller.Selectors.Where(s => s.EndpointMetadata.Any(m => m is UrlPrefix)).First().EndpointMetadata.Add(new UrlPrefix($"{segmentoBase}" + $"{(urlPrefixBase == null ? "" : $"/{urlPrefixBase.Prefix}")}"));
+                // With no selector carrying a UrlPrefix, the first selector gets the new one.
+                (p_controller.Selectors.FirstOrDefault(s => s.EndpointMetadata.Any(m => m is UrlPrefix)) ?? p_controller.Selectors.First()).EndpointMetadata.Add(new UrlPrefix($"{segmentoBase}" + $"{(urlPrefixBase == null ? "" : $"/{urlPrefixBase.Prefix}")}"));
             }
             //Comprobaciones de gestión del modelo
             bool esRolDisponible = p_controller.ControllerType.IsAssignableTo(typeof(EntityObjectController<Rol<TUser>, RolDto<TUsuario>, Rol<TUser>, RolDto<TUsuario>>))

@@ -121,9 +121,9 @@ public class ServicioEmails<TUser>
       queryString[v.Key] = v.Value?.ToString();
     }
     uriBuilder.Query = queryString.ToString();
-    // The link is HTML-encoded because it is inserted into the message body, for example "a=1&b=2"
-    // becomes "a=1&amp;b=2". Templates should place it in HTML, not plain text.
-    var callbackURL = HtmlEncoder.Default.Encode(uriBuilder.Uri.AbsoluteUri);
+    // The values, the link among them, are HTML-encoded when they are inserted into the message
+    // body, for example "a=1&b=2" becomes "a=1&amp;b=2"; the subject gets them as they are.
+    var callbackURL = uriBuilder.Uri.AbsoluteUri;
     var rutaAsunto = ObtenerPlantilla(userProfile.CultureInfo, _opciones.Plantillas.ConfirmacionDeEmail.RutaAsunto);
     var rutaMensaje = ObtenerPlantilla(userProfile.CultureInfo, _opciones.Plantillas.ConfirmacionDeEmail.RutaMensaje);
     // "name" falls back to the user name, then to the e-mail, so a greeting never gets an empty
@@ -138,7 +138,7 @@ public class ServicioEmails<TUser>
       ("year", DateTime.Now.Year.ToString())
     ]);
     var asunto = InterpolacionDeCadenas.Interpola(rutaAsunto, valores);
-    var mensaje = InterpolacionDeCadenas.Interpola(rutaMensaje, valores);
+    var mensaje = InterpolacionDeCadenas.Interpola(rutaMensaje, CodificaHtml(valores));
     _envioDeEmails.Envia(new Email(_opciones.Remitente), new Email(email!), asunto, mensaje);
   }
 
@@ -193,7 +193,7 @@ public class ServicioEmails<TUser>
       queryString[v.Key] = v.Value?.ToString();
     }
     uriBuilder.Query = queryString.ToString();
-    var callbackURL = HtmlEncoder.Default.Encode(uriBuilder.Uri.AbsoluteUri);
+    var callbackURL = uriBuilder.Uri.AbsoluteUri;
     var rutaAsunto = ObtenerPlantilla(userProfile.CultureInfo, _opciones.Plantillas.RecuperacionDePassword.RutaAsunto);
     var rutaMensaje = ObtenerPlantilla(userProfile.CultureInfo, _opciones.Plantillas.RecuperacionDePassword.RutaMensaje);
     var valores = ValoresRecuperacionDePassword([
@@ -206,7 +206,7 @@ public class ServicioEmails<TUser>
       ("year", DateTime.Now.Year.ToString())
     ]);
     var asunto = InterpolacionDeCadenas.Interpola(rutaAsunto, valores);
-    var mensaje = InterpolacionDeCadenas.Interpola(rutaMensaje, valores);
+    var mensaje = InterpolacionDeCadenas.Interpola(rutaMensaje, CodificaHtml(valores));
     _envioDeEmails.Envia(new Email(_opciones.Remitente), new Email(email!), asunto, mensaje);
   }
 
@@ -254,7 +254,7 @@ public class ServicioEmails<TUser>
       queryString[v.Key] = v.Value?.ToString();
     }
     uriBuilder.Query = queryString.ToString();
-    var callbackURL = HtmlEncoder.Default.Encode(uriBuilder.Uri.AbsoluteUri);
+    var callbackURL = uriBuilder.Uri.AbsoluteUri;
     var rutaAsunto = ObtenerPlantilla(userProfile.CultureInfo, _opciones.Plantillas.Bienvenida.RutaAsunto);
     var rutaMensaje = ObtenerPlantilla(userProfile.CultureInfo, _opciones.Plantillas.Bienvenida.RutaMensaje);
     var valores = ValoresMensajeBienvenida([
@@ -267,7 +267,7 @@ public class ServicioEmails<TUser>
       ("year", DateTime.Now.Year.ToString())
     ]);
     var asunto = InterpolacionDeCadenas.Interpola(rutaAsunto, valores);
-    var mensaje = InterpolacionDeCadenas.Interpola(rutaMensaje, valores);
+    var mensaje = InterpolacionDeCadenas.Interpola(rutaMensaje, CodificaHtml(valores));
     _envioDeEmails.Envia(new Email(_opciones.Remitente), new Email(email!), asunto, mensaje);
   }
 
@@ -277,6 +277,12 @@ public class ServicioEmails<TUser>
   /// <param name="valores"></param>
   /// <returns></returns>
   protected virtual IEnumerable<(string Key, object? Value)> ValoresMensajeBienvenida(IEnumerable<(string Key, object? Value)> valores) => valores;
+
+  /// <summary>
+  /// Codifica en HTML los valores que se insertan en el cuerpo de los mensajes.
+  /// </summary>
+  private static IEnumerable<(string Key, object? Value)> CodificaHtml(IEnumerable<(string Key, object? Value)> valores)
+    => valores.Select(v => (v.Key, v.Value is null ? null : (object?)HtmlEncoder.Default.Encode(v.Value.ToString()!)));
 
   /// <summary>
   /// Templates are looked up from most to least specific. For a user in "es-MX" the order is es-MX,

@@ -412,6 +412,7 @@ public static class ConfiguracionesIdentity
                         "Permiso para la lectura y edición de cuenta y perfil del usuario, y lectura de usuario, roles, roles de usuario y permisos propios",
                     Permisos =
                     [
+                        "yo.identity.cuentas.confirm-email",
                         "yo.identity.cuentas.forgot-password",
                         "yo.identity.cuentas.info.edit",
                         "yo.identity.cuentas.info.view",

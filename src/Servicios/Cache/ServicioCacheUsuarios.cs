@@ -19,7 +19,7 @@ public class ServicioCacheUsuarios : IServicioCacheUsuarios, ILoggable
   /// <summary>
   /// Static, so the index of keys per user is shared by every instance for the life of the process.
   /// </summary>
-  private static readonly ConcurrentDictionary<string, ConcurrentBag<string>> _clavesPorUsuario = new();
+  private static readonly ConcurrentDictionary<string, ConcurrentDictionary<string, byte>> _clavesPorUsuario = new();
   /// <summary>
   /// This ttl drives both the memory-cache expiry and the max-age header, keeping them equal.
   /// </summary>
@@ -103,7 +103,7 @@ public class ServicioCacheUsuarios : IServicioCacheUsuarios, ILoggable
     // not lost in the loop.
     if (_clavesPorUsuario.TryRemove(userId, out var bag))
     {
-      foreach (var clave in bag)
+      foreach (var clave in bag.Keys)
       {
         await _cache.InvalidarAsync(clave, cancellationToken);
       }
@@ -132,10 +132,9 @@ public class ServicioCacheUsuarios : IServicioCacheUsuarios, ILoggable
   /// <param name="clave">Clave de caché a registrar.</param>
   private void IndexarClave(string userId, string clave)
   {
-    // ConcurrentBag allows duplicates, so saving the same query twice records its key twice;
-    // removing it twice does no harm.
-    var bag = _clavesPorUsuario.GetOrAdd(userId, _ => []);
-    bag.Add(clave);
+    // Each key is recorded once, however many times the same query is saved.
+    var bag = _clavesPorUsuario.GetOrAdd(userId, _ => new());
+    bag.TryAdd(clave, 0);
   }
 
 

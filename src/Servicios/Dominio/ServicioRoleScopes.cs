@@ -117,14 +117,15 @@ namespace Dalrazo.Identity.Servicios.Dominio
          return this.TryCatchAsync(async () =>
          {
             ValidaId(id);
-            // Role is included so the loaded entity carries its role when it is handed to
-            // DeleteRoleScopeAsync.
+            // Role is included so the super-admin guard can read its name and the loaded entity
+            // carries its role when it is handed to DeleteRoleScopeAsync.
             var usuario = await _baseDeDatos.RoleScopes
                                             .AsNoTracking()
                                             .Include(r => r.Role)
                                             .FirstOrDefaultAsync(u => u.Id == id, cancellationToken)
                                             .ConfigureAwait(false);
             ValidaExistencia(usuario);
+            ValidaNoRolSuperAdmin(usuario.Role!);
             var result = await _baseDeDatos.DeleteRoleScopeAsync(usuario, cancellationToken)
                                            .ConfigureAwait(false);
             // A null result from the delete is reported as not existing, the same as a missing
@@ -226,11 +227,10 @@ namespace Dalrazo.Identity.Servicios.Dominio
          {
             errores.AddModelError(nameof(RoleScope<TUser>.EntityId), "Entity Id cannot be empty for that scope id.");
          }
-         // A role scope may only be marked Inherited when its scope is Heritable; the error is
-         // recorded under the EntityId key.
+         // A role scope may only be marked Inherited when its scope is Heritable.
          if(!scope.Heritable && roleScope.Inherited)
          {
-            errores.AddModelError(nameof(RoleScope<TUser>.EntityId), $"Role scope cannot be inherited for that scope id.");
+            errores.AddModelError(nameof(RoleScope<TUser>.Inherited), $"Role scope cannot be inherited for that scope id.");
          }
 
          // Remaining field errors are gathered and thrown together, so the caller sees every

@@ -154,9 +154,7 @@ namespace Dalrazo.Identity.Servicios.Dominio
 
               ValidaExistencia(result);
               ValidaDeletePermitido(result);
-              // The IdentityResult from DeleteAsync is not checked, so a failed delete still
-              // returns the role as if removed.
-              await _roleManager.DeleteAsync(result!).ConfigureAwait(false);
+              ValidaResultadoIdentity(await _roleManager.DeleteAsync(result!).ConfigureAwait(false));
               return result!;
             }, TratarExcepcion);
         }

@@ -332,7 +332,7 @@ public class ServicioUserScopes<TUser>: IServicioUserScopes<TUser>, ILoggable
 
     if (!scopeOrNull.Heritable && userScope.Inherited)
     {
-      errores.AddModelError(nameof(UserScope<TUser>.EntityId), "User scope cannot be inherited for that scope id.");
+      errores.AddModelError(nameof(UserScope<TUser>.Inherited), "User scope cannot be inherited for that scope id.");
     }
 
     // Reached only with a resolved scope, so every remaining error is reported together.

@@ -44,15 +44,14 @@ public class SincronizadorDeDalrazoUserCreated<TUser> : BackgroundService
         try
         {
             // Suscribe is awaited once; the work then happens inside the callback per event. A
-            // failure while subscribing is only written to the console, and the host keeps
-            // running.
-            await _publicadorNotificaciones.Suscribe<User<TUser>>(
-                _opciones.Value.EsDalrazoIdentity
+            // failure while subscribing is written to the console and rethrown.
+            await _publicadorNotificaciones.Suscribe<TUser>(
+                !_opciones.Value.EsDalrazoIdentity
                     ? async (sender, user) => 
                     {
-                        // Acting as the directory, the user is created. Otherwise it is updated,
-                        // which fails when the local user does not exist yet.
-                        IdentityResult result = await _userStore.CreateAsync(user);
+                        // Off the directory, the user is created. Acting as the directory, the
+                        // user it already holds is updated.
+                        IdentityResult result = await _userStore.CreateAsync(user, stoppingToken);
                         (sender as ContextoDeEvento)?.CompletarTarea(
                             !result.Succeeded
                                 ? $"[{String.Join(", ", result.Errors.Select(e => e.Description))}]"
@@ -61,7 +60,7 @@ public class SincronizadorDeDalrazoUserCreated<TUser> : BackgroundService
                     }
                     : async (sender, user) => 
                     {
-                        IdentityResult result = await _userStore.UpdateAsync(user);
+                        IdentityResult result = await _userStore.UpdateAsync(user, stoppingToken);
                         (sender as ContextoDeEvento)?.CompletarTarea(
                             !result.Succeeded
                                 ? $"[{String.Join(", ", result.Errors.Select(e => e.Description))}]"
@@ -73,8 +72,9 @@ public class SincronizadorDeDalrazoUserCreated<TUser> : BackgroundService
         }
         catch (Exception e)
         {
-            // Errors are not rethrown, so the service ends without its subscription.
+            // Rethrown, so a service without its subscription does not pass for a running one.
             Console.WriteLine(e + "Error al iniciar el SincronizadorDeDalrazoUserCreated");
+            throw;
         }
     }
 }

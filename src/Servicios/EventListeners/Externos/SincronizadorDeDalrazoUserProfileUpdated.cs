@@ -128,8 +128,9 @@ public class SincronizadorDeDalrazoUserProfileUpdated<TUser> : BackgroundService
         }
         catch (Exception e)
         {
-            // Startup errors are written to the console only.
+            // Startup errors are written to the console and rethrown.
             Console.WriteLine(e + "Error al iniciar el SincronizadorDeDalrazoUserProfileUpdated");
+            throw;
         }
     }
 }

@@ -47,7 +47,7 @@ public class SincronizadorDeDalrazoUserUpdated<TUser> : BackgroundService
     {
         try
         {
-            await _publicadorNotificaciones.Suscribe<User<TUser>>(
+            await _publicadorNotificaciones.Suscribe<TUser>(
                 _opciones.Value.EsDalrazoIdentity
                     ? async (sender, user) => 
                     {
@@ -56,11 +56,11 @@ public class SincronizadorDeDalrazoUserUpdated<TUser> : BackgroundService
                         // attempt CreateAsync.
                         if (!await _servicioUsers.AnyAsync(u => u.Id == user.Id, p_cancellationToken: CancellationToken.None))
                         {
-                            result = await _userStore.CreateAsync(user);
+                            result = await _userStore.CreateAsync(user, stoppingToken);
                         }
                         else
                         {
-                            result = await _userStore.UpdateAsync(user);
+                            result = await _userStore.UpdateAsync(user, stoppingToken);
                         }
 
                         (sender as ContextoDeEvento)?.CompletarTarea(
@@ -75,11 +75,11 @@ public class SincronizadorDeDalrazoUserUpdated<TUser> : BackgroundService
                         // Same upsert as the other branch, using the default cancellation token.
                         if (!await _servicioUsers.AnyAsync(u => u.Id == user.Id))
                         {
-                            result = await _userStore.CreateAsync(user);
+                            result = await _userStore.CreateAsync(user, stoppingToken);
                         }
                         else
                         {
-                            result = await _userStore.UpdateAsync(user);
+                            result = await _userStore.UpdateAsync(user, stoppingToken);
                         }
 
                         (sender as ContextoDeEvento)?.CompletarTarea(
@@ -93,8 +93,9 @@ public class SincronizadorDeDalrazoUserUpdated<TUser> : BackgroundService
         }
         catch (Exception e)
         {
-            // Errors are swallowed, so a failed subscription leaves no listener.
+            // Rethrown, so a failed subscription does not leave the service running without a listener.
             Console.WriteLine(e + "Error al iniciar el SincronizadorDeDalrazoUserUpdated");
+            throw;
         }
     }
 }

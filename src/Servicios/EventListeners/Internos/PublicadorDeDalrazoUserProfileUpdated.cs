@@ -69,6 +69,7 @@ public class PublicadorDeDalrazoUserProfileUpdated<TUser> : BackgroundService
         catch (Exception e)
         {
             Console.WriteLine(e + "Error al iniciar el PublicadorDeDalrazoUserProfileUpdated");
+            throw;
         }
     }
 }
