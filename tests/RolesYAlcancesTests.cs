@@ -34,7 +34,9 @@ public class RolesYAlcancesTests(HostIdentity host)
         await NoExisteAsync(admin, $"identity/roles/{id}", new { Nombre = nombre });
 
         var super = Assert.Single((await admin.GetAsync($"identity/roles?$filter=Nombre eq '{ConstantesIdentity.Roles.SuperAdmin}'").Json()).Valores()).Texto("Id");
-        foreach (var peticion in new Func<Task<HttpResponseMessage>>[] { () => admin.PutAsJsonAsync($"identity/roles/{super}", new { Nombre = "Otro" }), () => admin.DeleteAsync($"identity/roles/{super}") })
+        var alcanceDelSuper = await CreaAsync(admin, "identity/alcances-rol", new { IdRol = super, IdAlcance = "identity.roles" });
+        foreach (var peticion in new Func<Task<HttpResponseMessage>>[] { () => admin.PutAsJsonAsync($"identity/roles/{super}", new { Nombre = "Otro" }), () => admin.DeleteAsync($"identity/roles/{super}"),
+            () => admin.DeleteAsync($"identity/alcances-rol/{alcanceDelSuper}") })
         {
             var errores = (await peticion().Json(HttpStatusCode.BadRequest)).GetProperty("errors").GetProperty("");
             Assert.Contains("SuperAdministrador", errores[0].GetString());
@@ -122,5 +124,7 @@ public class RolesYAlcancesTests(HostIdentity host)
 
         await admin.DeleteAsync($"identity/{ruta}/{id}").Estado(HttpStatusCode.NoContent);
         await NoExisteAsync(admin, $"identity/{ruta}/{id}", Cuerpo("identity.roles"));
+        var auditoria = await admin.GetAsync($"identity/auditorias?$filter=IdEntidad eq '{id}'&$orderby=Fecha&$top=1").Json();
+        Assert.Equal("Creacion", Assert.Single(auditoria.Valores()).Texto("Tipo"));
     }
 }

@@ -57,10 +57,8 @@ namespace Dalrazo.Identity.CasosDeUso
             // mapped exception types.
             return this.TryCatchAsync<IQueryable<Alcance<TUsuario>>>(async () =>
             {
-                // The cancellation token is not passed to this call, unlike the one in
-                // GetAlcanceAsync below.
                 var respuesta = await _servicioScopes.GetScopes()
-                    .ApplyQueryAsync<Alcance<TUsuario>, Scope<TUser>>(_mapper, query)
+                    .ApplyQueryAsync<Alcance<TUsuario>, Scope<TUser>>(_mapper, query, cancellationToken)
                         .ConfigureAwait(false);
 
                 return respuesta;

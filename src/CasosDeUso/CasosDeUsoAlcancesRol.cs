@@ -53,7 +53,7 @@ public class CasosDeUsoAlcancesRol<TUsuario, TUser>
         ODataQueryOptions<AlcanceRol<TUsuario>>? query = default,
         CancellationToken cancellationToken = default)
         => this.TryCatchAsync(async () => await _servicioRoleScopes.GetRoleScopes()
-            .ApplyQueryAsync(_mapper, query).ConfigureAwait(false)
+            .ApplyQueryAsync(_mapper, query, cancellationToken).ConfigureAwait(false)
         , TratarExcepcion);
 
     /// <inheritdoc cref="ICasosDeUsoAlcancesRol.GetAlcanceRolAsync"/>

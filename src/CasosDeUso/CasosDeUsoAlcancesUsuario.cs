@@ -52,7 +52,7 @@ public class CasosDeUsoAlcancesUsuario<TUsuario, TUser>
         ODataQueryOptions<AlcanceUsuario<TUsuario>>? query = default,
         CancellationToken cancellationToken = default)
         => this.TryCatchAsync(async () => await _servicioUserScopes.GetUserScopes()
-            .ApplyQueryAsync(_mapper, query).ConfigureAwait(false)
+            .ApplyQueryAsync(_mapper, query, cancellationToken).ConfigureAwait(false)
         , TratarExcepcion);
 
     /// <inheritdoc cref="ICasosDeUsoAlcancesUsuario.GetAlcanceUsuarioAsync"/>

@@ -53,7 +53,7 @@ public class CasosDeUsoAuditorias<TUsuario, TUser> :
                 // The cancellation token is not passed here, unlike the single-record lookup; the
                 // query stays deferred, so the caller enumerates it.
                 return await _servicioAudits.GetAudits()
-                    .ApplyQueryAsync(_mapper, query)
+                    .ApplyQueryAsync(_mapper, query, cancellationToken)
                     .ConfigureAwait(false);
             },
             TratarExcepcion);

@@ -64,7 +64,7 @@ public class CasosDeUsoPerfilesUsuario<TUsuario, TUser> :
             async () =>
             {
                 return await _servicioUserProfiles.GetUserProfiles()
-                    .ApplyQueryAsync(_mapper, query)
+                    .ApplyQueryAsync(_mapper, query, cancellationToken)
                     .ConfigureAwait(false);
             },
             TratarExcepcion);

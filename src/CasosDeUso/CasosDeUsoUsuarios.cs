@@ -62,7 +62,7 @@ public class CasosDeUsoUsuarios<TUsuario, TUser> :
 			{
 				return await _servicioUsers
 					.GetUsers()
-					.ApplyQueryAsync<TUsuario, TUser>(_mapper, query)
+					.ApplyQueryAsync<TUsuario, TUser>(_mapper, query, cancellationToken)
 					.ConfigureAwait(false);
 			}, TratarExcepcion);
 	}

@@ -26,10 +26,9 @@ public class AscendantEntitiesHandler<TUser>: ISaveChangesHandler where TUser: U
 					descendant.AscendantIds = GetAscendants(dbContext, descendant);
 					break;
 				case EntityState.Modified:
-					// The first item is compared with ParentId, so a chain held as root first only
-					// matches for a record directly under a root. Any other modified record is
-					// recomputed here.
-					if (descendant.ParentId != descendant.AscendantIds?.FirstOrDefault()) {
+					// The chain is held root first, so its last item is the parent; a record whose
+					// ParentId no longer matches it has moved and is recomputed here.
+					if (descendant.ParentId != descendant.AscendantIds?.LastOrDefault()) {
 						descendant.AscendantIds = GetAscendants(dbContext, descendant);
 						foreach (var type in descendant.GetType().GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IParentEntity<>)).ToArray()) {
 							if (!parentIds.TryGetValue(type.GenericTypeArguments[0], out var dictionary)) {
@@ -55,11 +54,13 @@ public class AscendantEntitiesHandler<TUser>: ISaveChangesHandler where TUser: U
 		foreach (var entryToDetach in _entriesToDetach) {
 			entryToDetach.State = EntityState.Detached;
 		}
+		_entriesToDetach.Clear();
 	}
 	public void OnSaveChangesFailed(DbContext dbContext) {
 		foreach (var entryToDetach in _entriesToDetach) {
 			entryToDetach.State = EntityState.Detached;
 		}
+		_entriesToDetach.Clear();
 	}
 	/// <summary>
 	/// Goes down one level per call and stops when a level queues no further parents. A cycle in

@@ -56,11 +56,13 @@ public class AuditableEntitiesHandler<TUser>: ISaveChangesHandler where TUser: U
 		foreach (var entryToDetach in _entriesToDetach) {
 			entryToDetach.State = EntityState.Detached;
 		}
+		_entriesToDetach.Clear();
 	}
 	public void OnSaveChangesFailed(DbContext dbContext) {
 		foreach (var entryToDetach in _entriesToDetach) {
 			entryToDetach.State = EntityState.Detached;
 		}
+		_entriesToDetach.Clear();
 	}
 
 	private Audit<TUser> CreateAudit(AuditType auditType, EntityEntry entry, IAuditedEntity entity) {

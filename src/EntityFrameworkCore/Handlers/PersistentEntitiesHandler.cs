@@ -69,12 +69,14 @@ public class PersistentEntitiesHandler<TUser>: ISaveChangesHandler where TUser: 
 		foreach (var entryToDetach in _entriesToDetach) {
 			entryToDetach.State = EntityState.Detached;
 		}
+		_entriesToDetach.Clear();
 	}
 
 	public void OnSaveChangesFailed(DbContext dbContext) {
 		foreach (var entryToDetach in _entriesToDetach) {
 			entryToDetach.State = EntityState.Detached;
 		}
+		_entriesToDetach.Clear();
 	}
 
 	private void HandleChildEntities(DbContext dbContext, Dictionary<Type, List<string>> childrenTypes, bool parentIsDeleted) {

@@ -28,9 +28,8 @@ namespace Dalrazo.Identity.EntityFrameworkCore.Handlers
                 PropertyEntry? pe = entry.Property(property);
                 if (pe.OriginalValue != null)
                 {
-                    // The loop stops at the first token that already has an original value, so any
-                    // tokens after it are left untouched.
-                    break;
+                    // A token that already has an original value keeps it.
+                    continue;
                 }
                 pe.OriginalValue = pe.CurrentValue;
             }

@@ -184,7 +184,7 @@ namespace Dalrazo.Identity.Modelos.Dominio
     /// RoleScopes.
     /// </summary>
     public class RoleScope<TUser>
-        where TUser : User<TUser>, IFullAuditedEntity
+        : IFullAuditedEntity where TUser : User<TUser>
     {
         /// <summary>
         /// Identifier.
