@@ -1,71 +1,84 @@
-using System.Security.Claims;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
-using Dalrazo.Identity.Autorizacion.Requerimientos;
+using Dalrazo.Identity.Extensiones;
 using Dalrazo.Identity.Modelos.Dominio;
+using System.Linq;
+using System.Threading.Tasks;
 
-namespace Dalrazo.Identity.Autorizacion;
+namespace Dalrazo.Identity.Autorizacion {
+	/// <summary>
+	/// Handler de autorización 
+	/// </summary>
+	/// <typeparam name="TUser">Clase de usuario</typeparam>
+	/// <data>
+	/// Entrada
+	///		List&lt;string&gt; permisos_requeridos
+	///		Entidad entidad
+	/// Salida
+	///		Entidad entidad + permisos
+	/// </data>
+	public class HandlerDeAutorizacionDePermisos<TUser> : AuthorizationHandler<RequisitoDePermiso>
+		where TUser : User<TUser> {
+		
+		private readonly IHttpContextAccessor _httpContextAccessor;
 
-/// <summary>
-/// Handler que verifica si un contexto de autorización contiene los permisos necesarios
-/// </summary>
-/// <typeparam name="TUser"></typeparam>
-public class HandlerDeAutorizacionDePermisos<TUser> : AuthorizationHandler<RequerimientoDePermisos> where TUser : User<TUser>
-{
-    /// <summary>
-    /// Checks permission claims against the per-request user context.
-    /// </summary>
-    public HandlerDeAutorizacionDePermisos
-    (
-        IHttpContextAccessor p_httpcontextAccesor
-    )
-    {
-        _accesor = p_httpcontextAccesor;
-    }
+		public HandlerDeAutorizacionDePermisos(
+			IHttpContextAccessor httpContextAccessor
+			) {
+			_httpContextAccessor = httpContextAccessor;
+		}
 
-    protected readonly IHttpContextAccessor _accesor;
-    
-    /// <summary>
-    /// The context is loaded lazily and cached in HttpContext.Items, so other handlers in the same
-    /// request reuse it. A recorded load error blocks the reload.
-    /// </summary>
-    protected override async Task HandleRequirementAsync(AuthorizationHandlerContext context, RequerimientoDePermisos requirement)
-    {
-        //Se carga el contexto del usuario cuando no está en el Items
-        if  (!_accesor.HttpContext!.Items.ContainsKey(ContextoKeys.CONTEXT_USR_ITEM_KEY) && !_accesor.HttpContext.Items.ContainsKey(ContextoKeys.ERROR_CONTEXT_USR_ITEM_KEY))
-        {
-            ILoaderContextoUsuario loader = _accesor.HttpContext!.RequestServices.GetRequiredService<ILoaderContextoUsuario>();
-            _accesor.HttpContext!.Items[ContextoKeys.CONTEXT_USR_ITEM_KEY] = await loader.CargarContextoUsuario();
-        }
-        //Se obtiene el contexto del usuario
-        ContextoUsuario? usuario = _accesor?.HttpContext?.Items[ContextoKeys.CONTEXT_USR_ITEM_KEY] as ContextoUsuario;
-        
-        if (usuario != null && usuario.Loaded)
-        {
-            //Se comprueban si el usuario contiene los permisos requeridos
-            bool success;
-            if (requirement.ChecksAllPermissions)
-            {
-                // All mode: every group needs one matching claim, and SuperAdmin passes every
-                // group. Null groups deny.
-                success = requirement.PermissionGroups?.All(g => g.Any(p => usuario.HasClaim(p)) || usuario.SuperAdmin) ?? false;
-            }
-            else
-            {
-                // Any mode: one group with a matching claim is enough, and SuperAdmin passes as in
-                // all mode. Null groups deny.
-                success = requirement.PermissionGroups?.Any(g => g.Any(p => usuario.HasClaim(p)) || usuario.SuperAdmin) ?? false;
-            }
-            
-            // The handler never calls Fail; it only leaves the requirement unsatisfied.
-            if (success)
-            {
-                context.Succeed(requirement);
-            }
-        }
+		/// <summary>
+		/// Skipping Entidad resources prevents double handling. That way a global-only check here
+		/// cannot decide a request that the entity handler evaluates with entity and ancestor
+		/// permissions.
+		/// </summary>
+		public override Task HandleAsync( AuthorizationHandlerContext context ) {
+			if( context.Resource is Entidad ) {
+				// El HandlerDeAutorizacionDePermisosDeEntidad hará su trabajo
+				return Task.CompletedTask;
+			}
 
-        
-    }
+			return base.HandleAsync( context );
+		}
+
+		protected override Task HandleRequirementAsync(
+			AuthorizationHandlerContext contexto,
+			RequisitoDePermiso requisito ) {
+			// Assumes an active HTTP request. Outside one, HttpContext is null and the dereference
+			// throws.
+			var httpContext = _httpContextAccessor.HttpContext!;
+			// Permissions are expected to be already attached to the request. The null-forgiving
+			// operator only silences the compiler.
+			var permisos = httpContext.GetPermisos()!;
+			
+			// The requirement succeeds if any one listed permission matches. An empty list never
+			// succeeds, and this handler never calls Fail.
+			if( requisito.PermisosRequeridos.Any(permisoRequerido => AutorizaAlcance(permisos, permisoRequerido)
+				)
+			) {
+				contexto.Succeed( requisito );
+			}
+
+			return Task.CompletedTask;
+		}
+
+		protected virtual bool AutorizaAlcance(
+			Permisos permisos,
+			RequisitoDePermiso.Permiso permisoRequerido
+			) {
+			// When entity permissions are ignored, only a global grant counts. Otherwise
+			// HayPermiso decides which grants qualify.
+			if (permisoRequerido.ignoraPermisosDeEntidad) {
+				if (permisos.HayPermisoGlobal(permisoRequerido.id)) {
+					return true;
+				}
+			} else {
+				if (permisos.HayPermiso(permisoRequerido.id)) {
+					return true;
+				}
+			}
+			return false;
+		}
+	}
 }

@@ -1,206 +1,275 @@
-using Microsoft.AspNetCore.Mvc.ActionConstraints;
-using Microsoft.AspNetCore.Mvc.ApplicationModels;
-using Microsoft.AspNetCore.OData.Routing;
-using Microsoft.AspNetCore.Routing;
+using Microsoft.AspNetCore.OData.Routing.Conventions;
+using Microsoft.AspNetCore.OData.Routing.Parser;
 using Microsoft.Extensions.Options;
-using Microsoft.OData.Edm;
+using Dalrazo.Identity.Controladores;
+using Dalrazo.Identity.Extensiones;
 using Dalrazo.Identity.Modelos.Dominio;
-using Dalrazo.Identity.Controllers;
-using Dalrazo.Modelos.Dominio;
-using Dalrazo.OData.Constantes;
-using Dalrazo.OData.Convenciones;
-using Dalrazo.Identity.Constantes;
 using Dalrazo.Identity.Modelos.Dtos;
-using static Dalrazo.Identity.Extensiones.IdentityExtensions;
-using Dalrazo.Convenciones;
-using Microsoft.OData.ModelBuilder;
-using Microsoft.OData.UriParser;
-using Microsoft.AspNetCore.OData.Abstracts;
 
 namespace Dalrazo.Identity.Convenciones;
 
 /// <summary>
-/// Attaches models and templates to OData routing metadata for identity controllers, matching the
-/// configured layout.
+/// Convención de activación para endpoints de Identity.
 /// </summary>
-public class ConvencionActivacionIdentity<TUser, TUsuario> : ConvencionActivacion where TUser : User<TUser> where TUsuario : Usuario<TUsuario>
+/// <typeparam name="TUser">Tipo de usuario</typeparam>
+/// <typeparam name="TUsuario">Tipo de usuario para la capa Dto</typeparam>
+public class ConvencionActivacionIdentity<TUser, TUsuario> : IODataControllerActionConvention
+    where TUser : User<TUser>, new()
+    where TUsuario : Usuario<TUsuario>
 {
-    protected readonly IOptions<IdentityEndpointOptions> Opciones;
-    protected readonly IIdentityEndpointRouteBuilder EndpointsBuilder;
-    
-    public ConvencionActivacionIdentity(IOptions<IdentityEndpointOptions> p_opciones, IIdentityEndpointRouteBuilder p_endpointsBuilder)
+    /// <summary>
+    /// Opciones de endpoints de Identity.
+    /// </summary>
+    private readonly IdentityExtensions.IdentityEndpointOptions opciones;
+
+    /// <summary>
+    /// Constructor.
+    /// </summary>
+    /// <param name="opciones">Opciones de endpoints de Identity.</param>
+    public ConvencionActivacionIdentity(IOptions<IdentityExtensions.IdentityEndpointOptions> opciones)
     {
-        Opciones = p_opciones;
-        EndpointsBuilder = p_endpointsBuilder;
+        // Options are read once here, so changes to them after the convention is built do not
+        // re-enable or disable endpoints.
+        this.opciones = opciones.Value;
     }
 
     /// <summary>
-    /// Aplica el acitvador de los endpoints personalizados necesarios
+    /// Order.
     /// </summary>
-    /// <param name="p_controller">Controlador al que se puede aplicar la convención.</param>
-    public override void Apply(ControllerModel p_controller)
+    public int Order => -20000;
+
+    /// <summary>
+    /// Aplica a controladores.
+    /// </summary>
+    /// <param name="context">Contexto.</param>
+    /// <returns><c>true</c>, aplica; en caso contrario, <c>false</c>.</returns>
+    public bool AppliesToController(ODataControllerActionContext context)
     {
-        // Se configuran los activadores de rutas no-EntityObject
-        if (p_controller.ControllerType.IsAssignableTo(typeof(EntityObjectController<Modelos.Dtos.Cultura, Modelos.Dtos.Cultura, Modelos.Dominio.Cultura, Modelos.Dtos.Cultura>)) && !Opciones.Value.DisableUserProfileManagement && EndpointsBuilder.TryGetModelo(Opciones.Value.ProfilesTag, out IEdmModel? edmModelCulturas))
-        {
-            // Cultures and time zones get a filter bound to the profiles model, added before the
-            // base route filter.
-            p_controller.Filters.Add(new ODataRoutingActionFilter(edmModelCulturas));
-        }
-        if (p_controller.ControllerType.IsAssignableTo(typeof(EntityObjectController<Modelos.Dtos.ZonaHoraria, Modelos.Dtos.ZonaHoraria, Modelos.Dominio.ZonaHoraria, Modelos.Dtos.ZonaHoraria>)) && !Opciones.Value.DisableUserProfileManagement && EndpointsBuilder.TryGetModelo(Opciones.Value.ProfilesTag, out IEdmModel? edmModelZonasHorarias))
-        {
-            p_controller.Filters.Add(new ODataRoutingActionFilter(edmModelZonasHorarias));
-        }
-        // Se configuran los activadores de rutas al igual que en la base
-        p_controller.Filters.Add(new ODataRoutingActionFilter(ODataConstants.ROUTE_NAME));
+        // AsType turns the TypeInfo into a Type so IsAssignableTo also matches subclasses of the
+        // generic controllers.
+        Type tipoControlador = context.Controller.ControllerType.AsType();
+
+        // MiCuentaController is closed over the domain user type TUser, while every other
+        // controller uses the Dto type TUsuario.
+        if (tipoControlador.IsAssignableTo(typeof(MiCuentaController<TUser>)))
+            return true;
+
+        if (tipoControlador.IsAssignableTo(typeof(UsuariosController<TUsuario>)))
+            return true;
+
+        if (tipoControlador.IsAssignableTo(typeof(RolesController<TUsuario>)))
+            return true;
+
+        if (tipoControlador.IsAssignableTo(typeof(RolesUsuarioController<TUsuario>)))
+            return true;
+
+        if (tipoControlador.IsAssignableTo(typeof(AlcancesController<TUsuario>)))
+            return true;
+
+        if (tipoControlador.IsAssignableTo(typeof(AlcancesUsuarioController<TUsuario>)))
+            return true;
+
+        if (tipoControlador.IsAssignableTo(typeof(AlcancesRolController<TUsuario>)))
+            return true;
+
+        if (tipoControlador.IsAssignableTo(typeof(PerfilesUsuarioController<TUsuario>)))
+            return true;
+
+        if (tipoControlador.IsAssignableTo(typeof(CulturasController<TUsuario>)))
+            return true;
+
+        if (tipoControlador.IsAssignableTo(typeof(ZonasHorariasController<TUsuario>)))
+            return true;
+
+        if (tipoControlador.IsAssignableTo(typeof(AuditoriasController<TUsuario>)))
+            return true;
+
+        // Controllers outside this list are left entirely to other conventions.
+        return false;
     }
 
     /// <summary>
-    /// Actualiza los activadores de los endpoints personalizados necesarios
+    /// Aplica a acciones.
     /// </summary>
-    /// <param name="p_selector">Selector a actualizar su activador.</param>
-    /// <param name="p_controller">Controlador que contiene el selector.</param>
-    protected override void UpdateConvention(SelectorModel p_selector, ControllerModel p_controller)
+    /// <param name="context">Contexto.</param>
+    /// <returns><c>true</c>, aplica; en caso contrario, <c>false</c>.</returns>
+    public bool AppliesToAction(ODataControllerActionContext context)
     {
-        // First throws for a selector with no HTTP method constraint.
-        p_selector.EndpointMetadata.Add(new HttpMethodMetadata(p_selector.ActionConstraints.OfType<HttpMethodActionConstraint>().First().HttpMethods));
+        // Actions of unlisted controllers fall through every check to false and are left
+        // untouched.
+        Type tipoControlador = context.Controller.ControllerType.AsType();
 
-        // Selectors with no OData metadata keep only the method metadata.
-        if (!p_selector.EndpointMetadata.Any(m => m is ODataRoutingMetadata))
+        if (tipoControlador.IsAssignableTo(typeof(MiCuentaController<TUser>)))
         {
-            return;
-        }
+            // Hiding from ApiExplorer removes the action from the generated documentation, and
+            // clearing its selectors leaves it with no route, so the endpoint becomes unreachable.
+            // Returning true here stops lower-priority conventions from adding routes back.
+            if (context.Action.ActionName == "Register" && opciones.DisableRegister)
+            {
+                context.Action.ApiExplorer.IsVisible = false;
+                context.Action.Selectors.Clear();
+                return true;
+            }
 
-        ODataRoutingMetadata metadataOdata;
+            if (context.Action.ActionName == "Login" && opciones.DisableLogin)
+            {
+                context.Action.ApiExplorer.IsVisible = false;
+                context.Action.Selectors.Clear();
+                return true;
+            }
 
-        // Si el controlador es de tipo EntityObject, se añaden los activadores personalizados
-        if (p_controller.ControllerType.IsAssignableTo(typeof(EntityObjectController<Usuario<TUsuario>, TUsuario, Usuario<TUsuario>, TUsuario>)) && !Opciones.Value.DisableUserManagement && EndpointsBuilder.TryGetModelo(Opciones.Value.UsersTag, out IEdmModel? edmModelUsers))
-        {
-            // Single throws if a selector carries more than one OData metadata entry.
-            metadataOdata = p_selector.EndpointMetadata.OfType<ODataRoutingMetadata>().Single();
-            metadataOdata.Model = edmModelUsers;
-            // The template is rebuilt only for keyed paths such as "usuarios/(...)"; other
-            // templates keep their original form.
-            if (metadataOdata.Template?.Template.StartsWith("usuarios/(") ?? false)
+            if (context.Action.ActionName == "Refresh" && opciones.DisableRefresh)
             {
-                metadataOdata.Template = getTemplate(p_selector, p_controller);
+                context.Action.ApiExplorer.IsVisible = false;
+                context.Action.Selectors.Clear();
+                return true;
             }
-        }
-        //Comprobaciones de gestión del modelo
-        bool esRolDisponible = p_controller.ControllerType.IsAssignableTo(typeof(EntityObjectController<Rol<TUser>, RolDto<TUsuario>, Rol<TUser>, RolDto<TUsuario>>))
-            && (p_controller.ControllerType.GetConstructors().FirstOrDefault()?.GetParameters().Any(p => p.ParameterType == typeof(CasosDeUso.ICasosDeUsoRoles<TUsuario>)) ?? false);
-        bool esRolUsuarioDisponible = p_controller.ControllerType.IsAssignableTo(typeof(EntityObjectController<RolUsuario<TUser>, RolUsuario<TUsuario>, RolUsuario<TUser>, RolUsuario<TUsuario>>))
-            && (p_controller.ControllerType.GetConstructors().FirstOrDefault()?.GetParameters().Any(p => p.ParameterType == typeof(CasosDeUso.ICasosDeUsoRolesUsuario<TUsuario>)) ?? false);
-        bool esAlcanceDisponible = p_controller.ControllerType.IsAssignableTo(typeof(EntityObjectController<Alcance<TUser>, AlcanceDto<TUsuario>, Alcance<TUser>, AlcanceDto<TUsuario>>))
-            && (p_controller.ControllerType.GetConstructors().FirstOrDefault()?.GetParameters().Any(p => p.ParameterType == typeof(CasosDeUso.ICasosDeUsoAlcances<TUsuario>)) ?? false);
-        bool esAlcanceUsuarioDisponible = p_controller.ControllerType.IsAssignableTo(typeof(EntityObjectController<AlcanceUsuario<TUser>, AlcanceUsuario<TUsuario>, AlcanceUsuario<TUser>, AlcanceUsuario<TUsuario>>))
-            && (p_controller.ControllerType.GetConstructors().FirstOrDefault()?.GetParameters().Any(p => p.ParameterType == typeof(CasosDeUso.ICasosDeUsoAlcancesUsuario<TUsuario>)) ?? false);
-        bool esAlcanceRolDisponible = p_controller.ControllerType.IsAssignableTo(typeof(EntityObjectController<AlcanceRol<TUser>, AlcanceRol<TUsuario>, AlcanceRol<TUser>, AlcanceRol<TUsuario>>))
-            && (p_controller.ControllerType.GetConstructors().FirstOrDefault()?.GetParameters().Any(p => p.ParameterType == typeof(CasosDeUso.ICasosDeUsoAlcancesRol<TUsuario>)) ?? false);
-        bool esPerfilDisponible = p_controller.ControllerType.IsAssignableTo(typeof(EntityObjectController<PerfilUsuario<TUser>, PerfilUsuario<TUsuario>, PerfilUsuario<TUser>, PerfilUsuario<TUsuario>>))
-            && (p_controller.ControllerType.GetConstructors().FirstOrDefault()?.GetParameters().Any(p => p.ParameterType == typeof(CasosDeUso.ICasosDeUsoPerfilesUsuario<TUsuario>)) ?? false);
-        bool esCulturaDisponible = p_controller.ControllerType.IsAssignableTo(typeof(EntityObjectController<Modelos.Dtos.Cultura, Modelos.Dtos.Cultura, Modelos.Dominio.Cultura, Modelos.Dtos.Cultura>));
-        bool esZonaHorariaDisponible = p_controller.ControllerType.IsAssignableTo(typeof(EntityObjectController<Modelos.Dtos.ZonaHoraria, Modelos.Dtos.ZonaHoraria, Modelos.Dominio.ZonaHoraria, Modelos.Dtos.ZonaHoraria>));
-        // Audit here, unlike in the prefix convention, also requires the audit use-case
-        // constructor.
-        bool esAuditoriaDisponible = p_controller.ControllerType.IsAssignableTo(typeof(EntityObjectController<Auditoria<TUsuario>, Auditoria<TUsuario>, Auditoria<TUser>, Auditoria<TUsuario>>))
-            && (p_controller.ControllerType.GetConstructors().FirstOrDefault()?.GetParameters().Any(p => p.ParameterType == typeof(CasosDeUso.ICasosDeUsoAuditorias<TUsuario>)) ?? false);
 
+            if (context.Action.ActionName == "ConfirmEmail" && opciones.DisableConfirmEmail)
+            {
+                context.Action.ApiExplorer.IsVisible = false;
+                context.Action.Selectors.Clear();
+                return true;
+            }
 
-        if (!Opciones.Value.DisableRoleManagement && esRolDisponible && EndpointsBuilder.TryGetModelo(Opciones.Value.RolesTag, out IEdmModel? edmModelRoles))
-        {
-            metadataOdata = p_selector.EndpointMetadata.OfType<ODataRoutingMetadata>().Single();
-            metadataOdata.Model = edmModelRoles;
-            // The "roles/" check also excludes "roles-usuario" templates.
-            if (metadataOdata.Template?.Template.StartsWith("roles/") ?? false)
+            if (context.Action.ActionName == "ResendConfirmEmail" && opciones.DisableResendConfirmationEmail)
             {
-                metadataOdata.Template = getTemplate(p_selector, p_controller);
+                context.Action.ApiExplorer.IsVisible = false;
+                context.Action.Selectors.Clear();
+                return true;
             }
-        }
-        if (!Opciones.Value.DisableUserRoleManagement && esRolUsuarioDisponible && EndpointsBuilder.TryGetModelo(Opciones.Value.RolesTag, out IEdmModel? edmModelRolUsuario))
-        {
-            metadataOdata = p_selector.EndpointMetadata.OfType<ODataRoutingMetadata>().Single();
-            metadataOdata.Model = edmModelRolUsuario;
-            if (metadataOdata.Template?.Template.StartsWith("roles-usuario") ?? false)
+
+            if (context.Action.ActionName == "ForgotPassword" && opciones.DisableForgotPassword)
             {
-                metadataOdata.Template = getTemplate(p_selector, p_controller);
+                context.Action.ApiExplorer.IsVisible = false;
+                context.Action.Selectors.Clear();
+                return true;
             }
-        }
-        if (!Opciones.Value.DisableScopeManagement && esAlcanceDisponible && EndpointsBuilder.TryGetModelo(Opciones.Value.RolesTag, out IEdmModel? edmModelAlcance))
-        {
-            metadataOdata = p_selector.EndpointMetadata.OfType<ODataRoutingMetadata>().Single();
-            metadataOdata.Model = edmModelAlcance;
-            // "alcances" also matches "alcances-usuario" and "alcances-rol" templates; those
-            // controllers fail the type check, though, so this is only reached for scopes.
-            if (metadataOdata.Template?.Template.StartsWith("alcances") ?? false)
+
+            if (context.Action.ActionName == "ResetPassword" && opciones.DisableResetPassword)
             {
-                metadataOdata.Template = getTemplate(p_selector, p_controller);
+                context.Action.ApiExplorer.IsVisible = false;
+                context.Action.Selectors.Clear();
+                return true;
             }
-        }
-        if (!Opciones.Value.DisableUserScopeManagement && esAlcanceUsuarioDisponible && EndpointsBuilder.TryGetModelo(Opciones.Value.RolesTag, out IEdmModel? edmModelAlcanceUsuario))
-        {
-            metadataOdata = p_selector.EndpointMetadata.OfType<ODataRoutingMetadata>().Single();
-            metadataOdata.Model = edmModelAlcanceUsuario;
-            if (metadataOdata.Template?.Template.StartsWith("alcances-usuario") ?? false)
+
+            if (context.Action.ActionName == "TwoFactor" && opciones.DisableManage2fa)
             {
-                metadataOdata.Template = getTemplate(p_selector, p_controller);
+                context.Action.ApiExplorer.IsVisible = false;
+                context.Action.Selectors.Clear();
+                return true;
             }
-        }
-        if (!Opciones.Value.DisableRoleScopeManagement && esAlcanceRolDisponible && EndpointsBuilder.TryGetModelo(Opciones.Value.RolesTag, out IEdmModel? edmModelAlcanceRol))
-        {
-            metadataOdata = p_selector.EndpointMetadata.OfType<ODataRoutingMetadata>().Single();
-            metadataOdata.Model = edmModelAlcanceRol;
-            if (metadataOdata.Template?.Template.StartsWith("alcances-rol") ?? false)
+
+            if (context.Action.ActionName == "PostInfo" && opciones.DisableManageInfo)
             {
-                metadataOdata.Template = getTemplate(p_selector, p_controller);
+                context.Action.ApiExplorer.IsVisible = false;
+                context.Action.Selectors.Clear();
+                return true;
             }
-        }
-        if (!Opciones.Value.DisableUserProfileManagement && esPerfilDisponible && EndpointsBuilder.TryGetModelo(Opciones.Value.ProfilesTag, out IEdmModel? edmModelPerfiles))
-        {
-            metadataOdata = p_selector.EndpointMetadata.OfType<ODataRoutingMetadata>().Single();
-            metadataOdata.Model = edmModelPerfiles;
-            if (metadataOdata.Template?.Template.StartsWith("perfiles") ?? false)
-            {
-                metadataOdata.Template = getTemplate(p_selector, p_controller);
-            }
-        }
-        if (!Opciones.Value.DisableUserProfileManagement && esCulturaDisponible && EndpointsBuilder.TryGetModelo(Opciones.Value.ProfilesTag, out IEdmModel? edmModelCulturas))
-        {
-            metadataOdata = p_selector.EndpointMetadata.OfType<ODataRoutingMetadata>().Single();
-            metadataOdata.Model = edmModelCulturas;
-            if (metadataOdata.Template?.Template.StartsWith("culturas") ?? false)
-            {
-                metadataOdata.Template = getTemplate(p_selector, p_controller);
-            }
-        }
-        if (!Opciones.Value.DisableUserProfileManagement && esZonaHorariaDisponible && EndpointsBuilder.TryGetModelo(Opciones.Value.ProfilesTag, out IEdmModel? edmModelZonasHorarias))
-        {
-            metadataOdata = p_selector.EndpointMetadata.OfType<ODataRoutingMetadata>().Single();
-            metadataOdata.Model = edmModelZonasHorarias;
-            if (metadataOdata.Template?.Template.StartsWith("zonas-horarias") ?? false)
-            {
-                metadataOdata.Template = getTemplate(p_selector, p_controller);
-            }
-        }
-        if (!Opciones.Value.DisableAuditManagement && esAuditoriaDisponible && EndpointsBuilder.TryGetModelo(Opciones.Value.AuditsTag, out IEdmModel? edmModelAuditorias))
-        {
-            metadataOdata = p_selector.EndpointMetadata.OfType<ODataRoutingMetadata>().Single();
-            metadataOdata.Model = edmModelAuditorias;
-            if (metadataOdata.Template?.Template.StartsWith("auditorias") ?? false)
-            {
-                metadataOdata.Template = getTemplate(p_selector, p_controller);
-            }
-        }
-        // Yo singleton controller: it is enabled when either user or profile management is on.
-        if ((!Opciones.Value.DisableUserManagement || !Opciones.Value.DisableUserProfileManagement) && p_controller.ControllerType.IsAssignableTo(typeof(Dalrazo.Controllers.SingletonController<Usuario<TUsuario>, TUsuario, Usuario<TUsuario>, TUsuario>)) && (p_controller.ControllerType.GetConstructors().FirstOrDefault()?.GetParameters().Any(p => p.ParameterType == typeof(CasosDeUso.ICasosDeUsoUsuarios<TUsuario>)) ?? false))
-        {
-            metadataOdata = p_selector.EndpointMetadata.OfType<ODataRoutingMetadata>().Single();
-            // Unprefixed uses the users model, prefixed the profiles model; when the tag is
-            // missing the model is null.
-            metadataOdata.Model = (Opciones.Value.Prefix ?? "") == "" ? (EndpointsBuilder.TryGetModelo(Opciones.Value.UsersTag, out IEdmModel? m3) ? m3 : null) : (EndpointsBuilder.TryGetModelo(Opciones.Value.ProfilesTag, out IEdmModel? m4) ? m4 : null);
-            // The template is always rebuilt for the singleton, with no check on its prefix.
-            metadataOdata.Template = getTemplate(p_selector, p_controller);
         }
 
+        // The blanket management switch is checked before the per-action switches, so it disables
+        // every action of the controller whatever the finer flags say.
+        if (tipoControlador.IsAssignableTo(typeof(UsuariosController<TUsuario>)))
+        {
+            if (opciones.DisableUserManagement)
+            {
+                context.Action.ApiExplorer.IsVisible = false;
+                context.Action.Selectors.Clear();
+                return true;
+            }
+
+            if (context.Action.ActionName == "PostUsuario" && opciones.DisableUserCreation)
+            {
+                context.Action.ApiExplorer.IsVisible = false;
+                context.Action.Selectors.Clear();
+                return true;
+            }
+
+            if (context.Action.ActionName == "PutUsuario" && opciones.DisableUserEdition)
+            {
+                context.Action.ApiExplorer.IsVisible = false;
+                context.Action.Selectors.Clear();
+                return true;
+            }
+
+            if (context.Action.ActionName == "DeleteUsuario" && opciones.DisableUserDeletion)
+            {
+                context.Action.ApiExplorer.IsVisible = false;
+                context.Action.Selectors.Clear();
+                return true;
+            }
+        }
+
+        // For this and the following controllers one flag disables every action; there are no
+        // per-action switches.
+        if (tipoControlador.IsAssignableTo(typeof(RolesController<TUsuario>)) && opciones.DisableRoleManagement)
+        {
+            context.Action.ApiExplorer.IsVisible = false;
+            context.Action.Selectors.Clear();
+            return true;
+        }
+
+        if (tipoControlador.IsAssignableTo(typeof(RolesUsuarioController<TUsuario>)) && opciones.DisableUserRoleManagement)
+        {
+            context.Action.ApiExplorer.IsVisible = false;
+            context.Action.Selectors.Clear();
+            return true;
+        }
+
+        if (tipoControlador.IsAssignableTo(typeof(AlcancesController<TUsuario>)) && opciones.DisableScopeManagement)
+        {
+            context.Action.ApiExplorer.IsVisible = false;
+            context.Action.Selectors.Clear();
+            return true;
+        }
+
+        if (tipoControlador.IsAssignableTo(typeof(AlcancesUsuarioController<TUsuario>)) && opciones.DisableUserScopeManagement)
+        {
+            context.Action.ApiExplorer.IsVisible = false;
+            context.Action.Selectors.Clear();
+            return true;
+        }
+
+        if (tipoControlador.IsAssignableTo(typeof(AlcancesRolController<TUsuario>)) && opciones.DisableRoleScopeManagement)
+        {
+            context.Action.ApiExplorer.IsVisible = false;
+            context.Action.Selectors.Clear();
+            return true;
+        }
+
+        if (tipoControlador.IsAssignableTo(typeof(PerfilesUsuarioController<TUsuario>)) && opciones.DisableUserProfileManagement)
+        {
+            context.Action.ApiExplorer.IsVisible = false;
+            context.Action.Selectors.Clear();
+            return true;
+        }
+
+        // Cultures and time zones share the user-profile switch, so turning off profile management
+        // also removes these endpoints.
+        if (tipoControlador.IsAssignableTo(typeof(CulturasController<TUsuario>)) && opciones.DisableUserProfileManagement)
+        {
+            context.Action.ApiExplorer.IsVisible = false;
+            context.Action.Selectors.Clear();
+            return true;
+        }
+
+        if (tipoControlador.IsAssignableTo(typeof(ZonasHorariasController<TUsuario>)) && opciones.DisableUserProfileManagement)
+        {
+            context.Action.ApiExplorer.IsVisible = false;
+            context.Action.Selectors.Clear();
+            return true;
+        }
+
+        if (tipoControlador.IsAssignableTo(typeof(AuditoriasController<TUsuario>)) && opciones.DisableAuditManagement)
+        {
+            context.Action.ApiExplorer.IsVisible = false;
+            context.Action.Selectors.Clear();
+            return true;
+        }
+        
+        // Enabled actions return false so the prefix convention, which runs after this one, still
+        // sets up their routes.
+        return false;
     }
 }

@@ -1,30 +1,20 @@
-using System.Linq.Expressions;
+using Microsoft.AspNetCore.Http;
 using Dalrazo.Identity.Modelos.Dominio;
-using Dalrazo.Identity.Modelos.Dtos;
-using Dalrazo.OData.Consultas.FiltrosEntidad;
+using System.Linq.Expressions;
 
-namespace Dalrazo.Identity.Autorizacion.FiltrosEntidad;
-
-/// <summary>
-/// Filtro por defecto, que indica que una entidad para ser válida solo puede estar relacionada con el rol super admin.
-/// </summary>
-public class FiltroRoleScopes<TUser> : EntityFilter<AlcanceRol<TUser>,
-    AlcanceRol<TUser>> where TUser : User<TUser>
+namespace Dalrazo.Identity.Autorizacion.FiltrosEntidad
 {
-    /// <summary>
-    /// Keeps role-scope links that are themselves "SuperAdmin" or whose scope is "SuperAdmin".
-    /// </summary>
-    public override IQueryable<AlcanceRol<TUser>> ApplyFilter(IQueryable<AlcanceRol<TUser>> p_query)
+    public class FiltroRoleScopes<TUser> : FiltroEntidad<RoleScope<TUser>> where TUser : User<TUser>
     {
-        //Rol superAdmin
-        IQueryable<AlcanceRol<TUser>> contextoQuery1 = p_query.Where(role => role.Id == "SuperAdmin");
+        public FiltroRoleScopes(IHttpContextAccessor httpRequest) : base(httpRequest)
+        {
+            // Holding the global view permission turns the filter off. Otherwise a caller with the
+            // "yo" permission sees only scopes of roles they hold, and everyone else sees none.
+            Apply = !PermisosUsuario.HayPermisoGlobal($"{PoliticasIdentity.IDENTITY}.alcances-rol.view");
+            Filter = PermisosUsuario.HayPermisoGlobal($"{PoliticasIdentity.YO_IDENTITY}.alcances-rol.view") ? FiltroYo : FiltroNinguno;
+        }
 
-        var contextoQuery2 = from alcanceRol in p_query
-            join role in _context.Set<Alcance<TUser>>() on alcanceRol.AlcanceId equals role.Id
-            where role.Id == "SuperAdmin"
-            select alcanceRol;
-
-        // Concat keeps duplicates; a row matching both branches appears twice.
-        return contextoQuery1.Concat(contextoQuery2);
+        protected Expression<Func<RoleScope<TUser>, bool>> FiltroNinguno => (e) => false;
+        protected Expression<Func<RoleScope<TUser>, bool>> FiltroYo => (e) => e.Role.Users.Any(u => u.UserId == UserId);
     }
 }

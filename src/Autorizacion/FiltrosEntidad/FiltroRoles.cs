@@ -1,29 +1,20 @@
-using System.Linq.Expressions;
+using Microsoft.AspNetCore.Http;
 using Dalrazo.Identity.Modelos.Dominio;
-using Dalrazo.Identity.Modelos.Dtos;
-using Dalrazo.OData.Consultas.FiltrosEntidad;
+using System.Linq.Expressions;
 
-namespace Dalrazo.Identity.Autorizacion.FiltrosEntidad;
-
-/// <summary>
-/// Filtro por defecto, que indica que una entidad para ser válida solo puede estar relacionada con el rol super admin.
-/// </summary>
-public class FiltroRoles<TUser> : EntityFilter<Rol<TUser>,
-    RolDto<TUser>> where TUser : User<TUser>
+namespace Dalrazo.Identity.Autorizacion.FiltrosEntidad
 {
-    /// <summary>
-    /// Both branches select the "SuperAdmin" role, so the union holds it twice.
-    /// </summary>
-    public override IQueryable<Rol<TUser>> ApplyFilter(IQueryable<Rol<TUser>> p_query)
+    public class FiltroRoles<TUser> : FiltroEntidad<Role<TUser>> where TUser : User<TUser>
     {
-        //Rol superAdmin
-        IQueryable<Rol<TUser>> contextoQuery1 = p_query.Where(role => role.Id == "SuperAdmin");
+        public FiltroRoles(IHttpContextAccessor httpRequest) : base(httpRequest)
+        {
+            // Holding the global view permission turns the filter off. Otherwise a caller with the
+            // "yo" permission sees only roles they belong to, and everyone else sees nothing.
+            Apply = !PermisosUsuario.HayPermisoGlobal($"{PoliticasIdentity.IDENTITY}.roles.view");
+            Filter = PermisosUsuario.HayPermisoGlobal($"{PoliticasIdentity.YO_IDENTITY}.roles.view") ? FiltroYo : FiltroNinguno;
+        }
 
-        var contextoQuery2 = from role1 in p_query
-            join role in _context.Set<Rol<TUser>>() on role1.Id equals role.Id
-            where role.Id == "SuperAdmin"
-            select role1;
-
-        return contextoQuery1.Concat(contextoQuery2);
+        protected Expression<Func<Role<TUser>, bool>> FiltroNinguno => (e) => false;
+        protected Expression<Func<Role<TUser>, bool>> FiltroYo => (e) => e.Users.Any(u => u.UserId == UserId);
     }
 }

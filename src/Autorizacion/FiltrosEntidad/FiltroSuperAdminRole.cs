@@ -1,18 +1,19 @@
+using Microsoft.AspNetCore.Http;
 using Dalrazo.Identity.Modelos.Dominio;
-using Dalrazo.OData.Consultas.FiltrosEntidad;
+using System.Linq.Expressions;
 
-namespace Dalrazo.Identity.Autorizacion.FiltrosEntidad;
-
-/// <summary>
-/// Filtro por defecto, que indica que una entidad para ser válida solo puede estar relacionada con el rol super admin.
-/// </summary>
-public class FiltroSuperAdminRole<TUser> : EntityFilter<Rol<TUser>> where TUser : User<TUser>
+namespace Dalrazo.Identity.Autorizacion.FiltrosEntidad
 {
-    /// <summary>
-    /// Restricts the role set to the single "SuperAdmin" id.
-    /// </summary>
-    public override IQueryable<Rol<TUser>> ApplyFilter(IQueryable<Rol<TUser>> p_query)
+    public class FiltroSuperAdminRole<TUser> : FiltroEntidad<Role<TUser>> where TUser : User<TUser>
     {
-        return p_query.Where(role => role.Id == "SuperAdmin");
+        public FiltroSuperAdminRole(IHttpContextAccessor httpRequest) : base(httpRequest)
+        {
+            // Anyone who is not a global SuperAdministrador cannot see the SuperAdministrador role
+            // itself.
+            Apply = !Roles.HayRolGlobal("SuperAdministrador");
+            Filter = Filtro;
+        }
+
+        protected Expression<Func<Role<TUser>, bool>> Filtro => (e) => e.Name != "SuperAdministrador";
     }
 }

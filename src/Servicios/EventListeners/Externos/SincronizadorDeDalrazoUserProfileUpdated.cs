@@ -1,136 +1,117 @@
-using Microsoft.AspNetCore.Identity;
-using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
+using Microsoft.EntityFrameworkCore;
+using Dalrazo.Eventos;
+using Dalrazo.Eventos.Servicios.EventListeners.Externos;
 using Dalrazo.Identity.Configuraciones;
+using Dalrazo.Identity.Eventos.DalrazoIdp;
 using Dalrazo.Identity.Modelos.Dominio;
-using Dalrazo.Identity.Modelos.Dtos.EventArgs;
-using Dalrazo.OData.Eventos;
 using Dalrazo.Identity.Servicios.Dominio;
-using Dalrazo.Identity.Brokers.BasesDeDatos;
-using Dalrazo.Identity.Modelos.Dtos;
-using ErrorOr;
+using Dalrazo.Mvc.Servicios.Logs;
+using System;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
 
-
-namespace Dalrazo.Identity.Servicios.EventListeners.Externos;
-
-/// <summary>
-/// Listener que sincroniza el evento proveniente de DalrazoUserProfileUpdated (Identity externo)
-/// y actualiza el perfil de un usuario en el Identity propio de Dalrazo.
-/// </summary>
-/// <typeparam name="TUser"></typeparam>
-public class SincronizadorDeDalrazoUserProfileUpdated<TUser> : BackgroundService
-    where TUser : User<TUser>, new()
+namespace Dalrazo.Identity.Servicios.EventListeners.Externos
 {
     /// <summary>
-    /// Applies a DalrazoUserProfileUpdated event to the local profile, creating the profile when
-    /// it is missing.
+    /// Applies profile updates from the external identity event to the local user profile of TUser.
     /// </summary>
-    private readonly IPublicadorEventos _publicadorNotificaciones;
-    private readonly IOptions<OpcionesDeEventosDalrazoIdentity> _opciones;
-    private readonly IdentityOptions _opcionesIdentity;
-    private readonly IUserStore<TUser> _userStore;
-    private readonly IServicioUsers<TUser> _servicioUsers;
-    private readonly IBrokerBaseDeDatos<TUser> _broker;
-
-    public SincronizadorDeDalrazoUserProfileUpdated(
-        IPublicadorEventos p_publicadorNotificaciones,
-        IOptions<OpcionesDeEventosDalrazoIdentity> p_opciones,
-        IOptions<IdentityOptions> p_opcionesIdentity,
-        IUserStore<TUser> p_userStore,
-        IServicioUsers<TUser> p_servicioUsers,
-        IBrokerBaseDeDatos<TUser> p_broker
-    )
+    public class SincronizadorDeDalrazoUserProfileUpdated<TUser> : BaseEventListener<EventoDalrazoUserProfileUpdated>
+        where TUser : User<TUser>
     {
-        _publicadorNotificaciones = p_publicadorNotificaciones;
-        _opciones = p_opciones;
-        _opcionesIdentity = p_opcionesIdentity.Value;
-        _userStore = p_userStore;
-        _servicioUsers = p_servicioUsers;
-        _broker = p_broker;
-    }
+        private readonly IOptions<OpcionesDeEventosDalrazoIdentity> _opcionesEventos;
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
-    {
-        try
+        public SincronizadorDeDalrazoUserProfileUpdated(
+            IBrokerEventosExternos brokerEventos,
+            IServiceProvider servicios,
+            IServicioLogs logs,
+            IOptions<OpcionesDeEventosDalrazoIdentity> opcionesEventos
+        )
+        : base(brokerEventos, servicios, logs)
         {
-            // The role argument is received but not used by either callback.
-            await _publicadorNotificaciones.Suscribe<Role<TUser>, PerfilUsuario<TUser>>(
-                _opciones.Value.EsDalrazoIdentity
-                    ? async (sender, role, userProfile) => 
-                    {
-                        // GestionarEntidad wraps the read-modify-write; any error becomes a single
-                        // Failure.
-                        ErrorOr<Success> result = await _broker.GestionarEntidad(
-                            async () =>
-                            {
-                                // The profile is created first if absent, so events for a user
-                                // with no profile still apply.
-                                ErrorOr<PerfilUsuario<TUser>> userProfileTarea = await _userStore.GetOrCreateUserProfileAsync(userProfile.IdUsuario);
-                                if (userProfileTarea.IsError)
-                                {
-                                    return Error.Failure(description: String.Concat(userProfileTarea.Errors.Select(e => e.Description)));
-                                }
-
-                                PerfilUsuario<TUser> userProfileBb = userProfileTarea.Value;
-                                // Only these four fields are copied; anything else on the incoming
-                                // profile is ignored.
-                                userProfileBb.Sexo = userProfile.Sexo;
-                                userProfileBb.IdCultura = userProfile.IdCultura;
-                                userProfileBb.IdZonaHoraria = userProfile.IdZonaHoraria;
-                                userProfileBb.EsPrivado = userProfile.EsPrivado;
-
-                                ErrorOr<PerfilUsuario<TUser>> result = await _userStore.UpdateUserProfileAsync(userProfileBb);
-
-                                // Error descriptions are concatenated without a separator.
-                                return result.IsError ? Error.Failure(description: String.Concat(result.Errors.Select(e => e.Description))) : new Success();
-                            }
-                        );
- 
-                        (sender as ContextoDeEvento)?.CompletarTarea(
-                            result.IsError
-                                ? $"[{result.FirstError.Description}]"
-                                : null
-                        );
-                    }
-                    : async (sender, role, userProfile) => 
-                    {
-                        // Identical to the other branch; the flag does not change profile
-                        // handling.
-                        ErrorOr<Success> result = await _broker.GestionarEntidad(
-                            async () =>
-                            {
-                                ErrorOr<PerfilUsuario<TUser>> userProfileTarea = await _userStore.GetOrCreateUserProfileAsync(userProfile.IdUsuario);
-                                if (userProfileTarea.IsError)
-                                {
-                                    return Error.Failure(description: String.Concat(userProfileTarea.Errors.Select(e => e.Description)));
-                                }
-
-                                PerfilUsuario<TUser> userProfileBb = userProfileTarea.Value;
-                                userProfileBb.Sexo = userProfile.Sexo;
-                                userProfileBb.IdCultura = userProfile.IdCultura;
-                                userProfileBb.IdZonaHoraria = userProfile.IdZonaHoraria;
-                                userProfileBb.EsPrivado = userProfile.EsPrivado;
-
-                                ErrorOr<PerfilUsuario<TUser>> result = await _userStore.UpdateUserProfileAsync(userProfileBb);
-
-                                return result.IsError ? Error.Failure(description: String.Concat(result.Errors.Select(e => e.Description))) : new Success();
-                            }
-                        );
-               
-                        (sender as ContextoDeEvento)?.CompletarTarea(
-                            result.IsError
-                                ? $"[{result.FirstError.Description}]"
-                                : null
-                        );
-                    },
-                typeof(EventArgsDalrazoUserProfileUpdatedData)
-            );
+            _opcionesEventos = opcionesEventos;
         }
-        catch (Exception e)
+
+        protected override async Task ExecuteAsync(EventoRecibido<EventoDalrazoUserProfileUpdated> eventoRecibido, IServiceProvider serviceProvider, CancellationToken cancellationToken)
         {
-            // Startup errors are written to the console and rethrown.
-            Console.WriteLine(e + "Error al iniciar el SincronizadorDeDalrazoUserProfileUpdated");
-            throw;
+            var evento = eventoRecibido.Contenido;
+
+            // Services are resolved from the provider passed to each execution, not from the
+            // constructor, so every event uses the scoped services of that provider.
+            var servicioUserProfiles = serviceProvider.GetRequiredService<IServicioUserProfiles<TUser>>();
+
+            //
+            // Obtengo el userId correspondiente al user profile del evento, buscando el Login vinculado al usuario del evento
+            //
+            var servicioUsers = serviceProvider.GetRequiredService<IServicioUsers<TUser>>();
+            // When EsDalrazoIdentity is set, the event's user id is already a local user id.
+            // Otherwise it is resolved through the external login whose provider is "dalrazo" and
+            // whose provider key equals that id.
+            var userId = _opcionesEventos.Value.EsDalrazoIdentity
+                ? evento.DalrazoIdentityUserId
+                : await servicioUsers
+                    .GetUsers()
+                    .Where(u => u.Logins.Any(l => l.LoginProvider == "dalrazo" && l.ProviderKey == evento.DalrazoIdentityUserId))
+                    .Select(u => u.Id)
+                    .FirstOrDefaultAsync(cancellationToken)
+                    .ConfigureAwait(false);
+
+            // A null userId means no local user is linked to the event's user, so the event is
+            // ignored without an error.
+            if (userId != null)
+            {
+                //
+                // Obtengo el user profile
+                //
+                var userProfile = await servicioUserProfiles
+                        .GetUserProfiles()
+                        .Where(p => p.UserId == userId)
+                        .FirstOrDefaultAsync(cancellationToken)
+                        .ConfigureAwait(false);
+
+                if (userProfile == null)
+                {
+                    // Every resolved user must have a profile; throwing here fails the event
+                    // handling instead of creating a profile.
+                    throw new InvalidOperationException($"No se encontró el perfil de usuario para el usuario con Id '{userId}'");
+                }
+
+                // The profile is saved only when at least one of the eleven fields differs, so a
+                // repeated or unchanged event causes no write.
+                if (userProfile.PublicProfile != evento.PublicProfile
+                || userProfile.Email != evento.Email
+                || userProfile.PhoneNumber != evento.PhoneNumber
+                || userProfile.TimeZone != evento.TimeZone
+                || userProfile.Culture != evento.Culture
+                || userProfile.Name != evento.Name
+                || userProfile.Surname != evento.Surname
+                || userProfile.Gender != evento.Gender
+                || userProfile.Avatar != evento.Avatar
+                || userProfile.Organization != evento.Organization
+                || userProfile.JobTitle != evento.JobTitle)
+                {
+                    //
+                    // Actualizo el user profile.
+                    //
+                    userProfile.PublicProfile = evento.PublicProfile;
+                    // All fields are copied, not just the differing ones, so the stored profile
+                    // ends up equal to the event, including any null values the event carries.
+                    userProfile.Email = evento.Email;
+                    userProfile.PhoneNumber = evento.PhoneNumber;
+                    userProfile.TimeZone = evento.TimeZone;
+                    userProfile.Culture = evento.Culture;
+                    userProfile.Name = evento.Name;
+                    userProfile.Surname = evento.Surname;
+                    userProfile.Gender = evento.Gender;
+                    userProfile.Avatar = evento.Avatar;
+                    userProfile.Organization = evento.Organization;
+                    userProfile.JobTitle = evento.JobTitle;
+                    userProfile = await servicioUserProfiles.UpdateUserProfileAsync(userProfile, cancellationToken).ConfigureAwait(false);
+                }
+            }
         }
     }
 }

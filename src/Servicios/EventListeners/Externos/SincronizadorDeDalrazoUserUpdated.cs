@@ -1,101 +1,109 @@
-using Microsoft.AspNetCore.Identity;
-using Microsoft.Extensions.Hosting;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Dalrazo.Identity.Configuraciones;
+using Dalrazo.Identity.Eventos.DalrazoIdp;
 using Dalrazo.Identity.Modelos.Dominio;
-using Dalrazo.Identity.Modelos.Dtos.EventArgs;
-using Dalrazo.OData.Eventos;
 using Dalrazo.Identity.Servicios.Dominio;
+using Dalrazo.Eventos;
+using Dalrazo.Eventos.Servicios.EventListeners.Externos;
+using Dalrazo.Mvc.Servicios.Logs;
 
-
-namespace Dalrazo.Identity.Servicios.EventListeners.Externos;
-
-/// <summary>
-/// Listener que sincroniza el evento proveniente de DalrazoUserUpdated (Identity externo)
-/// y actualiza o crea un usuario en el Identity propio de Dalrazo.
-/// </summary>
-/// <typeparam name="TUser"></typeparam>
-public class SincronizadorDeDalrazoUserUpdated<TUser> : BackgroundService
-    where TUser : User<TUser>, new()
+namespace Dalrazo.Identity.Servicios.EventListeners.Externos
 {
     /// <summary>
-    /// Upserts the local user for each DalrazoUserUpdated event, creating it when the id is
-    /// unknown.
+    /// Keeps the local user store in step with "user updated" events, matching by external login or
+    /// e-mail.
     /// </summary>
-    private readonly IPublicadorEventos _publicadorNotificaciones;
-    private readonly IOptions<OpcionesDeEventosDalrazoIdentity> _opciones;
-    private readonly IdentityOptions _opcionesIdentity;
-    private readonly IUserStore<TUser> _userStore;
-    private readonly IServicioUsers<TUser> _servicioUsers;
-
-    public SincronizadorDeDalrazoUserUpdated(
-        IPublicadorEventos p_publicadorNotificaciones,
-        IOptions<OpcionesDeEventosDalrazoIdentity> p_opciones,
-        IOptions<IdentityOptions> p_opcionesIdentity,
-        IUserStore<TUser> p_userStore,
-        IServicioUsers<TUser> p_servicioUsers
-    )
+    public class SincronizadorDeDalrazoUserUpdated<TUser> : BaseEventListener<EventoDalrazoUserUpdated> where TUser : User<TUser>, new()
     {
-        _publicadorNotificaciones = p_publicadorNotificaciones;
-        _opciones = p_opciones;
-        _opcionesIdentity = p_opcionesIdentity.Value;
-        _userStore = p_userStore;
-        _servicioUsers = p_servicioUsers;
-    }
+        private readonly IOptions<OpcionesDeEventosDalrazoIdentity> _opcionesEventos;
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
-    {
-        try
+        public SincronizadorDeDalrazoUserUpdated(IBrokerEventosExternos brokerEventos, IServiceProvider servicios, IServicioLogs logs, IOptions<OpcionesDeEventosDalrazoIdentity> opcionesEventos)
+            : base(brokerEventos, servicios, logs)
         {
-            await _publicadorNotificaciones.Suscribe<TUser>(
-                _opciones.Value.EsDalrazoIdentity
-                    ? async (sender, user) => 
-                    {
-                        IdentityResult result;
-                        // Check then write is not atomic: two events for the same new id can both
-                        // attempt CreateAsync.
-                        if (!await _servicioUsers.AnyAsync(u => u.Id == user.Id, p_cancellationToken: CancellationToken.None))
-                        {
-                            result = await _userStore.CreateAsync(user, stoppingToken);
-                        }
-                        else
-                        {
-                            result = await _userStore.UpdateAsync(user, stoppingToken);
-                        }
-
-                        (sender as ContextoDeEvento)?.CompletarTarea(
-                            !result.Succeeded
-                                ? $"[{String.Join(", ", result.Errors.Select(e => e.Description))}]"
-                                : null
-                        );
-                    }
-                    : async (sender, user) => 
-                    {
-                        IdentityResult result;
-                        // Same upsert as the other branch, using the default cancellation token.
-                        if (!await _servicioUsers.AnyAsync(u => u.Id == user.Id))
-                        {
-                            result = await _userStore.CreateAsync(user, stoppingToken);
-                        }
-                        else
-                        {
-                            result = await _userStore.UpdateAsync(user, stoppingToken);
-                        }
-
-                        (sender as ContextoDeEvento)?.CompletarTarea(
-                            !result.Succeeded
-                                ? $"[{String.Join(", ", result.Errors.Select(e => e.Description))}]"
-                                : null
-                        );
-                    },
-                typeof(EventArgsDalrazoUserUpdatedData)
-            );
+            _opcionesEventos = opcionesEventos;
         }
-        catch (Exception e)
+
+        protected async override Task ExecuteAsync(EventoRecibido<EventoDalrazoUserUpdated> eventoRecibido, IServiceProvider serviceProvider, CancellationToken cancellationToken)
         {
-            // Rethrown, so a failed subscription does not leave the service running without a listener.
-            Console.WriteLine(e + "Error al iniciar el SincronizadorDeDalrazoUserUpdated");
-            throw;
+            var evento = eventoRecibido.Contenido;
+            // Outside the central service, the external id is the only key for the "dalrazo"
+            // login, so an event without it is ignored.
+            if(evento.DalrazoIdentityUserId == null && _opcionesEventos.Value.EsDalrazoIdentity == false)
+            {
+                return;
+            }
+            var _servicioUsers = serviceProvider.GetRequiredService<IServicioUsers<TUser>>();
+            TUser? user = null;
+            if(_opcionesEventos.Value.EsDalrazoIdentity)
+            {
+                // Inside the central service the event id is a local user id; without it the user
+                // is looked up by normalized e-mail, compared in upper case.
+                user = evento.DalrazoIdentityUserId == null ? await _servicioUsers.GetUsers().FirstOrDefaultAsync(u => u.NormalizedEmail == evento.Email.ToUpper(), cancellationToken).ConfigureAwait(false) : await _servicioUsers.GetUserAsync(evento.DalrazoIdentityUserId).ConfigureAwait(false);
+            } else
+            {
+                // Logins are loaded so the check below can see whether the "dalrazo" link already
+                // exists without another query.
+                user = await _servicioUsers.GetUsers().Include(u => u.Logins).FirstOrDefaultAsync(u => u.Logins.Any(l => l.LoginProvider == "dalrazo" && l.ProviderKey == evento.DalrazoIdentityUserId), cancellationToken).ConfigureAwait(false);
+                if(user == null)
+                {
+                    // Falls back to e-mail so a user created locally before the first event is
+                    // linked instead of duplicated.
+                    user = await _servicioUsers.GetUsers().Include(u => u.Logins).FirstOrDefaultAsync(u => u.NormalizedEmail == evento.Email.ToUpper(), cancellationToken).ConfigureAwait(false);
+                }
+            }
+            if (user == null)
+            {
+                user = new TUser()
+                {
+                    Email = evento.Email,
+                    EmailConfirmed = evento.EmailConfirmed,
+                    UserName = evento.UserName,
+                    PhoneNumber = evento.PhoneNumber,
+                    PhoneNumberConfirmed = evento.PhoneNumberConfirmed,
+                    LockoutEnabled = evento.LockoutEnabled,
+
+                };
+                // The login is attached to the new user so both are saved by the same create call.
+                if(_opcionesEventos.Value.EsDalrazoIdentity == false)
+                {
+                    var login = new UserLogin<TUser>
+                    {
+                        LoginProvider = "dalrazo",
+                        ProviderKey = evento.DalrazoIdentityUserId,
+                        ProviderDisplayName = "Dalrazo Identity",
+                        UserId = user.Id,
+                        User = user
+                    };
+                    user.Logins = new List<UserLogin<TUser>>() { login };
+                }
+                user = await _servicioUsers.CreateUserAsync(user, cancellationToken).ConfigureAwait(false);
+            } else
+            {
+                // When the user was found by e-mail rather than by login, it has no "dalrazo"
+                // login yet, so one is created here; otherwise a later event for the same user
+                // could not be matched by login.
+                if (_opcionesEventos.Value.EsDalrazoIdentity == false && user.Logins.Any(l => l.LoginProvider == "dalrazo" && l.ProviderKey == evento.DalrazoIdentityUserId) == false)
+                {
+                    await serviceProvider.GetRequiredService<IServicioUserLogins<TUser>>().CreateUserLoginAsync(new UserLogin<TUser>
+                    {
+                        UserId = user.Id,
+                        LoginProvider = "dalrazo",
+                        ProviderKey = evento.DalrazoIdentityUserId,
+                        ProviderDisplayName = "Dalrazo Identity",
+                    }, default).ConfigureAwait(false);
+                }
+                // The event always overwrites these fields, even when it carries empty values.
+                user.Email = evento.Email;
+                user.EmailConfirmed = evento.EmailConfirmed;
+                user.UserName = evento.UserName;
+                user.PhoneNumber = evento.PhoneNumber;
+                user.PhoneNumberConfirmed = evento.PhoneNumberConfirmed;
+                user.LockoutEnabled = evento.LockoutEnabled;
+                user = await _servicioUsers.UpdateUserAsync(user, cancellationToken).ConfigureAwait(false);
+
+            }
         }
     }
 }

@@ -1,75 +1,86 @@
-using Microsoft.Extensions.Hosting;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using Dalrazo.Eventos;
+using Dalrazo.Eventos.Servicios.EventListeners.Internos;
 using Dalrazo.Identity.Configuraciones;
+using Dalrazo.Identity.Eventos;
+using Dalrazo.Identity.Eventos.DalrazoIdp;
 using Dalrazo.Identity.Modelos.Dominio;
-using Dalrazo.Identity.Modelos.Dtos.EventArgs;
-using Dalrazo.OData.Eventos;
-using ErrorOr;
-
+using Dalrazo.Identity.Servicios.Dominio;
+using Dalrazo.Mvc.Servicios.Logs;
 
 namespace Dalrazo.Identity.Servicios.EventListeners.Internos;
 
 /// <summary>
-/// Listener que publica el evento DalrazoUserProfileUpdated para que sea consumido (escuchado) por aplicaciones externas a Dalrazo.
+/// Forwards internal profile-update events to the external bus, addressed to the user's account at
+/// the central identity provider.
 /// </summary>
-/// <typeparam name="TUser"></typeparam>
-public class PublicadorDeDalrazoUserProfileUpdated<TUser> : BackgroundService
-    where TUser : User<TUser>, new()
+public class PublicadorDeDalrazoUserProfileUpdated<TUser>
+    : BaseEventListener<EventoUserProfileUpdated>
+    where TUser : User<TUser>
 {
-    /// <summary>
-    /// Publishes profile changes as DalrazoUserProfileUpdated; only the profile is sent as
-    /// payload, not the role.
-    /// </summary>
-    private readonly IPublicadorEventos _publicadorNotificaciones;
-    private readonly IOptions<OpcionesDeEventosDalrazoIdentity> _opciones;
+    private readonly IOptions<OpcionesDeEventosDalrazoIdentity> _opcionesEventos;
 
-    public PublicadorDeDalrazoUserProfileUpdated(
-        IPublicadorEventos p_publicadorNotificaciones,
-        IOptions<OpcionesDeEventosDalrazoIdentity> p_opcionesIdentity
-    )
+    public PublicadorDeDalrazoUserProfileUpdated(IBrokerEventosInternos brokerEventos
+        , IServiceProvider servicios
+        , IServicioLogs logs
+        , IOptions<OpcionesDeEventosDalrazoIdentity> opcionesEventos)
+        : base(brokerEventos, servicios, logs)
     {
-        _publicadorNotificaciones = p_publicadorNotificaciones;
-        _opciones = p_opcionesIdentity;
+        _opcionesEventos = opcionesEventos;
     }
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    protected override async Task ExecuteAsync(EventoRecibido<EventoUserProfileUpdated> eventoRecibido,
+        IServiceProvider serviceProvider, CancellationToken cancellationToken)
     {
-        try
-        {
-            // Skipped when acting as the directory.
-            if (!_opciones.Value.EsDalrazoIdentity)
-            {
-                await _publicadorNotificaciones.Suscribe<Role<TUser>, PerfilUsuario<TUser>>(
-                    async (sender, role, userProfile) => 
-                    {
-                        // The role argument is dropped; the payload is the profile only.
-                        ErrorOr<Task> r = await _publicadorNotificaciones.PublicarAsync(
-                            EventoDeDalrazoIdentity.UserProfileUpdated,
-                            payload: userProfile,
-                            token: stoppingToken
-                        );
-                        if (!r.IsError)
-                        {
-                            ErrorOr<(Task, Task?)> result = await r.Value;
-                            (sender as ContextoDeEvento)?.CompletarTarea(result.IsError
-                                ? $"[{String.Join(", ", result.Errors.Select(e => e.Description))}]"
-                                : null
-                            );
-                        }
-                        else
-                        {
-                            (sender as ContextoDeEvento)?.CompletarTarea($"[{String.Join(", ", r.Errors.Select(e => e.Description))}]");
-                        }
+        var evento = eventoRecibido.Contenido;
+        // Services are resolved from the per-execution provider rather than held as fields, so
+        // scoped services such as the user store come from that scope.
+        var busEventos = serviceProvider.GetRequiredService<IBrokerEventosExternos>();
+        var servicioUsers = serviceProvider.GetRequiredService<IServicioUsers<TUser>>();
 
-                    },
-                    typeof(EventArgs)
-                );
-            }
-        }
-        catch (Exception e)
+        string? userDestinoId;
+
+        // When this service is itself the central provider, the local user id already identifies
+        // the account there, so no lookup is needed.
+        if (_opcionesEventos.Value.EsDalrazoIdentity)
         {
-            Console.WriteLine(e + "Error al iniciar el PublicadorDeDalrazoUserProfileUpdated");
-            throw;
+            userDestinoId = evento.UserId;
+        }
+        else
+        {
+            // Outside the central provider, the target id is the provider key of the user's
+            // "dalrazo" external login; FirstOrDefaultAsync yields null when the user has no such
+            // login or does not exist.
+            userDestinoId = await servicioUsers.GetUsers()
+                .Where(u => u.Id == evento.UserId)
+                .SelectMany(u => u.Logins)
+                .Where(l => l.LoginProvider == "dalrazo")
+                .Select(u => u.ProviderKey)
+                .FirstOrDefaultAsync(cancellationToken)
+                .ConfigureAwait(false);
+        }
+        
+        // A null target means no linked account, so nothing is published.
+        if (userDestinoId != null)
+        {
+            await busEventos.PublishAsync(new EventoDalrazoUserProfileUpdated
+                {
+                    DalrazoIdentityUserId = userDestinoId,
+                    PublicProfile = evento.PublicProfile,
+                    Email = evento.Email,
+                    PhoneNumber = evento.PhoneNumber,
+                    TimeZone = evento.TimeZone,
+                    Culture = evento.Culture,
+                    Name = evento.Name,
+                    Surname = evento.Surname,
+                    Gender = evento.Gender,
+                    Avatar = evento.Avatar,
+                    JobTitle = evento.JobTitle,
+                    Organization = evento.Organization
+                })
+                .ConfigureAwait(false);
         }
     }
 }
