@@ -820,7 +820,7 @@ public static class ConfiguracionesIdentity
 
             // CuentaExterna
             EntityTypeConfiguration cuentaExternaTipo = builder.AddEntityType(typeof(Identity.Modelos.Dtos.CuentaExterna<TUsuario>));
-            cuentaExternaTipo.Name = $"CuentaExterna";
+            cuentaExternaTipo.Name = "CuentaExterna";
             cuentaExternaTipo.Namespace = NAMESPACE;
             // Composite key: an external account is unique per user and provider pair.
             builder.EntityType<Identity.Modelos.Dtos.CuentaExterna<TUsuario>>().HasKey(c => new { c.IdUsuario, c.IdProveedor });
@@ -1114,13 +1114,13 @@ public static class ConfiguracionesIdentity
                             nombre = prefijo[i];
                             // Segment names must be unique within NAMESPACE, because each one is
                             // added as a schema type.
-                            EdmComplexType ttTipoNavegacion = new EdmComplexType(NAMESPACE, CultureInfo.InvariantCulture.TextInfo.ToTitleCase(nombre));
-                            ((EdmModel)modelo).AddElement(ttTipoNavegacion);
-                            enTipoPadre.AddProperty(new EdmStructuralProperty(enTipoPadre, nombre.ToLower(), new EdmComplexTypeReference(ttTipoNavegacion, false)));
+                            EdmComplexType enTipoNavegacion = new EdmComplexType(NAMESPACE, CultureInfo.InvariantCulture.TextInfo.ToTitleCase(nombre));
+                            ((EdmModel)modelo).AddElement(enTipoNavegacion);
+                            enTipoPadre.AddProperty(new EdmStructuralProperty(enTipoPadre, nombre.ToLower(), new EdmComplexTypeReference(enTipoNavegacion, false)));
                             
                             // After the loop, the final segment's type holds the entity
                             // navigations.
-                            enTipoPadre = ttTipoNavegacion;
+                            enTipoPadre = enTipoNavegacion;
                         }
                         
                         // Complemento
