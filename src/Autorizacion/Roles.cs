@@ -53,12 +53,11 @@ namespace Dalrazo.Identity.Autorizacion
             return false;
         }
         /// <summary>
-        /// The first argument is a role name, even though the parameter is called permisoId. This
-        /// returns true only if at least one entity of that type matches.
+        /// Returns true only if at least one entity of that type holds the role.
         /// </summary>
-        public bool HayRolesDeEntidad(string permisoId, string entidadTipo, out string[] idsEntidad)
+        public bool HayRolesDeEntidad(string rol, string entidadTipo, out string[] idsEntidad)
         {
-            if (_rolesDeEntidad.TryGetValue(permisoId, out var idsEntidades))
+            if (_rolesDeEntidad.TryGetValue(rol, out var idsEntidades))
             {
                 idsEntidad = idsEntidades.Where(e => e.EntidadTipo == entidadTipo).Select(e => e.EntidadId).ToArray();
                 return idsEntidad.Length > 0;
