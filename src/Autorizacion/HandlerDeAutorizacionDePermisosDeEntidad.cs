@@ -73,8 +73,8 @@ namespace Dalrazo.Identity.Autorizacion {
 					return false;
 				} else {
 					// The direct match returns true as soon as HayPermisoDeEntidad does. The
-					// hayPermisoDirecto out value is not checked here.
-					if (permisos.HayPermisoDeEntidad(permisoRequerido.id, entidad.Tipo, entidad.Id, out var hayPermisoDirecto)) {
+					// heredableDirecto out value is not checked here.
+					if (permisos.HayPermisoDeEntidad(permisoRequerido.id, entidad.Tipo, entidad.Id, out var heredableDirecto)) {
 						// Revisamos si hay permiso para esta entidad
 						return true;
 					} else {
@@ -88,8 +88,8 @@ namespace Dalrazo.Identity.Autorizacion {
 								permisoRequerido.id,
 								ancestro.Tipo,
 								ancestro.Id,
-								out var hayPermiso)) {
-								if (hayPermiso) {
+								out var heredable)) {
+								if (heredable) {
 									return true;
 								}
 							}
