@@ -168,13 +168,13 @@ public class CasosDeUsoAlcancesRol<TUsuario, TUser>
         // base class is classified by that arm. Validation failures wrapped in
         // ExcepcionDeValidacion are rewrapped by inner type so the original exception stays
         // attached; anything unrecognised is reported as a service exception.
-        Exception excepcion = exception switch
+        return exception switch
         {
             ExcepcionDeModelo => this.CreaYRegistraExcepcionDeValidacion(exception),
-            ExcepcionDeValidacion exception1 => exception1.InnerException switch
+            ExcepcionDeValidacion excepcionDeValidacion => excepcionDeValidacion.InnerException switch
             {
-                ExcepcionModeloNoValido exception2 => this.CreaYRegistraExcepcionDeValidacion(
-                        new ExcepcionModeloNoValido(exception2.Errores, exception)),
+                ExcepcionModeloNoValido excepcionModelo => this.CreaYRegistraExcepcionDeValidacion(
+                        new ExcepcionModeloNoValido(excepcionModelo.Errores, exception)),
                 ExcepcionModeloNoExiste => this.CreaYRegistraExcepcionDeValidacion(
                         new ExcepcionModeloNoExiste(exception)),
                 ExcepcionModeloYaExiste => this.CreaYRegistraExcepcionDeValidacion(
@@ -185,7 +185,6 @@ public class CasosDeUsoAlcancesRol<TUsuario, TUser>
             ExcepcionDeDependencia => this.CreaYRegistraExcepcionDeDependencia(exception),
             _ => this.CreaYRegistraExcepcionDeServicio(exception)
         };
-        return excepcion;
     }
 
     /// <summary>

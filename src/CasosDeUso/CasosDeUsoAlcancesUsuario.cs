@@ -164,13 +164,13 @@ public class CasosDeUsoAlcancesUsuario<TUsuario, TUser>
         // base class is classified by that arm. Validation failures inside ExcepcionDeValidacion
         // are rewrapped by inner type and keep the original as cause; unknown exceptions become
         // service exceptions.
-        Exception excepcion = exception switch
+        return exception switch
         {
             ExcepcionDeModelo => this.CreaYRegistraExcepcionDeValidacion(exception),
-            ExcepcionDeValidacion exception1 => exception1.InnerException switch
+            ExcepcionDeValidacion excepcionDeValidacion => excepcionDeValidacion.InnerException switch
             {
-                ExcepcionModeloNoValido exception2 => this.CreaYRegistraExcepcionDeValidacion(
-                        new ExcepcionModeloNoValido(exception2.Errores, exception)),
+                ExcepcionModeloNoValido excepcionModelo => this.CreaYRegistraExcepcionDeValidacion(
+                        new ExcepcionModeloNoValido(excepcionModelo.Errores, exception)),
                 ExcepcionModeloNoExiste => this.CreaYRegistraExcepcionDeValidacion(
                         new ExcepcionModeloNoExiste(exception)),
                 ExcepcionModeloYaExiste => this.CreaYRegistraExcepcionDeValidacion(
@@ -181,7 +181,6 @@ public class CasosDeUsoAlcancesUsuario<TUsuario, TUser>
             ExcepcionDeDependencia => this.CreaYRegistraExcepcionDeDependencia(exception),
             _ => this.CreaYRegistraExcepcionDeServicio(exception)
         };
-        return excepcion;
     }
 
     /// <summary>
