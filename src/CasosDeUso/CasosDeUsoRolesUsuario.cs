@@ -129,17 +129,17 @@ public class CasosDeUsoRolesUsuario<TUsuario, TUser> : ICasosDeUsoRolesUsuario<T
     private Exception TratarExcepcion(Exception exception) =>
         exception switch
         {
-            ExcepcionDeModelo => ExtensionesServicios.CreaYRegistraExcepcionDeValidacion<CasosDeUsoRolesUsuario<TUsuario, TUser>>(this, exception),
+            ExcepcionDeModelo => this.CreaYRegistraExcepcionDeValidacion(exception),
             ExcepcionDeValidacion ev when ev.InnerException is ExcepcionModeloNoValido e =>
-                ExtensionesServicios.CreaYRegistraExcepcionDeValidacion<CasosDeUsoRolesUsuario<TUsuario, TUser>>(this, new ExcepcionModeloNoValido(e.Errores, exception)),
+                this.CreaYRegistraExcepcionDeValidacion(new ExcepcionModeloNoValido(e.Errores, exception)),
             ExcepcionDeValidacion ev when ev.InnerException is ExcepcionModeloNoExiste =>
-                ExtensionesServicios.CreaYRegistraExcepcionDeValidacion<CasosDeUsoRolesUsuario<TUsuario, TUser>>(this, new ExcepcionModeloNoExiste(exception)),
+                this.CreaYRegistraExcepcionDeValidacion(new ExcepcionModeloNoExiste(exception)),
             ExcepcionDeValidacion ev when ev.InnerException is ExcepcionModeloYaExiste =>
-                ExtensionesServicios.CreaYRegistraExcepcionDeValidacion<CasosDeUsoRolesUsuario<TUsuario, TUser>>(this, new ExcepcionModeloYaExiste(exception)),
-            ExcepcionDeValidacion => ExtensionesServicios.CreaYRegistraExcepcionDeValidacion<CasosDeUsoRolesUsuario<TUsuario, TUser>>(this, exception),
-            ExcepcionDeServicio => ExtensionesServicios.CreaYRegistraExcepcionDeDependencia<CasosDeUsoRolesUsuario<TUsuario, TUser>>(this, exception),
-            ExcepcionDeDependencia => ExtensionesServicios.CreaYRegistraExcepcionDeDependencia<CasosDeUsoRolesUsuario<TUsuario, TUser>>(this, exception),
-            _ => ExtensionesServicios.CreaYRegistraExcepcionDeServicio<CasosDeUsoRolesUsuario<TUsuario, TUser>>(this, exception),
+                this.CreaYRegistraExcepcionDeValidacion(new ExcepcionModeloYaExiste(exception)),
+            ExcepcionDeValidacion => this.CreaYRegistraExcepcionDeValidacion(exception),
+            ExcepcionDeServicio => this.CreaYRegistraExcepcionDeDependencia(exception),
+            ExcepcionDeDependencia => this.CreaYRegistraExcepcionDeDependencia(exception),
+            _ => this.CreaYRegistraExcepcionDeServicio(exception),
         };
 
     /// <summary>
