@@ -204,10 +204,9 @@ public class CasosDeUsoUsuarios<TUsuario, TUser> :
 			ExcepcionDeModelo => this
 				.CreaYRegistraExcepcionDeValidacion(exception),
 			ExcepcionDeValidacion e when (
-				e.InnerException is ExcepcionModeloNoValido) =>
+				e.InnerException is ExcepcionModeloNoValido noValido) =>
 				this.CreaYRegistraExcepcionDeValidacion(new
-					ExcepcionModeloNoValido(((ExcepcionModeloNoValido)
-					e.InnerException!).Errores, exception)),
+					ExcepcionModeloNoValido(noValido.Errores, exception)),
 			ExcepcionDeValidacion e when (
 				e.InnerException is ExcepcionModeloNoExiste) =>
 				this.CreaYRegistraExcepcionDeValidacion(new
