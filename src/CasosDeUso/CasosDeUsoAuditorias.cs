@@ -50,8 +50,7 @@ public class CasosDeUsoAuditorias<TUsuario, TUser> :
         return this.TryCatchAsync<IQueryable<Auditoria<TUsuario>>>(
             async () =>
             {
-                // The cancellation token is not passed here, unlike the single-record lookup; the
-                // query stays deferred, so the caller enumerates it.
+                // The query stays deferred, so the caller enumerates it.
                 return await _servicioAudits.GetAudits()
                     .ApplyQueryAsync(_mapper, query, cancellationToken)
                     .ConfigureAwait(false);
