@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.OData.Extensions;
 using Microsoft.AspNetCore.OData.Query;
@@ -42,7 +43,7 @@ public class AlcancesController<TUsuario> : ControllerBase
     [FiltrosOData(AllowedQueryOptions.All)]
     [Permiso("identity.alcances.view")]
     [ODataAttributeRouting]
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     [HttpGet("identity/alcances", Name = nameof(GetAlcances))]
     [SwaggerOperation(Summary = "Listado de alcances", Description = "Obtiene el listado de los alcances")]
     public async Task<ActionResult<IQueryable<Alcance<TUsuario>>>> GetAlcances([ODataQueryParameterBinding] ODataQueryOptions<Alcance<TUsuario>> query, CancellationToken cancellationToken)
@@ -64,7 +65,7 @@ public class AlcancesController<TUsuario> : ControllerBase
     [FiltrosOData(AllowedQueryOptions.All, Permitidos = AllowedQueryOptions.Select | AllowedQueryOptions.Expand)]
     [Permiso("identity.alcances.view")]
     [ODataAttributeRouting]
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     [HttpGet("identity/alcances/{id}", Name = nameof(GetAlcance))]
     [SwaggerOperation(Summary = "Ficha de alcance", Description = "Obtiene el alcance")]
     public async Task<ActionResult<Alcance<TUsuario>>> GetAlcance([FromRoute] string id, [ODataQueryParameterBinding] ODataQueryOptions<Alcance<TUsuario>> query, CancellationToken cancellationToken)

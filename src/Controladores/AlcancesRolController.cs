@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Dalrazo.Identity.Modelos.Dtos;
 using Dalrazo.Mvc.Extensiones;
@@ -29,7 +30,7 @@ public class AlcancesRolController<TUsuario>(ICasosDeUsoAlcancesRol<TUsuario> ca
     [FiltrosOData(AllowedQueryOptions.All)]
     [Permiso("identity.alcances-rol.view")]
     [ODataAttributeRouting]
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     [SwaggerOperation("Listado de alcances de rol", "Obtiene el listado de los alcances de rol")]
     public async Task<ActionResult<IQueryable<AlcanceRol<TUsuario>>>> GetAlcancesRol([ODataQueryParameterBinding] ODataQueryOptions<AlcanceRol<TUsuario>> query, CancellationToken cancellationToken)
     {
@@ -46,7 +47,7 @@ public class AlcancesRolController<TUsuario>(ICasosDeUsoAlcancesRol<TUsuario> ca
     [FiltrosOData(AllowedQueryOptions.All, Permitidos = AllowedQueryOptions.Expand | AllowedQueryOptions.Select)]
     [Permiso("identity.alcances-rol.view")]
     [ODataAttributeRouting]
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     [SwaggerOperation("Ficha de alcance de rol", "Obtiene el alcance de rol")]
     public async Task<ActionResult<AlcanceRol<TUsuario>>> GetAlcanceRol([FromRoute] string id, [ODataQueryParameterBinding] ODataQueryOptions<AlcanceRol<TUsuario>> query, CancellationToken cancellationToken)
     {
@@ -63,7 +64,7 @@ public class AlcancesRolController<TUsuario>(ICasosDeUsoAlcancesRol<TUsuario> ca
     [FiltrosOData(AllowedQueryOptions.All, Permitidos = AllowedQueryOptions.Select)]
     [Permiso("identity.alcances-rol.create")]
     [ODataAttributeRouting]
-    [ProducesResponseType(201)]
+    [ProducesResponseType(StatusCodes.Status201Created)]
     [SwaggerOperation("Creación de alcance de rol", "Crea un alcance de rol")]
     public async Task<ActionResult<AlcanceRol<TUsuario>>> PostAlcanceRol([FromBody] AlcanceRol<TUsuario> alcanceRol, [ODataQueryParameterBinding] ODataQueryOptions<AlcanceRol<TUsuario>> query, CancellationToken cancellationToken)
     {
@@ -82,7 +83,7 @@ public class AlcancesRolController<TUsuario>(ICasosDeUsoAlcancesRol<TUsuario> ca
     [FiltrosOData(AllowedQueryOptions.All, Permitidos = AllowedQueryOptions.Select)]
     [Permiso("identity.alcances-rol.edit")]
     [ODataAttributeRouting]
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     [SwaggerOperation("Edición de alcance de rol", "Edita el alcance de rol")]
     public async Task<ActionResult<AlcanceRol<TUsuario>>> PutAlcanceRol([FromRoute] string id, [FromBody] AlcanceRol<TUsuario> alcanceRol, [ODataQueryParameterBinding] ODataQueryOptions<AlcanceRol<TUsuario>> query, CancellationToken cancellationToken)
     {
@@ -98,7 +99,7 @@ public class AlcancesRolController<TUsuario>(ICasosDeUsoAlcancesRol<TUsuario> ca
     [HttpDelete("identity/alcances-rol/{id}", Name = "DeleteAlcanceRol")]
     [Permiso("identity.alcances-rol.delete")]
     [ODataAttributeRouting]
-    [ProducesResponseType(204)]
+    [ProducesResponseType(StatusCodes.Status204NoContent)]
     [SwaggerOperation("Borrado de alcance de rol", "Elimina el alcance de rol")]
     public async Task<ActionResult> DeleteAlcanceRol([FromRoute] string id, CancellationToken cancellationToken)
     {

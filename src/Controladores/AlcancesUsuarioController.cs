@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Dalrazo.Identity.Modelos.Dtos;
 using Dalrazo.Mvc.Extensiones;
@@ -28,7 +29,7 @@ public class AlcancesUsuarioController<TUsuario>(ICasosDeUsoAlcancesUsuario<TUsu
     [FiltrosOData(AllowedQueryOptions.All)]
     [Permiso("identity.alcances-usuario.view")]
     [ODataAttributeRouting]
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     [SwaggerOperation("Listado de alcances de usuario", "Obtiene el listado de los alcances de usuario")]
     public async Task<ActionResult<IQueryable<AlcanceUsuario<TUsuario>>>> GetAlcancesUsuario([ODataQueryParameterBinding] ODataQueryOptions<AlcanceUsuario<TUsuario>> query, CancellationToken cancellationToken)
     {
@@ -45,7 +46,7 @@ public class AlcancesUsuarioController<TUsuario>(ICasosDeUsoAlcancesUsuario<TUsu
     [FiltrosOData(AllowedQueryOptions.All, Permitidos = AllowedQueryOptions.Expand | AllowedQueryOptions.Select)]
     [Permiso("identity.alcances-usuario.view")]
     [ODataAttributeRouting]
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     [SwaggerOperation("Ficha de alcance de usuario", "Obtiene el alcance de usuario")]
     public async Task<ActionResult<AlcanceUsuario<TUsuario>>> GetAlcanceUsuario([FromRoute] string id, [ODataQueryParameterBinding] ODataQueryOptions<AlcanceUsuario<TUsuario>> query, CancellationToken cancellationToken)
     {
@@ -61,7 +62,7 @@ public class AlcancesUsuarioController<TUsuario>(ICasosDeUsoAlcancesUsuario<TUsu
     [FiltrosOData(AllowedQueryOptions.All, Permitidos = AllowedQueryOptions.Select)]
     [Permiso("identity.alcances-usuario.create")]
     [ODataAttributeRouting]
-    [ProducesResponseType(201)]
+    [ProducesResponseType(StatusCodes.Status201Created)]
     [SwaggerOperation("Creación de alcance de usuario", "Crea un alcance de usuario")]
     public async Task<ActionResult<AlcanceUsuario<TUsuario>>> PostAlcanceUsuario([FromBody] AlcanceUsuario<TUsuario> alcanceUsuario, [ODataQueryParameterBinding] ODataQueryOptions<AlcanceUsuario<TUsuario>> query, CancellationToken cancellationToken)
     {
@@ -80,7 +81,7 @@ public class AlcancesUsuarioController<TUsuario>(ICasosDeUsoAlcancesUsuario<TUsu
     [FiltrosOData(AllowedQueryOptions.All, Permitidos = AllowedQueryOptions.Select)]
     [Permiso("identity.alcances-usuario.edit")]
     [ODataAttributeRouting]
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     [SwaggerOperation("Edición de alcance de usuario", "Edita el alcance de usuario")]
     public async Task<ActionResult<AlcanceUsuario<TUsuario>>> PutAlcanceUsuario([FromRoute] string id, [FromBody] AlcanceUsuario<TUsuario> alcanceUsuario, [ODataQueryParameterBinding] ODataQueryOptions<AlcanceUsuario<TUsuario>> query, CancellationToken cancellationToken)
     {
@@ -96,7 +97,7 @@ public class AlcancesUsuarioController<TUsuario>(ICasosDeUsoAlcancesUsuario<TUsu
     [HttpDelete("identity/alcances-usuario/{id}", Name = "DeleteAlcanceUsuario")]
     [Permiso("identity.alcances-usuario.delete")]
     [ODataAttributeRouting]
-    [ProducesResponseType(204)]
+    [ProducesResponseType(StatusCodes.Status204NoContent)]
     [SwaggerOperation("Borrado de alcance de usuario", "Elimina el alcance de usuario")]
     public async Task<ActionResult> DeleteAlcanceUsuario([FromRoute] string id, CancellationToken cancellationToken)
     {

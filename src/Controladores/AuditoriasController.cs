@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Dalrazo.Identity.Modelos.Dtos;
 using Dalrazo.Mvc.Extensiones;
@@ -26,7 +27,7 @@ public class AuditoriasController<TUsuario>(ICasosDeUsoAuditorias<TUsuario> caso
     [FiltrosOData(AllowedQueryOptions.All)]
     [Permiso("identity.auditorias.view")]
     [ODataAttributeRouting]
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     [SwaggerOperation("Listado de auditorias", "Obtiene el listado de las auditorias")]
     public async Task<ActionResult<IQueryable<Auditoria<TUsuario>>>> GetAuditorias([ODataQueryParameterBinding] ODataQueryOptions<Auditoria<TUsuario>> query, CancellationToken cancellationToken)
     {
@@ -42,7 +43,7 @@ public class AuditoriasController<TUsuario>(ICasosDeUsoAuditorias<TUsuario> caso
     [FiltrosOData(AllowedQueryOptions.All, Permitidos = AllowedQueryOptions.Expand | AllowedQueryOptions.Select)]
     [Permiso("identity.auditorias.view")]
     [ODataAttributeRouting]
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     [SwaggerOperation("Ficha de auditoria", "Obtiene la auditoria")]
     public async Task<ActionResult<Auditoria<TUsuario>>> GetAuditoria([FromRoute] string id, [ODataQueryParameterBinding] ODataQueryOptions<Auditoria<TUsuario>> query, CancellationToken cancellationToken)
     {

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Dalrazo.Identity.Modelos.Dtos;
 using Dalrazo.Mvc.Extensiones;
@@ -26,7 +27,7 @@ public class CulturasController<TUsuario> : ControllerBase where TUsuario : Usua
     [FiltrosOData(AllowedQueryOptions.All)]
     [Permiso("identity.culturas.view")]
     [ODataAttributeRouting]
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     [SwaggerOperation("Listado de culturas aceptadas", "Obtiene el listado de los culturas aceptadas")]
     public async Task<ActionResult<IQueryable<Cultura>>> GetCulturas([ODataQueryParameterBinding] ODataQueryOptions<Cultura> query, [FromServices] IMapper mapper, CancellationToken cancellationToken)
     {
