@@ -158,7 +158,7 @@ namespace Dalrazo.Identity.Servicios.Dominio
             ExcepcionDeValidacion _ => this.CreaYRegistraExcepcionDeValidacion(exception),
             ExcepcionDeServicio _ => this.CreaYRegistraExcepcionDeDependencia(exception),
             ExcepcionDeDependencia _ => this.CreaYRegistraExcepcionDeDependencia(exception),
-            _ => (Exception)this.CreaYRegistraExcepcionDeServicio(exception),
+            _ => this.CreaYRegistraExcepcionDeServicio(exception),
          };
       }
 
@@ -256,7 +256,7 @@ namespace Dalrazo.Identity.Servicios.Dominio
       /// </summary>
       private void ValidaNoRolSuperAdmin(Role<TUser> role)
       {
-         if(string.Equals(role.Name, "SuperAdministrador", StringComparison.OrdinalIgnoreCase))
+         if(string.Equals(role.Name, ConstantesIdentity.Roles.SuperAdmin, StringComparison.OrdinalIgnoreCase))
          {
             var errores = new ModelStateDictionary();
             errores.AddModelError(string.Empty, $"Role 'SuperAdministrador' cannot be updated nor removed.");

@@ -312,7 +312,7 @@ namespace Dalrazo.Identity.Servicios.Dominio
         {
             // Matched case-insensitively, so "superadministrador" is protected too; the rule uses
             // only the name, not the id.
-            if (String.Equals(role.Name, "SuperAdministrador", StringComparison.OrdinalIgnoreCase))
+            if (String.Equals(role.Name, ConstantesIdentity.Roles.SuperAdmin, StringComparison.OrdinalIgnoreCase))
             {
                 ModelStateDictionary model = new();
                 model.AddModelError(String.Empty, "Role 'SuperAdministrador' cannot be updated nor removed.");
