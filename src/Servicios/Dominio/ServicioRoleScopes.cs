@@ -74,13 +74,13 @@ namespace Dalrazo.Identity.Servicios.Dominio
          return this.TryCatchAsync(async () =>
          {
             ValidaId(id);
-            var usuario = await _baseDeDatos.RoleScopes
-                                            .AsNoTracking()
-                                            .FirstOrDefaultAsync(u => u.Id == id, cancellationToken)
-                                            .ConfigureAwait(false);
-            ValidaExistencia(usuario);
+            var roleScope = await _baseDeDatos.RoleScopes
+                                              .AsNoTracking()
+                                              .FirstOrDefaultAsync(u => u.Id == id, cancellationToken)
+                                              .ConfigureAwait(false);
+            ValidaExistencia(roleScope);
 
-            return usuario;
+            return roleScope;
          }, TratarExcepcion);
       }
 
@@ -102,12 +102,12 @@ namespace Dalrazo.Identity.Servicios.Dominio
          return this.TryCatchAsync(async () =>
          {
             await ValidaModeloAsync(roleScope, cancellationToken);
-            var usuario = await _baseDeDatos.UpdateRoleScopeAsync(roleScope, cancellationToken)
-                                            .ConfigureAwait(false);
+            var result = await _baseDeDatos.UpdateRoleScopeAsync(roleScope, cancellationToken)
+                                           .ConfigureAwait(false);
             // UpdateRoleScopeAsync returning null is treated as the record not existing, so
             // updates never create missing rows.
-            ValidaExistencia(usuario);
-            return usuario;
+            ValidaExistencia(result);
+            return result;
          }, TratarExcepcion);
       }
 
@@ -119,14 +119,14 @@ namespace Dalrazo.Identity.Servicios.Dominio
             ValidaId(id);
             // Role is included so the super-admin guard can read its name and the loaded entity
             // carries its role when it is handed to DeleteRoleScopeAsync.
-            var usuario = await _baseDeDatos.RoleScopes
-                                            .AsNoTracking()
-                                            .Include(r => r.Role)
-                                            .FirstOrDefaultAsync(u => u.Id == id, cancellationToken)
-                                            .ConfigureAwait(false);
-            ValidaExistencia(usuario);
-            ValidaNoRolSuperAdmin(usuario.Role!);
-            var result = await _baseDeDatos.DeleteRoleScopeAsync(usuario, cancellationToken)
+            var roleScope = await _baseDeDatos.RoleScopes
+                                              .AsNoTracking()
+                                              .Include(r => r.Role)
+                                              .FirstOrDefaultAsync(u => u.Id == id, cancellationToken)
+                                              .ConfigureAwait(false);
+            ValidaExistencia(roleScope);
+            ValidaNoRolSuperAdmin(roleScope.Role!);
+            var result = await _baseDeDatos.DeleteRoleScopeAsync(roleScope, cancellationToken)
                                            .ConfigureAwait(false);
             // A null result from the delete is reported as not existing, the same as a missing
             // record before the delete.

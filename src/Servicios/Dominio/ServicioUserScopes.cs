@@ -115,16 +115,16 @@ public class ServicioUserScopes<TUser>: IServicioUserScopes<TUser>, ILoggable
       // as a model error.
       ValidaId(id);
 
-      var retoroUserScope = await _baseDeDatos.UserScopes
+      var retornoUserScope = await _baseDeDatos.UserScopes
           .AsNoTracking()
           .FirstOrDefaultAsync(u => u.Id == id, cancellationToken)
           .ConfigureAwait(false);
 
       // A missing row becomes ExcepcionModeloNoExiste, so callers never receive null from this
       // method.
-      ValidaExistencia(retoroUserScope);
+      ValidaExistencia(retornoUserScope);
 
-      return retoroUserScope;
+      return retornoUserScope;
     },
     TratarExcepcion
     );
@@ -162,12 +162,12 @@ public class ServicioUserScopes<TUser>: IServicioUserScopes<TUser>, ILoggable
     {
       await ValidaModeloAsync(userScope, cancellationToken);
 
-      var retoroUserScope = await _baseDeDatos.UpdateUserScopeAsync(userScope, cancellationToken).ConfigureAwait(false);
+      var retornoUserScope = await _baseDeDatos.UpdateUserScopeAsync(userScope, cancellationToken).ConfigureAwait(false);
 
       // A null from the broker is taken to mean the row to update was not found.
-      ValidaExistencia(retoroUserScope);
+      ValidaExistencia(retornoUserScope);
 
-      return retoroUserScope;
+      return retornoUserScope;
     }, TratarExcepcion);
   }
 
@@ -185,17 +185,17 @@ public class ServicioUserScopes<TUser>: IServicioUserScopes<TUser>, ILoggable
 
       // The row is read untracked first so that a missing id raises ExcepcionModeloNoExiste before
       // any delete is attempted.
-      var retoroUserScope = await _baseDeDatos.UserScopes.AsNoTracking().FirstOrDefaultAsync(u => u.Id == id, cancellationToken).ConfigureAwait(false);
+      var retornoUserScope = await _baseDeDatos.UserScopes.AsNoTracking().FirstOrDefaultAsync(u => u.Id == id, cancellationToken).ConfigureAwait(false);
 
-      ValidaExistencia(retoroUserScope);
+      ValidaExistencia(retornoUserScope);
 
-      retoroUserScope = await _baseDeDatos.DeleteUserScopeAsync(retoroUserScope, cancellationToken).ConfigureAwait(false);
+      retornoUserScope = await _baseDeDatos.DeleteUserScopeAsync(retornoUserScope, cancellationToken).ConfigureAwait(false);
 
       // The delete result is checked again because the row may vanish between the read and the
       // delete.
-      ValidaExistencia(retoroUserScope);
+      ValidaExistencia(retornoUserScope);
 
-      return retoroUserScope;
+      return retornoUserScope;
     }, TratarExcepcion);
   }
 
