@@ -66,13 +66,11 @@ namespace Dalrazo.Identity.Servicios.Dominio
                 // Only null is rejected; an empty or blank id passes and simply finds no audit,
                 // giving false.
                 ValidaId(id);
-                var resultado = await _baseDeDatos.Audits
+                return await _baseDeDatos.Audits
                     .AsNoTracking()
                     .Where(r => r.Id == id)
                     .AnyAsync(cancellationToken)
                     .ConfigureAwait(false);
-
-                return resultado;
             }, TratarExcepcion);
         }
 
@@ -104,8 +102,7 @@ namespace Dalrazo.Identity.Servicios.Dominio
                 // Validation throws before the broker is touched, so an invalid audit never
                 // reaches the database.
                 ValidaModelo(audit);
-                var resultado = await _baseDeDatos.InsertAuditAsync(audit, cancellationToken).ConfigureAwait(false);
-                return resultado;
+                return await _baseDeDatos.InsertAuditAsync(audit, cancellationToken).ConfigureAwait(false);
             }, TratarExcepcion);
         }
 

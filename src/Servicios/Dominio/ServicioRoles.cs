@@ -66,13 +66,11 @@ namespace Dalrazo.Identity.Servicios.Dominio
             {
                 // Only null is rejected; a blank id just matches no role.
                 ValidaId(id);
-                var resultado = await _roleManager.Roles
+                return await _roleManager.Roles
                     .AsNoTracking()
                     .Where(r => r.Id == id)
                     .AnyAsync(cancellationToken)
                     .ConfigureAwait(false);
-
-                return resultado;
             }, TratarExcepcion);
         }
 
