@@ -43,14 +43,14 @@ public class SincronizadorDeDalrazoUserCreated<TUser>(IBrokerEventosExternos bro
             else
             {
                 // Matches on NormalizedEmail by upper-casing the event e-mail. Evento.Email is
-                // assumed non-null here, as it is at line 50.
+                // assumed non-null here, as it is in the e-mail fallback below.
                 user = await servicioUsers.GetUsers()
                     .FirstOrDefaultAsync(u => u.NormalizedEmail == evento.Email!.ToUpper(), cancellationToken).ConfigureAwait(false);
             }
         }
         else
         {
-            // Logins are included because line 98 checks them in memory to decide whether the link
+            // Logins are included because the check below reads them in memory to decide whether the link
             // already exists.
             user = await servicioUsers.GetUsers()
                 .Include(u => u.Logins)

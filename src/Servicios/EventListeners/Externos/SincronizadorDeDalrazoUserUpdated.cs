@@ -34,23 +34,23 @@ namespace Dalrazo.Identity.Servicios.EventListeners.Externos
             {
                 return;
             }
-            var _servicioUsers = serviceProvider.GetRequiredService<IServicioUsers<TUser>>();
+            var servicioUsers = serviceProvider.GetRequiredService<IServicioUsers<TUser>>();
             TUser? user = null;
             if(_opcionesEventos.Value.EsDalrazoIdentity)
             {
                 // Inside the central service the event id is a local user id; without it the user
                 // is looked up by normalized e-mail, compared in upper case.
-                user = evento.DalrazoIdentityUserId == null ? await _servicioUsers.GetUsers().FirstOrDefaultAsync(u => u.NormalizedEmail == evento.Email.ToUpper(), cancellationToken).ConfigureAwait(false) : await _servicioUsers.GetUserAsync(evento.DalrazoIdentityUserId).ConfigureAwait(false);
+                user = evento.DalrazoIdentityUserId == null ? await servicioUsers.GetUsers().FirstOrDefaultAsync(u => u.NormalizedEmail == evento.Email.ToUpper(), cancellationToken).ConfigureAwait(false) : await servicioUsers.GetUserAsync(evento.DalrazoIdentityUserId).ConfigureAwait(false);
             } else
             {
                 // Logins are loaded so the check below can see whether the "dalrazo" link already
                 // exists without another query.
-                user = await _servicioUsers.GetUsers().Include(u => u.Logins).FirstOrDefaultAsync(u => u.Logins.Any(l => l.LoginProvider == "dalrazo" && l.ProviderKey == evento.DalrazoIdentityUserId), cancellationToken).ConfigureAwait(false);
+                user = await servicioUsers.GetUsers().Include(u => u.Logins).FirstOrDefaultAsync(u => u.Logins.Any(l => l.LoginProvider == "dalrazo" && l.ProviderKey == evento.DalrazoIdentityUserId), cancellationToken).ConfigureAwait(false);
                 if(user == null)
                 {
                     // Falls back to e-mail so a user created locally before the first event is
                     // linked instead of duplicated.
-                    user = await _servicioUsers.GetUsers().Include(u => u.Logins).FirstOrDefaultAsync(u => u.NormalizedEmail == evento.Email.ToUpper(), cancellationToken).ConfigureAwait(false);
+                    user = await servicioUsers.GetUsers().Include(u => u.Logins).FirstOrDefaultAsync(u => u.NormalizedEmail == evento.Email.ToUpper(), cancellationToken).ConfigureAwait(false);
                 }
             }
             if (user == null)
@@ -78,7 +78,7 @@ namespace Dalrazo.Identity.Servicios.EventListeners.Externos
                     };
                     user.Logins = new List<UserLogin<TUser>>() { login };
                 }
-                user = await _servicioUsers.CreateUserAsync(user, cancellationToken).ConfigureAwait(false);
+                user = await servicioUsers.CreateUserAsync(user, cancellationToken).ConfigureAwait(false);
             } else
             {
                 // When the user was found by e-mail rather than by login, it has no "dalrazo"
@@ -101,7 +101,7 @@ namespace Dalrazo.Identity.Servicios.EventListeners.Externos
                 user.PhoneNumber = evento.PhoneNumber;
                 user.PhoneNumberConfirmed = evento.PhoneNumberConfirmed;
                 user.LockoutEnabled = evento.LockoutEnabled;
-                user = await _servicioUsers.UpdateUserAsync(user, cancellationToken).ConfigureAwait(false);
+                user = await servicioUsers.UpdateUserAsync(user, cancellationToken).ConfigureAwait(false);
 
             }
         }

@@ -57,7 +57,7 @@ public class PublicadorDeDalrazoUserProfileUpdated<TUser>
                 .Where(u => u.Id == evento.UserId)
                 .SelectMany(u => u.Logins)
                 .Where(l => l.LoginProvider == "dalrazo")
-                .Select(u => u.ProviderKey)
+                .Select(l => l.ProviderKey)
                 .FirstOrDefaultAsync(cancellationToken)
                 .ConfigureAwait(false);
         }
