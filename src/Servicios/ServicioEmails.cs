@@ -304,21 +304,21 @@ public class ServicioEmails<TUser>
         return resultado;
       }
     }
-    if (ObtenerPlantilla(System.Globalization.CultureInfo.CurrentCulture.Name, rutaPlantilla, out var resultado1))
+    if (ObtenerPlantilla(System.Globalization.CultureInfo.CurrentCulture.Name, rutaPlantilla, out var resultadoPorDefecto))
     {
-      return resultado1;
+      return resultadoPorDefecto;
     }
-    if (System.Globalization.CultureInfo.CurrentCulture.Parent.Name != string.Empty && ObtenerPlantilla(System.Globalization.CultureInfo.CurrentCulture.Parent.Name, rutaPlantilla, out resultado1))
+    if (System.Globalization.CultureInfo.CurrentCulture.Parent.Name != string.Empty && ObtenerPlantilla(System.Globalization.CultureInfo.CurrentCulture.Parent.Name, rutaPlantilla, out resultadoPorDefecto))
     {
-      return resultado1;
+      return resultadoPorDefecto;
     }
-    if (ObtenerPlantilla("es-ES", rutaPlantilla, out resultado1))
+    if (ObtenerPlantilla("es-ES", rutaPlantilla, out resultadoPorDefecto))
     {
-      return resultado1;
+      return resultadoPorDefecto;
     }
-    if (ObtenerPlantilla("es", rutaPlantilla, out resultado1))
+    if (ObtenerPlantilla("es", rutaPlantilla, out resultadoPorDefecto))
     {
-      return resultado1;
+      return resultadoPorDefecto;
     }
     throw this.CreaYRegistraExcepcionDeDependencia(new Exception($"No se ha encontrado ninguna plantilla para '{rutaPlantilla}'"));
   }
