@@ -32,7 +32,7 @@ namespace Dalrazo.Identity.EntityFrameworkCore.Configuraciones
 
             builder.Property(u => u.Id).HasMaxLength(256).IsRequired();
 
-            // ConcurrencyStamp is the token that SetyEntryModified seeds when it has no original
+            // ConcurrencyStamp is the token that SetEntryModified seeds when it has no original
             // value.
             builder.Property(r => r.ConcurrencyStamp).HasMaxLength(256).IsConcurrencyToken();
 

@@ -87,7 +87,7 @@ public class AscendantEntitiesHandler<TUser>: ISaveChangesHandler where TUser: U
 						_entriesToDetach.Add(childEntry);
 					}
 
-					SaveChangesHandlerUtilities.SetyEntryModified(childEntry);
+					SaveChangesHandlerUtilities.SetEntryModified(childEntry);
 				}
 
 				foreach (var type in descendant.GetType().GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IParentEntity<>)).ToArray()) {

@@ -25,7 +25,7 @@ public class PersistentEntitiesHandler<TUser>: ISaveChangesHandler where TUser: 
 					// An entity already soft-deleted is left in the Deleted state, so the delete
 					// really happens.
 					if (persistentEntity.IsDeleted) {continue;}
-					SaveChangesHandlerUtilities.SetyEntryModified(modifiedEntry);
+					SaveChangesHandlerUtilities.SetEntryModified(modifiedEntry);
 					persistentEntity.IsDeleted = true;
 					// The change spreads only when no ascendant is deleted already. Otherwise the
 					// descendants are flagged already.
@@ -94,7 +94,7 @@ public class PersistentEntitiesHandler<TUser>: ISaveChangesHandler where TUser: 
 						_entriesToDetach.Add(childEntry);
 					}
 
-					SaveChangesHandlerUtilities.SetyEntryModified(childEntry);
+					SaveChangesHandlerUtilities.SetEntryModified(childEntry);
 				}
 
 				// A child that is soft-deleted itself keeps its descendants flagged, so the walk

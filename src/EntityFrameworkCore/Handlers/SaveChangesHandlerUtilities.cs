@@ -17,7 +17,7 @@ namespace Dalrazo.Identity.EntityFrameworkCore.Handlers
         /// Sets the specified entity as Modified.
         /// </summary>
         /// <param name="entry">The Entity Entry</param>
-        public static void SetyEntryModified(EntityEntry entry)
+        public static void SetEntryModified(EntityEntry entry)
         {
             entry.State = EntityState.Modified;
             // Setting Modified marks every property changed; concurrency tokens with no original
