@@ -44,7 +44,7 @@ public class PersistentEntitiesHandler<TUser>: ISaveChangesHandler where TUser: 
 				case EntityState.Modified:
 					// Any modified parent is pushed through again. The flag check in
 					// HandleChildEntities turns children that are already in step into no-ops.
-					var isDeleted = persistentEntity.IsDeleted || (persistentEntity is IPersistentChildEntity persistentChildEntity2 && persistentChildEntity2.AscendantIsDeleted);
+					var isDeleted = persistentEntity.IsDeleted || (persistentEntity is IPersistentChildEntity persistentChildEntity && persistentChildEntity.AscendantIsDeleted);
 					var parents = isDeleted ? parentsToDelete : parentsToUndelete;
 					foreach (var type in persistentEntity.GetType().GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IParentEntity<>)).ToArray()) {
 						if (!parents.TryGetValue(type.GenericTypeArguments[0], out var list)) {
@@ -81,7 +81,7 @@ public class PersistentEntitiesHandler<TUser>: ISaveChangesHandler where TUser: 
 
 	private void HandleChildEntities(DbContext dbContext, Dictionary<Type, List<string>> childrenTypes, bool parentIsDeleted) {
 		if (childrenTypes.Count == 0) { return; }
-		var recursiveParentsDelete = new Dictionary<Type, List<string>>();
+		var recursiveParents = new Dictionary<Type, List<string>>();
 		foreach (var (childType, parentIds) in childrenTypes.ToList()) {
 			foreach (var childEntry in SaveChangesHandlerUtilities.GetChildrenEntries<TUser>(dbContext, childType, parentIds.ToArray())) {
 				if (childEntry.Entity is not IPersistentChildEntity persistentChild) {continue;}
@@ -101,9 +101,9 @@ public class PersistentEntitiesHandler<TUser>: ISaveChangesHandler where TUser: 
 				// stops at it.
 				if (persistentChild is IPersistentEntity { IsDeleted: true }) {continue;}
 				foreach (var type in persistentChild.GetType().GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IParentEntity<>)).ToArray()) {
-					if (!recursiveParentsDelete.TryGetValue(type.GenericTypeArguments[0], out var list)) {
+					if (!recursiveParents.TryGetValue(type.GenericTypeArguments[0], out var list)) {
 						list = new List<string>();
-						recursiveParentsDelete.Add(type.GenericTypeArguments[0], list);
+						recursiveParents.Add(type.GenericTypeArguments[0], list);
 					}
 
 					list.Add(persistentChild.Id);
@@ -111,6 +111,6 @@ public class PersistentEntitiesHandler<TUser>: ISaveChangesHandler where TUser: 
 			}
 		}
 
-		HandleChildEntities(dbContext, recursiveParentsDelete, parentIsDeleted);
+		HandleChildEntities(dbContext, recursiveParents, parentIsDeleted);
 	}
 }
