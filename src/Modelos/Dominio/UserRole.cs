@@ -20,6 +20,6 @@ namespace Dalrazo.Identity.Modelos.Dominio
         /// Every new instance gets a fresh ShortGuid string, so the Id is set before the entity is
         /// ever saved.
         /// </summary>
-        public virtual string Id { get; set; } = (string)ShortGuid.New();
+        public virtual string Id { get; set; } = ShortGuid.New();
     }
 }

@@ -30,6 +30,6 @@ namespace Dalrazo.Identity.Modelos.Dominio
         /// The Id is generated per instance, so two grants of the same user and scope still get
         /// distinct Ids.
         /// </summary>
-        public virtual string Id { get; set; } = (string)ShortGuid.New();
+        public virtual string Id { get; set; } = ShortGuid.New();
     }
 }

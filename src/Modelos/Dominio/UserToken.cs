@@ -13,6 +13,6 @@ namespace Dalrazo.Identity.Modelos.Dominio
 
         public bool AscendantIsDeleted { get; set; } = false;
 
-        public virtual string Id { get; set; } = (string)ShortGuid.New();
+        public virtual string Id { get; set; } = ShortGuid.New();
     }
 }
