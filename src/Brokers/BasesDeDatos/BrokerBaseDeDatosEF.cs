@@ -43,8 +43,7 @@ namespace Dalrazo.Identity.Brokers.BasesDeDatos {
 		{
 			// Saving, and how a duplicate key or a concurrency failure is reported, is decided by
 			// the InsertAsync extension rather than here.
-			var retorno = _contexto.InsertAsync(audit, cancellationToken);
-            return retorno;
+			return _contexto.InsertAsync(audit, cancellationToken);
         }
 
 		
@@ -56,8 +55,7 @@ namespace Dalrazo.Identity.Brokers.BasesDeDatos {
       Audit<TUser> audit, 
       CancellationToken cancellationToken = default)
 		{
-			var retorno = _contexto.UpdateAsync(audit, cancellationToken);
-            return retorno;
+			return _contexto.UpdateAsync(audit, cancellationToken);
         }
 
 		
@@ -69,8 +67,7 @@ namespace Dalrazo.Identity.Brokers.BasesDeDatos {
       Audit<TUser> audit, 
       CancellationToken cancellationToken = default)
 		{
-			var retorno = _contexto.DeleteAsync(audit, cancellationToken);
-            return retorno;
+			return _contexto.DeleteAsync(audit, cancellationToken);
         }
 
 		
@@ -99,8 +96,7 @@ namespace Dalrazo.Identity.Brokers.BasesDeDatos {
       RoleScope<TUser> rolescope, 
       CancellationToken cancellationToken = default)
 		{
-			var retorno = _contexto.InsertAsync(rolescope, cancellationToken);
-            return retorno;
+			return _contexto.InsertAsync(rolescope, cancellationToken);
         }
 
 		
@@ -108,8 +104,7 @@ namespace Dalrazo.Identity.Brokers.BasesDeDatos {
       RoleScope<TUser> rolescope, 
       CancellationToken cancellationToken = default)
 		{
-			var retorno = _contexto.UpdateAsync(rolescope, cancellationToken);
-            return retorno;
+			return _contexto.UpdateAsync(rolescope, cancellationToken);
         }
 
 		
@@ -117,8 +112,7 @@ namespace Dalrazo.Identity.Brokers.BasesDeDatos {
       RoleScope<TUser> rolescope, 
       CancellationToken cancellationToken = default)
 		{
-			var retorno = _contexto.DeleteAsync(rolescope, cancellationToken);
-            return retorno;
+			return _contexto.DeleteAsync(rolescope, cancellationToken);
         }
 
 		
@@ -133,8 +127,7 @@ namespace Dalrazo.Identity.Brokers.BasesDeDatos {
       Scope<TUser> scope, 
       CancellationToken cancellationToken = default)
 		{
-			var retorno = _contexto.InsertAsync(scope, cancellationToken);
-            return retorno;
+			return _contexto.InsertAsync(scope, cancellationToken);
         }
 
 		
@@ -142,8 +135,7 @@ namespace Dalrazo.Identity.Brokers.BasesDeDatos {
       Scope<TUser> scope, 
       CancellationToken cancellationToken = default)
 		{
-			var retorno = _contexto.UpdateAsync(scope, cancellationToken);
-            return retorno;
+			return _contexto.UpdateAsync(scope, cancellationToken);
         }
 
 		
@@ -151,8 +143,7 @@ namespace Dalrazo.Identity.Brokers.BasesDeDatos {
       Scope<TUser> scope, 
       CancellationToken cancellationToken = default)
 		{
-			var retorno = _contexto.DeleteAsync(scope, cancellationToken);
-            return retorno;
+			return _contexto.DeleteAsync(scope, cancellationToken);
         }
 
 		
@@ -167,8 +158,7 @@ namespace Dalrazo.Identity.Brokers.BasesDeDatos {
       UserLogin<TUser> userlogin, 
       CancellationToken cancellationToken = default)
 		{
-			var retorno = _contexto.InsertAsync(userlogin, cancellationToken);
-            return retorno;
+			return _contexto.InsertAsync(userlogin, cancellationToken);
         }
 
 		
@@ -176,8 +166,7 @@ namespace Dalrazo.Identity.Brokers.BasesDeDatos {
       UserLogin<TUser> userlogin, 
       CancellationToken cancellationToken = default)
 		{
-			var retorno = _contexto.UpdateAsync(userlogin, cancellationToken);
-            return retorno;
+			return _contexto.UpdateAsync(userlogin, cancellationToken);
         }
 
 		
@@ -185,8 +174,7 @@ namespace Dalrazo.Identity.Brokers.BasesDeDatos {
       UserLogin<TUser> userlogin, 
       CancellationToken cancellationToken = default)
 		{
-			var retorno = _contexto.DeleteAsync(userlogin, cancellationToken);
-            return retorno;
+			return _contexto.DeleteAsync(userlogin, cancellationToken);
         }
 
 		
@@ -201,8 +189,7 @@ namespace Dalrazo.Identity.Brokers.BasesDeDatos {
       UserProfile<TUser> userprofile, 
       CancellationToken cancellationToken = default)
 		{
-			var retorno = _contexto.InsertAsync(userprofile, cancellationToken);
-            return retorno;
+			return _contexto.InsertAsync(userprofile, cancellationToken);
         }
 
 		
@@ -210,8 +197,7 @@ namespace Dalrazo.Identity.Brokers.BasesDeDatos {
       UserProfile<TUser> userprofile, 
       CancellationToken cancellationToken = default)
 		{
-			var retorno = _contexto.UpdateAsync(userprofile, cancellationToken);
-            return retorno;
+			return _contexto.UpdateAsync(userprofile, cancellationToken);
         }
 
 		
@@ -219,8 +205,7 @@ namespace Dalrazo.Identity.Brokers.BasesDeDatos {
       UserProfile<TUser> userprofile, 
       CancellationToken cancellationToken = default)
 		{
-			var retorno = _contexto.DeleteAsync(userprofile, cancellationToken);
-            return retorno;
+			return _contexto.DeleteAsync(userprofile, cancellationToken);
         }
 
 		
@@ -235,8 +220,7 @@ namespace Dalrazo.Identity.Brokers.BasesDeDatos {
       UserRole<TUser> userrole, 
       CancellationToken cancellationToken = default)
 		{
-			var retorno = _contexto.InsertAsync(userrole, cancellationToken);
-            return retorno;
+			return _contexto.InsertAsync(userrole, cancellationToken);
         }
 
 		
@@ -244,8 +228,7 @@ namespace Dalrazo.Identity.Brokers.BasesDeDatos {
       UserRole<TUser> userrole, 
       CancellationToken cancellationToken = default)
 		{
-			var retorno = _contexto.UpdateAsync(userrole, cancellationToken);
-            return retorno;
+			return _contexto.UpdateAsync(userrole, cancellationToken);
         }
 
 		
@@ -253,8 +236,7 @@ namespace Dalrazo.Identity.Brokers.BasesDeDatos {
       UserRole<TUser> userrole, 
       CancellationToken cancellationToken = default)
 		{
-			var retorno = _contexto.DeleteAsync(userrole, cancellationToken);
-            return retorno;
+			return _contexto.DeleteAsync(userrole, cancellationToken);
         }
 
 		
@@ -269,8 +251,7 @@ namespace Dalrazo.Identity.Brokers.BasesDeDatos {
       UserScope<TUser> userscope, 
       CancellationToken cancellationToken = default)
 		{
-			var retorno = _contexto.InsertAsync(userscope, cancellationToken);
-            return retorno;
+			return _contexto.InsertAsync(userscope, cancellationToken);
         }
 
 		
@@ -278,8 +259,7 @@ namespace Dalrazo.Identity.Brokers.BasesDeDatos {
       UserScope<TUser> userscope, 
       CancellationToken cancellationToken = default)
 		{
-			var retorno = _contexto.UpdateAsync(userscope, cancellationToken);
-            return retorno;
+			return _contexto.UpdateAsync(userscope, cancellationToken);
         }
 
 		
@@ -287,8 +267,7 @@ namespace Dalrazo.Identity.Brokers.BasesDeDatos {
       UserScope<TUser> userscope, 
       CancellationToken cancellationToken = default)
 		{
-			var retorno = _contexto.DeleteAsync(userscope, cancellationToken);
-            return retorno;
+			return _contexto.DeleteAsync(userscope, cancellationToken);
         }
     }
 }
