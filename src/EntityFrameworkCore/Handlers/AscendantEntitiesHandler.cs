@@ -122,10 +122,10 @@ public class AscendantEntitiesHandler<TUser>: ISaveChangesHandler where TUser: U
 			}
 		}
 
-		var parentType = childEntity.GetType().GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IChildEntity<>));
+		var childInterface = childEntity.GetType().GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IChildEntity<>));
 		// A parent that is not a descendant has no chain of its own, so the result is only its Id.
-		if (parentType == null) {return new List<string>() { parentId };}
-		var parentImplementation = parentType.GenericTypeArguments[0];
+		if (childInterface == null) {return new List<string>() { parentId };}
+		var parentImplementation = childInterface.GenericTypeArguments[0];
 		if (!parentImplementation.GetInterfaces().Any(i => i == typeof(IDescendantEntity))) {
 			return new List<string>() { parentId };
 			

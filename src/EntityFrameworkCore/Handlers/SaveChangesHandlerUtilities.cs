@@ -69,15 +69,15 @@ namespace Dalrazo.Identity.EntityFrameworkCore.Handlers
             MethodInfo containsMethod = GetGenericStaticMethod(typeof(Enumerable), nameof(Enumerable.Contains), [typeof(string)], [strIe, str])!;
             // Owned entities are matched on UserId and other children on ParentId, so a type
             // implementing IOwnedEntity<TUser> is always filtered by its user.
-            PropertyInfo? userIdPropertyInfo = childrenType.IsAssignableTo(typeof(IOwnedEntity<TUser>)) ? typeof(IOwnedEntity<TUser>).GetProperty(nameof(IOwnedEntity<TUser>.UserId))! : typeof(IChildEntity).GetProperty(nameof(IChildEntity.ParentId));
+            PropertyInfo? parentKeyPropertyInfo = childrenType.IsAssignableTo(typeof(IOwnedEntity<TUser>)) ? typeof(IOwnedEntity<TUser>).GetProperty(nameof(IOwnedEntity<TUser>.UserId))! : typeof(IChildEntity).GetProperty(nameof(IChildEntity.ParentId));
 
-            MethodCallExpression dbContextConstant = Expression.Call(Expression.Constant(dbContext), dbSetMethod!);
+            MethodCallExpression dbSetCall = Expression.Call(Expression.Constant(dbContext), dbSetMethod!);
             // Query filters are bypassed so children hidden by a filter, such as a
             // deleted-ancestor flag, are still loaded.
-            MethodCallExpression ignoreQueryFilterCall = Expression.Call(ignoreQueryFiltersMethod, dbContextConstant);
+            MethodCallExpression ignoreQueryFilterCall = Expression.Call(ignoreQueryFiltersMethod, dbSetCall);
             ParameterExpression parameter = Expression.Parameter(childrenType);
             ConstantExpression parentIdValuesConstant = Expression.Constant(parentIds);
-            MemberExpression parentIdProperty = Expression.Property(parameter, userIdPropertyInfo!);
+            MemberExpression parentIdProperty = Expression.Property(parameter, parentKeyPropertyInfo!);
             // Builds "parentIds.Contains(child.Key)", which the provider can turn into an IN list;
             // an empty array matches no rows.
             LambdaExpression predicate = Expression.Lambda(Expression.Call(containsMethod, parentIdValuesConstant, parentIdProperty), parameter);
@@ -117,13 +117,13 @@ namespace Dalrazo.Identity.EntityFrameworkCore.Handlers
             Type ieType = typeof(IEnumerable<>).MakeGenericType(childrenType);
             MethodInfo toListMethod = GetGenericStaticMethod(typeof(Enumerable), nameof(Enumerable.ToList), [childrenType], [ieType])!;
 
-            PropertyInfo? userIdPropertyInfo = childrenType.IsAssignableTo(typeof(IOwnedEntity<TUser>)) ? typeof(IOwnedEntity<TUser>).GetProperty(nameof(IOwnedEntity<TUser>.UserId))! : typeof(IChildEntity).GetProperty(nameof(IChildEntity.ParentId));
+            PropertyInfo? parentKeyPropertyInfo = childrenType.IsAssignableTo(typeof(IOwnedEntity<TUser>)) ? typeof(IOwnedEntity<TUser>).GetProperty(nameof(IOwnedEntity<TUser>.UserId))! : typeof(IChildEntity).GetProperty(nameof(IChildEntity.ParentId));
 
-            MethodCallExpression dbContextConstant = Expression.Call(Expression.Constant(dbContext), dbSetMethod!);
-            MethodCallExpression ignoreQueryFilterCall = Expression.Call(ignoreQueryFiltersMethod, dbContextConstant);
+            MethodCallExpression dbSetCall = Expression.Call(Expression.Constant(dbContext), dbSetMethod!);
+            MethodCallExpression ignoreQueryFilterCall = Expression.Call(ignoreQueryFiltersMethod, dbSetCall);
             ParameterExpression parameter = Expression.Parameter(childrenType);
             ConstantExpression parentIdValueConstant = Expression.Constant(parentId);
-            MemberExpression parentIdProperty = Expression.Property(parameter, userIdPropertyInfo!);
+            MemberExpression parentIdProperty = Expression.Property(parameter, parentKeyPropertyInfo!);
             // Same query as the array overload, but compares the key to one parent id with
             // equality.
             LambdaExpression predicate = Expression.Lambda(Expression.Equal(parentIdProperty, parentIdValueConstant), parameter);
